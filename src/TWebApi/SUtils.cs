@@ -7,7 +7,7 @@ namespace TWebApi
 {
     // ================================ METHODS ============================================
 
-    public static class TLookup
+    public static partial class TLookup
     {
         public static bool WithCacheClientHub = false;
         public static CacheClientHub CacheClientHub;

@@ -21,7 +21,7 @@ namespace TWebApi
     using MySqlConnector;
     using ValtaRia;
 
-    public static class TWebUtil
+    public static partial class TWebUtil
     {
         /// <summary>
         /// Default value is an empty string.

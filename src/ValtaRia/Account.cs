@@ -4,7 +4,7 @@ using MySqlConnector;
 
 namespace ValtaRia
 {
-    public static class Account
+    public static partial class Account
     {
         #region Types
         #region PaymentDetRec

@@ -8,7 +8,7 @@ using TWebApi;
 
 namespace ValtaRia
 {
-    public static class Admission
+    public static partial class Admission
     {
         #region Apply
 

@@ -11,7 +11,7 @@ using ValtaRia;
 
 namespace ValtaRia
 {
-    public static class Grade
+    public static partial class Grade
     {
         public static (ushort, int) FailedSubjCount(TConnection conn, uint sub, ushort period)
         {

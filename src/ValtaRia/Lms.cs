@@ -32,7 +32,7 @@ namespace ValtaRia {
       [MessagePack.Key(2)] public  byte No;
    }
 
-   public static class Lms {
+   public static partial class Lms {
       public static void SetMeetSchSelected(uint meetSchId, string selected) {
          // The row is deleted only when the stored Selected value differs from the one given. An
          // equal value leaves the row as it is.

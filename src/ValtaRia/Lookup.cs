@@ -12,7 +12,7 @@ namespace ValtaRia
     /// fields, and builds the per-entity caches once in Initialize. Every identifier is a cast
     /// integer, so each number must stay unique within its own kind.
     /// </summary>
-    public static class Lookup {
+    public static partial class Lookup {
         /// <summary>
         /// Keys 0 to 2 are handed to TLookup.Initialize as its own id, code and object caches. The
         /// entity caches below begin at 3 so their keys never collide with these.

@@ -5,7 +5,7 @@ using System.Data;
 
 namespace ValtaRia
 {
-    public sealed class TConnection
+    public sealed partial class TConnection
     {
         private string ConStr;
         private byte[] CheckCode;
