@@ -129,7 +129,7 @@ namespace TWebApi
 
             IdCache = new CacheObjectULongKey<LookupId, string[]>(
                 (int)cacheKey_IdCache,
-                v => (ulong)v.TableIndex * (ulong)UInt32.MaxValue + (ulong)v.Id,
+                v => (ulong)(int)v.TableIndex * (ulong)UInt32.MaxValue + (ulong)v.Id,
                 (cm, v) =>
                 {
                     using (var dt = TConnection.NewReader(
@@ -157,7 +157,7 @@ namespace TWebApi
 
             ObjectCache = new CacheObjectULongKeyObjectValue<LookupObject>(
                 (int)cacheKey_ObjectCache,
-                v => (ulong)v.ObjectIndex * (ulong)UInt32.MaxValue + (ulong)v.Id
+                v => (ulong)(int)v.ObjectIndex * (ulong)UInt32.MaxValue + (ulong)v.Id
             );
 
             if (hubName.Length > 0 && hubUrl.Length > 0)

@@ -370,7 +370,7 @@ namespace TWebApi
                 var server = AppSettings("DBServer");
                 var database = AppSettings("Database");
 
-                TApp.Conn = new TConnection(server, database, uid, pwd);
+                TApp.Conn = new TConnection(server, database, uid, pwd, false);
 
                 string error;
                 // The column name comes from the caller and is put into the SQL text, not passed
@@ -443,7 +443,7 @@ namespace TWebApi
 
         #region Request URI
 
-        public static async Task<T> RequestJson<T>(HttpRequestMessage request)
+        public static async Task<T> RequestJson<T>(this HttpRequestMessage request)
         {
             var data = await request.Content.ReadAsStringAsync();
             return Jil.JSON.Deserialize<T>(TSecurity.DecryptXar(Base64Encoder.Default.FromBase(data), 64));
@@ -463,7 +463,7 @@ namespace TWebApi
         #endregion
 
         #region Request String
-        public static async Task<string> RequestString(HttpRequestMessage request)
+        public static async Task<string> RequestString(this HttpRequestMessage request)
         {
             var data = await request.Content.ReadAsStringAsync();
             return TSecurity.DecryptXar(Base64Encoder.Default.FromBase(data), 64);
@@ -480,7 +480,7 @@ namespace TWebApi
 
         #region OK Json
 
-        public static IHttpActionResult OkJson<T>(T data)
+        public static IHttpActionResult OkJson<T>(this T data)
         {
             return new JsonResult<T>(data);
         }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using MySqlConnector;
 using ValtaRia;
 using TWebApi;
-using static Lookup;
+using static ValtaRia.Lookup;
 using static ValtaRia.TConnection;
 using static TWebApi.TLookup;
 using MessagePack;

@@ -72,6 +72,7 @@ namespace ValtaRia
         static public readonly TableIndex Object_AssDown = (TableIndex)25;
         static public readonly TableIndex Object_Ass = (TableIndex)26;
         static public readonly TableIndex Object_NotifySched = (TableIndex)27;
+        static public readonly TableIndex Object_SchedWizPeriod = (TableIndex)28;
 
         /// <summary>
         /// Table indexes run without gaps from 0. They pair with the tableDatas array in
@@ -149,7 +150,7 @@ namespace ValtaRia
         /// </summary>
         static public readonly TableIndex Table_EnumCount = (TableIndex)59;
         /// <summary>
-        /// Field indexes run without gaps from 0 to 195. Field_EnumCount, 196, is passed to
+        /// Field indexes run without gaps from 0 to 198. Field_EnumCount, 199, is passed to
         /// TLookup.Initialize as the field count.
         /// </summary>
         static public readonly FieldIndex Field_None = (FieldIndex)(-1);
@@ -349,11 +350,14 @@ namespace ValtaRia
         static public readonly FieldIndex Field_AssessLock = (FieldIndex)193;
         static public readonly FieldIndex Field_PayFailedSubj = (FieldIndex)194;
         static public readonly FieldIndex Field_IdleTimeout = (FieldIndex)195;
+        static public readonly FieldIndex Field_Batch = (FieldIndex)196;
+        static public readonly FieldIndex Field_Overlap1 = (FieldIndex)197;
+        static public readonly FieldIndex Field_Overlap2 = (FieldIndex)198;
         /// <summary>
         /// One past the highest field index. Raise it whenever a field index is added, or the new
         /// field falls outside the count given to TLookup.Initialize.
         /// </summary>
-        static public readonly FieldIndex Field_EnumCount = (FieldIndex)196;
+        static public readonly FieldIndex Field_EnumCount = (FieldIndex)199;
 
         /// <summary>
         /// The caches stay null until Initialize assigns them, after TLookup.Initialize has
@@ -389,13 +393,13 @@ namespace ValtaRia
 				(Table_UserLevel, new TableData { TableName = "USERLEVEL", FieldIndexes = new FieldIndex[] { Field_Menu, Field_Priv } }),
 				(Table_Sub, new TableData { TableName = "SUB", FieldIndexes = new FieldIndex[] { } }),
 				(Table_Inst, new TableData { TableName = "INST", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_CallName, Field_Photo, Field_Dept, Field_Campus, Field_Period, Field_Passwordh, Field_MaxUnits, Field_IgnoreConflict, Field_Disabled } }),
-				(Table_Period, new TableData { TableName = "PERIOD", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Year, Field_Term, Field_NStart, Field_ObsVal, Field_DateAge } }),
+				(Table_Period, new TableData { TableName = "PERIOD", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Year, Field_Term, Field_NStart, Field_ObsVal, Field_DateAge, Field_Overlap1, Field_Overlap2 } }),
 				(Table_Dept, new TableData { TableName = "DEPT", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Sched, Field_Parent, Field_OrPeriod } }),
 				(Table_Course, new TableData { TableName = "COURSE", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_CLevel, Field_Dept, Field_MaxUnits, Field_PassScore, Field_AutoValidate } }),
 				(Table_Curr, new TableData { TableName = "CURR", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name } }),
 				(Table_Fee, new TableData { TableName = "FEE", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_ShortName, Field_Type, Field_TypeOrder, Field_StudRec, Field_Coa, Field_Fund, Field_Parent, Field_Departmental, Field_Detailed } }),
 				(Table_Campus, new TableData { TableName = "CAMPUS", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_ShortName, Field_Address, Field_TelNo, Field_AssessSign } }),
-				(Table_Section, new TableData { TableName = "SECTION", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Course } }),
+				(Table_Section, new TableData { TableName = "SECTION", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Course, Field_Batch } }),
 				(Table_StudDoc, new TableData { TableName = "STUD_DOC", FieldIndexes = new FieldIndex[] { Field_IdDoc } }),
 				(Table_SubjRes, new TableData { TableName = "SUBJ_RES", FieldIndexes = new FieldIndex[] { Field_Name, Field_Url, Field_Type } }),
 				(Table_Test, new TableData { TableName = "TEST", FieldIndexes = new FieldIndex[] { Field_Name, Field_TType, Field_Count, Field_Total } }),
@@ -641,7 +645,10 @@ namespace ValtaRia
 				( Field_EnableEnrollData , nameof(Field_EnableEnrollData)),
 				( Field_AssessLock , nameof(Field_AssessLock)),
 				( Field_PayFailedSubj , nameof(Field_PayFailedSubj)),
-				( Field_IdleTimeout , nameof(Field_IdleTimeout))
+				( Field_IdleTimeout , nameof(Field_IdleTimeout)),
+				( Field_Batch , nameof(Field_Batch)),
+				( Field_Overlap1 , nameof(Field_Overlap1)),
+				( Field_Overlap2 , nameof(Field_Overlap2))
 			};
 
             // Four callbacks follow, in this order: delete by uint key, delete by ulong key,
@@ -721,7 +728,7 @@ namespace ValtaRia
                         DiscountCache.Clear(false);
                     }
                 },
-                cacheUrl: cacheUrl);
+                hubUrl: cacheUrl);
             // Loads one SUB row by id, and returns null when no row exists. Each read index must
             // match its column's position in the SELECT list, so add new columns at the end or
             // renumber all the reads below them.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Web.Http;
-using Owin;
 using ValtaRia;
 using TWebApi;
 using ValtaRia.Controllers;
@@ -243,7 +242,7 @@ public static ChangePasswordRec ChangePassword(TableController.RequestChangePass
          if (data.Retype=="1" && TSecurity.Hash256(data.OldPp)!=cacheRec.Passwordh)
             return new ChangePasswordRec { Result=ChangePasswordResult.Mismatch };
          newPassword=TSecurity.Hash256(data.NewPp);
-         Lookup.SubCache.Delete(data.UserId, Sql: true);
+         Lookup.SubCache.Delete(data.UserId, true);
          TLookup.DeleteCode(Lookup.Table_Sub, cacheRec.Code);
          return new ChangePasswordRec {
             Result=ChangePasswordResult.Handled,
@@ -256,7 +255,7 @@ public static ChangePasswordRec ChangePassword(TableController.RequestChangePass
          if (data.Retype=="1" && TSecurity.Hash256(data.OldPp)!=cacheRec.ParentPwd)
             return new ChangePasswordRec { Result=ChangePasswordResult.Mismatch };
          newPassword=TSecurity.Hash256(data.NewPp);
-         Lookup.SubCache.Delete(data.UserId, Sql: true);
+         Lookup.SubCache.Delete(data.UserId, true);
          TLookup.DeleteCode(Lookup.Table_Sub, cacheRec.Code);
          return new ChangePasswordRec {
             Result=ChangePasswordResult.Handled,
@@ -289,7 +288,7 @@ public static void SendSms(string cpNo, string message) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "application/json");
    AsyncHelper.RunSync(() => {
-      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/api/AppLoader.do", httpContent);
+      return new SmsSendRequest { Body=httpContent }.SendSms2();
       });
 }
 
@@ -298,7 +297,7 @@ public static void SendMany(string cpNos, string message) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/html");
    AsyncHelper.RunSync(() => {
-      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SendMany", httpContent);
+      return new SmsBalanceRequest { Body=httpContent }.CheckSmsBalance();
       });
 }
 
@@ -307,7 +306,7 @@ public static void UpdateCpNo(uint sub, string name, string cpNo) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
    AsyncHelper.RunSync(() => {
-      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/UpdateCpNo", httpContent);
+      return new SmsStatusRequest { Body=httpContent }.GetSmsStatus();
    });
 }
 
@@ -322,7 +321,7 @@ public static void EmsRemoveSerial(TConnection conn, uint id, byte type) {
       string jsonString=Jil.JSON.Serialize(from);
       var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
       AsyncHelper.RunSync(() => {
-         return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/EmsRemoveSerial", httpContent);
+         return new EmsPostRequest { Body=httpContent }.SendEms();
          });
    }
 }
@@ -331,7 +330,7 @@ public static void SmsGates() {
    string jsonString=Jil.JSON.Serialize(new EmptyRecord());
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
    AsyncHelper.RunSync(() => {
-      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SmsGates", httpContent);
+      return new SmsCancelRequest { Body=httpContent }.CancelSms();
    });
 }
 
@@ -438,28 +437,6 @@ static string ImportGradeWorkbook(TConnection conn, string uploadedFilePath, Nam
       job.Batch.Importer.ReadAll(uploadedFilePath, new Action<ExcelDataReader.IExcelDataReader>(job.ImportRow));
    }
    return string.Empty;
-}
-
-sealed partial class ImportBatch {
-   public Dictionary<string, uint> ClassCodes;
-   public Dictionary<string, uint> SubjectCodes;
-   public Dictionary<string, uint> StudentCodes;
-   public Dictionary<string, uint> LevelCodes;
-   public Dictionary<string, uint> TermCodes;
-   public Dictionary<string, uint> RoomCodes;
-   public Dictionary<string, uint> TeacherCodes;
-   public Dictionary<string, uint> GradeCodes2;
-   public TWebApi.ImportExcel Importer;
-   public string[] Rows;
-   public int Processed;
-   public int Skipped;
-   public int Total;
-   public TConnection Connection;
-}
-
-sealed partial class ImportJob {
-   public MySqlConnector.MySqlCommand Command;
-   public ImportBatch Batch;
 }
 
 #endregion

@@ -258,7 +258,7 @@ namespace ValtaRia
 			state.IdParam = TConnection.Parameter(ResourceStrings.LookupString(45689), MySqlDbType.UInt32, 0);
 			// These parameters hold constant form values. Only IdParam is expected to change from
 			// row to row.
-			state.bit = TConnection.Parameter(ResourceStrings.LookupString(45595), MySqlDbType.Int32, first);
+			state.CodeParam = TConnection.Parameter(ResourceStrings.LookupString(45595), MySqlDbType.Int32, first);
 			state.NameParam = TConnection.Parameter(ResourceStrings.LookupString(45588), MySqlDbType.UByte, name);
 			state.ValueParam = TConnection.Parameter(ResourceStrings.LookupString(45578), MySqlDbType.UInt16, value);
 			state.FlagParam = TConnection.Parameter(ResourceStrings.LookupString(45571), MySqlDbType.UInt16, flag);

@@ -125,7 +125,7 @@ namespace ValtaRia
 		/// </summary>
 		public static uint GradeCtrlNo(MySqlCommand cm, uint sub, ushort period, ushort course, ushort curr, uint school, bool updateCourse = false)
 		{
-			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)LockTable.Grade, delegate (TLock tlock)
+			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.GradeCtrlNo, delegate (TLock tlock)
 			{
 				uint gcNo = 0;
 				var p1 = TConnection.Parameter("?sub", MySqlDbType.UInt32, sub);
@@ -531,42 +531,6 @@ namespace ValtaRia
 			else
 				TConnection.NewNonQuery(cm, "UPDATE grd_detail_v SET score = ?score WHERE id = ?detId;", p,
 					TConnection.Parameter("?detId", MySqlDbType.UInt32, (uint)o));
-		}
-
-		/// <summary>
-		/// The lookup and write happen inside the SaveObsVal database function, serialized by the
-		/// ObserveValue lock. An EnrollNo of 0 uses the current database; any other value switches
-		/// to "sias" + PrefixDB.
-		/// </summary>
-		public static uint SaveObsVal(TConnection conn, ExamController.RequestSaveObsVal data)
-		{
-			var p1 = TConnection.Parameter("?enrollNo", MySqlDbType.UInt32, data.EnrollNo);
-			var p2 = TConnection.Parameter("?termNo", MySqlDbType.UByte, data.TermNo);
-			var p3 = TConnection.Parameter("?question", MySqlDbType.UInt16, data.Question);
-			var p4 = TConnection.Parameter("?answer", MySqlDbType.UByte, data.Answer);
-			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)LockTable.ObserveValue, delegate (TLock tlock)
-			{
-				return Convert.ToUInt32(TConnection.NewScalar(data.EnrollNo == 0 ? conn.cmd : conn.AlterDB("sias" + data.PrefixDB), "SELECT SaveObsVal(?enrollNo, ?termNo, ?question, ?answer);", p1, p2, p3, p4));
-			});
-		}
-
-		public static uint SaveAnswerMultipleChoice(TConnection conn, ExamController.RequestSaveAnswerMultipleChoice data)
-		{
-			var p = new MySqlParameter[]
-			{
-				TConnection.Parameter("?class", MySqlDbType.UInt32, data.Class),
-				TConnection.Parameter("?exam", MySqlDbType.UInt16, data.Exam),
-				TConnection.Parameter("?sub", MySqlDbType.UInt32, data.Sub),
-				TConnection.Parameter("?period", MySqlDbType.UInt16, data.Period),
-				TConnection.Parameter("?scores", MySqlDbType.Int32, 0)
-			};
-			// The command is built outside the lock, and only the stored procedure call is
-			// serialized under the ExamAnswer lock.
-			var cmd = SaveExamAns(conn, p);
-			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)LockTable.ExamAnswer, delegate (TLock tlock)
-			{
-				return Convert.ToUInt32(TConnection.NewNonQuery(cmd, "SaveIdsToExam", p));
-			});
 		}
 	}
 }

@@ -261,7 +261,9 @@ public enum FeeScheme {
 	PerDay,
 	Yearly,
 	PackagedTuition,
-	Exclude
+	Exclude,
+	PerOccurence,
+	PerAction
 } /* FeeScheme */
 
 public enum FeeType {
@@ -297,7 +299,8 @@ public enum Form9Type {
 	None,
 	SelectOne,
 	MergedSubjects,
-	AveragedSubjects
+	AveragedSubjects,
+	OJT
 } /* Form9Type */
 
 

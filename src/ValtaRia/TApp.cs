@@ -146,6 +146,12 @@ namespace ValtaRia
         public static bool ConnectAsMaster;
     }
 
+    /// <summary>The application's clock, read as a DateTime.</summary>
+    public class MyTicks
+    {
+        public DateTime GetDateTime() => DateTime.Now;
+    }
+
     public class UserInfoType
     {
         public ChatInfo Chat;

@@ -66,6 +66,10 @@ namespace ValtaRia
 			return ex.Message + (ex.InnerException == null ? string.Empty : " " + ex.InnerException.Message);
 		}
 
+		public static string Msg (this Exception ex) => Message (ex);
+
+		public static bool NotEmpty (this string s) => !string.IsNullOrEmpty (s);
+
 		public static string Default (string s, string def)
 		{
 			if (s == null || s.Length == 0)

@@ -47,8 +47,8 @@ namespace ValtaRia
         private MySqlParameter[] ToParam(string types, string items)
         {
             int n;
-            MySqlParameter[] result, xtypes;
-            string[] xitems;
+            MySqlParameter[] result;
+            string[] xtypes, xitems;
 
             if(types.Length == 0)
             {

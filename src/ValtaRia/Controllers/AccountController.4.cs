@@ -6,7 +6,6 @@ using System.Web.Http;
 using MySqlConnector;
 using ValtaRia;
 using TWebApi;
-using Account = ValtaRia.Code.Data.Account;
 using InfoResult = TWebApi.InfoResult;
 using ErrorResult = TWebApi.ErrorResult;
 

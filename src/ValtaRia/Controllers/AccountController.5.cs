@@ -11,14 +11,6 @@ using TWebApi;
 namespace ValtaRia.Controllers {
 	public partial class AccountController : ApiController {
 
-		class RepColDepRec {
-			public uint ReceiptNo;
-			public uint Sub;
-			public int Date;
-			public decimal Amount;
-			public byte Cancelled;
-			public ushort Fee;
-		}
 		public async Task<IHttpActionResult> PostRepColDep() {
 			try {
 				RequestRepColDep Request = await TWebUtil.RequestJson<RequestRepColDep>(this.Request);
@@ -173,11 +165,6 @@ namespace ValtaRia.Controllers {
 			}
 		}
 
-		class RequestAccRecEnr {
-			public ushort Period;
-			public bool Address;
-			public string Cond;
-		}
 		public async Task<IHttpActionResult> PostAccRecEnr() {
 			try {
 				RequestAccRecEnr Request = await TWebUtil.RequestJson<RequestAccRecEnr>(this.Request);
@@ -268,10 +255,6 @@ namespace ValtaRia.Controllers {
 			}
 		}
 
-		class RequestBillPeriod {
-			public byte Level;
-			public ushort Course;
-		}
 		public async Task<IHttpActionResult> PostBillPeriod() {
 			try {
 				RequestBillPeriod Request = await TWebUtil.RequestJson<RequestBillPeriod>(this.Request);
@@ -353,18 +336,15 @@ namespace ValtaRia.Controllers {
 		class NotifyRec {
 			public ushort Period;
 			public byte Type;
-			public string Resource;
+			public ushort Resource;
 			public byte AutoOpen;
 			public byte LogType;
-		}
-		class RequestGrantEnrolled {
-			public uint Student;
 		}
 		public async Task<IHttpActionResult> PostNotify() {
 			try {
 				uint Student = await TWebUtil.RequestJson<uint>(Request);
 
-				List<NotifySchedRec> Notifications = TLookup.ObjectCache.GetOrAddX(new LookupObject() { Id = 1, ObjectIndex = Lookup.Object_NotifySched }, Lms.Notifications);
+				List<NotifySchedRec> Notifications = TLookup.ObjectCache.GetOrAddX(new LookupObject() { Id = 1, ObjectIndex = Lookup.Object_NotifySched }, (c, o) => Account.GetNotifySched(c));
 				SubCacheRec SubRec = Lookup.SubCache.GetOrAddX(Student);
 
 				byte Level = SubRec.Level;

@@ -10,7 +10,6 @@ using TWebApi;
 using static ValtaRia.TGlobal;
 using static ValtaRia.TConnection;
 using static ValtaRia.TConvert;
-using static ValtaRia.TCommon;
 using static ValtaRia.TDateTime;
 using static TWebApi.TLookup;
 using static TWebApi.TWebUtil;
@@ -312,7 +311,7 @@ namespace ValtaRia.Controllers
                     }
                 });
 
-                fees.Sort((a, b)=> a.Ordinal - b.Ordinal);
+                fees.Sort((a, b)=> a.TypeOrder - b.TypeOrder);
 
                 var tuitionFee = feeNotDisc;
 

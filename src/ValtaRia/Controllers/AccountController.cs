@@ -35,6 +35,11 @@ namespace ValtaRia.Controllers
             public ushort Verifier;
         }
 
+        public class RequestFixAdjNosGap
+        {
+            public ushort Period;
+        }
+
         public class RequestAssByFee
         {
             public int Start;
@@ -723,6 +728,9 @@ namespace ValtaRia.Controllers
             public int End;
             public ushort Period;
             public byte DoVoid;
+            public uint JournalId;
+            public byte DocType;
+            public bool IsDept;
         }
 
         [TWebApi.BasicAuthenticationFilter]
@@ -752,6 +760,9 @@ namespace ValtaRia.Controllers
             public List<uint> Subs;
             public ushort Period;
             public byte AssessNo;
+            public ushort UserId;
+            public byte UserType;
+            public byte ActForm;
         }
 
         [TWebApi.BasicAuthenticationFilter]

@@ -1114,7 +1114,7 @@ namespace ValtaRia.Controllers
 					TConnection.NewNonQuery(xcmd, ResourceStrings.LookupString(72999), parinst, parclass);
 
 					string classcode= Program.ClassCode(Lookup.ClassCache.GetOrAdd(xcmd, req.Class).Code);
-					TSql.UserAct(db, req.UserId, (byte)UserType.Admin, XLogControl.Enrollment, XLogControl.Enrollment_ChangeInst, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}]", req.Period, classcode, req.Inst));
+					TSql.UserAct(db, req.UserId, (byte)UserType.Admin, (byte)UserActForm.Class, (byte)UserActType.Edit, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}]", req.Period, classcode, req.Inst));
 				}
 
 				return TWebUtil.OkJson(string.Empty);
@@ -1204,7 +1204,7 @@ namespace ValtaRia.Controllers
 					Lookup.InstLoadUnitsCache.Delete(new InstPeriodRec { Inst= req.Inst, Period= req.Period }, true);
 
 					string classcode= Program.ClassCode(Lookup.ClassCache.GetOrAdd(cmd, req.Class).Code);
-					TSql.UserAct(cmd, req.UserId, (byte)UserType.Admin, XLogControl.Enrollment, XLogControl.Enrollment_DelSched, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}]", req.Period, classcode, req.Inst));
+					TSql.UserAct(cmd, req.UserId, (byte)UserType.Admin, (byte)UserActForm.Class, (byte)UserActType.Delete, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}]", req.Period, classcode, req.Inst));
 				}
 
 				return TWebUtil.OkJson("class");
@@ -1258,13 +1258,13 @@ namespace ValtaRia.Controllers
 				MySqlParameter parroom= TConnection.Parameter("@Room", MySqlDbType.UInt16, req.Room);
 				MySqlParameter parnoty= TConnection.Parameter("@No", MySqlDbType.UByte, req.No);
 
-				if(req.Sched==TWebApi.StringValues.Empty)
+				if(req.Sched==string.Empty)
 				{
 					db.ExecNonQuery("DELETE FROM `subj_sched` WHERE `subj_class` = @Class AND `No` = @No;", parclid, parnoty);
 				}
 				else
 				{
-				string conflict= TUtil.LockInt.UpgradeableReadLock<string>((int)ELock.Schedule, (TLock thelock)=>{
+				string conflict= TUtil.LockInt.UpgradeableReadLock<string>((int)TLockInt.SaveSched, (TLock thelock)=>{
 				
 				using(new PooledCommand(db, out MySqlCommand cmd))
 				{
@@ -1366,7 +1366,7 @@ namespace ValtaRia.Controllers
 					Lookup.InstLoadUnitsCache.Delete(new InstPeriodRec { Inst= req.Inst, Period= req.Period }, true);
 
 					string classcode= Program.ClassCode(Lookup.ClassCache.GetOrAdd(cmd, req.Class).Code);
-					TSql.UserAct(cmd, req.UserId, (byte)UserType.Admin, XLogControl.Enrollment, XLogControl.Enrollment_SaveSched, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}] Subject [{3}]", req.Period, classcode, req.Inst, subj));
+					TSql.UserAct(cmd, req.UserId, (byte)UserType.Admin, (byte)UserActForm.Class, (byte)UserActType.Add, 0, string.Format("[{0}] Class [{1}]  >> Instructor [{2}] Subject [{3}]", req.Period, classcode, req.Inst, subj));
 				}
 
 				return TWebUtil.OkJson("done");
@@ -1623,7 +1623,7 @@ namespace ValtaRia.Controllers
 
 				TLookup.DeleteRow(Lookup.Table_Users, req.UserId);
 
-				TSql.UserAct(db, req.UserId, (byte)UserType.Admin, XLogControl.Account, XLogControl.Account_OptionsAdmin, 0, req.ActInfo);
+				TSql.UserAct(db, req.UserId, (byte)UserType.Admin, (byte)UserActForm.Options, (byte)UserActType.Edit, 0, req.ActInfo);
 
 				return TWebUtil.OkNull();
 			}

@@ -141,7 +141,7 @@ namespace ValtaRia.Controllers {
 					foreach (uint id in X.IdArr) {
 						idp.Value = id;
 						mc.NewNonQuery(Sql.Update_AdmSvcEFileRemark, idp);
-						mc.UserAct(X.UserId, X.UserType, X.ActForm, (byte)UserActs.Edit, 0,
+						TSql.UserAct(mc, X.UserId, X.UserType, X.ActForm, (byte)UserActType.Edit, 0,
 										Susc.TransferToDeptCourse + id.ToString());
 					}
 				}

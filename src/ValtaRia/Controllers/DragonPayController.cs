@@ -279,7 +279,7 @@ namespace ValtaRia.Controllers {
           Conn.ExecNonQuery("INSERT INTO payment_fees VALUES (@paymid , @feeid , @amount)", TConnection.Parameter("@paymid", MySqlDbType.UInt32, pymntId), TConnection.Parameter("@feeid", MySqlDbType.UInt16, reqPayAmt.Fee), TConnection.Parameter("@amount", MySqlDbType.NewDecimal, reqPayAmt.Amount));
         }
         string param1 = Base64Encoder.UrlEncoding.ToBase(TSecurity.EncryptXar(pymntId + "," + reqPayAmt.Sub + "," + reqPayAmt.Period + "," + reqPayAmt.Level + "," + reqPayAmt.Dept + "," + reqPayAmt.Campus, 64));
-        IFlurlRequest fr = (Program.DpBaseUrl + pymntId + "/post").WithBasicAuth(Program.DpMerchantId, Program.DpPassword);
+        IFlurlRequest fr = (Program.DpBaseUrl + "/" + pymntId + "/post").WithBasicAuth(Program.DpMerchantId, Program.DpPassword);
         ResponseDpPayAmt respPayAmt = await fr.PostJsonAsync(new RequestPsPayAmt { ProcId = reqPayAmt.ProcId, Email = reqPayAmt.Email, Amount = reqPayAmt.Amount, Currency = currenCode, Description=reqPayAmt.Description , Param1 = param1 }).ReceiveJson<ResponseDpPayAmt>();
         return Ok(Jil.JSON.Serialize(respPayAmt.Status == 'S' ? respPayAmt.Url : respPayAmt.Message));
       } catch(Exception exc) {
@@ -304,7 +304,7 @@ namespace ValtaRia.Controllers {
         Program.DpEnable = reqProc.Enable == 1;
         Program.DpMerchantId = reqProc.MerchantId;
         Program.DpPassword = reqProc.Password;
-        Program.DpBaseUrl = baseUrl;
+        Program.DpBaseUrl = baseUrl + "/api/collect/v1";
         Program.DpFeeComp = reqProc.FeeComp;
         TUtil.LockInt.WriteLock(TUtil.LockInt.WritePayOpt, delegate() {
           Conn.ExecNonQuery("DELETE FROM payment_options");

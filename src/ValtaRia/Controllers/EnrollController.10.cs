@@ -26,10 +26,10 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		public async Task<IHttpActionResult> PostDeleteClasses()
+		public static partial class Enroll2 {
+		public static IHttpActionResult DelClasses(RequestDeleteClasses rq)
 		{
 			try {
-				var rq = await TWebUtil.RequestJson<RequestDeleteClasses>(Request);
 				var parPeriod = TConnection.Parameter("iPeriod", MySqlDbType.UInt16, rq.Period);
 				var enrolled = Connection.ExecScalar("select 1 from tblEnrollClass where Period = @iPeriod", parPeriod);
 				var cannotDelete = "Classes cannot be deleted.";
@@ -43,7 +43,7 @@ namespace ValtaRia.Controllers
 					Connection.ExecNonQuery("delete from tblClass where Period = @iPeriod", parPeriod);
 					Lookup.ClassCache.Clear(true);
 					TSql.UserAct(Connection, rq.UserId, rq.UserType, 90, 3, 0, $"Delete all classes for period {rq.Period:n0}");
-					return Ok<object>(null);
+					return TWebUtil.OkNull();
 				}
 			}
 			catch (Exception e) {
@@ -51,10 +51,9 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		public async Task<IHttpActionResult> PostCopySched()
+		public static IHttpActionResult CopySched(RequestCopySched rq)
 		{
 			try {
-				var rq = await TWebUtil.RequestJson<RequestCopySched>(Request);
 				var parPeriodFrom = TConnection.Parameter("iPeriodFrom", MySqlDbType.UInt16, rq.PeriodFrom);
 				var parPeriodTo = TConnection.Parameter("iPeriodTo", MySqlDbType.UInt16, rq.PeriodTo);
 				using (var r = new PooledReader(Connection, out var dr,
@@ -92,17 +91,16 @@ namespace ValtaRia.Controllers
 					}
 				}
 				TSql.UserAct(Connection, rq.UserId, rq.UserType, 89, 1, 0, $"Copy schedule from period {rq.PeriodFrom:n0} to period {rq.PeriodTo:n0}");
-				return Ok<object>(null);
+				return TWebUtil.OkNull();
 			}
 			catch (Exception e) {
 				return new ErrorResult(e);
 			}
 		}
 
-		public async Task<IHttpActionResult> PostEnrollClass()
+		public static IHttpActionResult EnrollClass(RequestEnrollClass rq)
 		{
 			try {
-				var rq = await TWebUtil.RequestJson<RequestEnrollClass>(Request);
 				var enrollNoCreated = Enroll.NewEnrollNo(Connection, rq.Sub, rq.Period, rq.Course, rq.Curr, rq.Dept, rq.Level, rq.Year, rq.Section, rq.Graduating, rq.User);
 				var enrollNo = enrollNoCreated.EnrollNo;
 				var parEnrollNo = TConnection.Parameter("iEnrollNo", MySqlDbType.UInt32, enrollNo);
@@ -128,7 +126,7 @@ namespace ValtaRia.Controllers
 						return TWebUtil.OkJson("Maximum number of students enrolled for class " + rq.ClassId + " has reached. The class cannot accept anymore students.");
 				}
 				var added = Connection.ExecFunc((MySqlCommand cmd) => {
-					cmd.NewNonQuery("insert into tblEnrollClass(EnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3) SELECT @iEnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3 FROM tblClass WHERE Class=@iClass", out long lastInsertedId, out int recordsAffected, parEnrollNo, parClassId);
+					TConnection.NewNonQuery(cmd, "insert into tblEnrollClass(EnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3) SELECT @iEnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3 FROM tblClass WHERE Class=@iClass", out long lastInsertedId, out int recordsAffected, parEnrollNo, parClassId);
 					cmd.NewNonQuery("update tblClassStudList set Added=now() where Class=@iClass and EnrollNo=@iEnrollNo", parEnrollNo);
 					if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular, 1)) {
 						var lstSubjectsEnrolled = Enroll.EnrolledSubjects(Connection, rq.Sub, rq.Period);
@@ -146,10 +144,9 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		public async Task<IHttpActionResult> PostAutoEnroll()
+		public static IHttpActionResult AutoEnroll(RequestAutoEnroll rq)
 		{
 			try {
-				var rq = await TWebUtil.RequestJson<RequestAutoEnroll>(Request);
 				var period = rq.Period;
 				var AutoEnroll = Enroll.NewEnrollNo(Connection, rq.Sub, period, rq.Course, rq.Curr, rq.Dept, rq.Level, rq.Year, 0, rq.Graduating, rq.User);
 				var enrollNo = AutoEnroll.EnrollNo;
@@ -266,6 +263,7 @@ namespace ValtaRia.Controllers
 			catch (Exception e) {
 				return new ErrorResult(e);
 			}
+		}
 		}
 	}
 }

@@ -169,7 +169,7 @@ namespace ValtaRia.Controllers {
 				bool finishedAll = false;
 				if (info.EnrollData.Curr != 0) {
 					Connection.ExecAction(delegate (MySqlCommand cmd){
-						if (Curriculum.IsFinished(cmd,data.Sub,info.EnrollData.Curr)) finishedAll = true;
+						Enroll.CurrYear(cmd,data.Sub,data.Level,info.EnrollData.Curr,data.PeriodTerm,data.AutoEval,info.EnrollData.Regular,byte.MaxValue,false,out _,out finishedAll);
 					});
 				}
 				List<IdCodeRec> assDownArr = new List<IdCodeRec>();
@@ -233,26 +233,6 @@ namespace ValtaRia.Controllers {
 		}
 
 
-		public async Task<IHttpActionResult> GetAssNotes() {
-			// This keeps the async signature, since the setup row is read synchronously.
-			await Task.CompletedTask;
-			try {
-				// The index array maps each setup field to its column position in the row.
-				int[] index = TLookup.Indexes[(int)Lookup.Table_Setup];
-				string[] setupArr = TLookup.GetRowX(Lookup.Table_Setup,1);
-				return TWebUtil.OkJson(new AssNotes() {
-					assTitle = setupArr[index[(int)Lookup.Field_AssTitle]],
-					assNote = setupArr[index[(int)Lookup.Field_AssNote]],
-					assNoteStud = setupArr[index[(int)Lookup.Field_AssNoteStud]],
-					assNoteReg = setupArr[index[(int)Lookup.Field_AssNoteReg]],
-					assNoteImp = setupArr[index[(int)Lookup.Field_AssNoteImp]]
-				});
-			} catch (Exception ex) {
-				return new ErrorResult(ex);
-			}
-		}
-
-
 		public async Task<IHttpActionResult> EnrollStatus() {
 			var data = await TWebUtil.RequestJson<RequestEnrolledSubj>(Request);
 			try {
@@ -265,49 +245,6 @@ namespace ValtaRia.Controllers {
 					string subjects = Enroll.GetEnrolledSubjectIds(Connection,enrollNo);
 					return TWebUtil.OkJson(new Enroll.EnrolledSubjectIds { EnrollNo = enrollNo,Validated = validated,Subjects = subjects });
 				}
-			} catch (Exception ex) {
-				return new ErrorResult(ex);
-			}
-		}
-
-		public async Task<IHttpActionResult> EnrolledSubjects() {
-			var data = await TWebUtil.RequestJson<RequestEnrolledSubjects>(Request);
-			try {
-
-				List<EnrolledSubjectsRec> enrolled = new List<EnrolledSubjectsRec>();
-				CacheUIntKey<SubjectCacheRec> subjCache = Lookup.SubjectCache;
-
-				uint prev = 0;
-				List<ushort> subjects = new List<ushort>();
-				Dictionary<ushort,CodeNameRec> subjDict = new Dictionary<ushort,CodeNameRec>();
-				// Only entries that parse as uint survive, so the list concatenated into the query
-				// holds digits and commas only. Null or empty input gives an empty list.
-				string subs = string.Join(",",(data.Subs ?? string.Empty).Split(',').Select(s => s.Trim()).Where(s => uint.TryParse(s,out _)));
-				using (PooledReaderCommand pool = new PooledReaderCommand(Connection,out MySqlDataReader r,out MySqlCommand cmd,
-					ResourceStrings.LookupString(125193) + subs + ResourceStrings.LookupString(125182),TConnection.Parameter(ResourceStrings.LookupString(125144),MySqlDbType.UInt16,data.Period))) {
-					while (r.Read()) {
-						uint sub = r.GetUInt32(0);
-						ushort subj = r.GetUInt16(1);
-						// Each subject is looked up in the cache once, no matter how many students
-						// share it.
-						if (!subjDict.ContainsKey(subj)) {
-							SubjectCacheRec cacheRec = subjCache.GetOrAdd(cmd,subj);
-							subjDict.Add(subj,new CodeNameRec { Code = cacheRec.Code,Name = cacheRec.Name });
-						}
-						// Grouping assumes rows arrive ordered by student. If the same student
-						// appears in two separate runs, that student gets two entries. Student id
-						// 0 is used as the "no group yet" mark.
-						if (sub == prev) subjects.Add(subj);
-						else {
-							if (prev != 0) enrolled.Add(new EnrolledSubjectsRec { Sub = prev,Subjects = subjects });
-							subjects = new List<ushort> { subj };
-							prev = sub;
-						}
-					}
-					// This flushes the last group. With no rows, nothing is added.
-					if (prev != 0) enrolled.Add(new EnrolledSubjectsRec { Sub = prev,Subjects = subjects });
-				}
-				return TWebUtil.OkJson(new EnrolledSubjectsBundle<List<EnrolledSubjectsRec>,Dictionary<ushort,CodeNameRec>>(enrolled,subjDict));
 			} catch (Exception ex) {
 				return new ErrorResult(ex);
 			}

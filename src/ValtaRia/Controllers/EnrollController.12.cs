@@ -47,20 +47,6 @@ namespace ValtaRia.Controllers
             public List<SubjectUnitsRec> Subjects;
         }
 
-        public struct EnrollSchedRec
-        {
-            public byte Level;
-            public ushort Course;
-            public byte Year;
-            public byte Type;
-            public ushort Period;
-            public string PeriodCode;
-            public string PeriodName;
-            public byte PeriodTerm;
-            public int PeriodStart;
-            public int DateAge;
-        }
-
         public struct EnrollPeriodRec
         {
             public ushort Period;
@@ -72,16 +58,6 @@ namespace ValtaRia.Controllers
             public byte Type;
             public byte Year;
             public byte DisableStud;
-        }
-
-        public struct EnlistSchedRec
-        {
-            public byte Level;
-            public ushort Course;
-            public ushort Period;
-            public string PeriodName;
-            public byte PeriodTerm;
-            public int PeriodStart;
         }
 
         public struct CopySectionRec
@@ -114,11 +90,6 @@ namespace ValtaRia.Controllers
             public uint Sub;
             public byte Level;
             public ushort Course;
-        }
-
-        public struct RequestDeleteOldSched
-        {
-            public int ObjectIndex;
         }
 
         public struct RequestInstLoad
@@ -184,12 +155,6 @@ namespace ValtaRia.Controllers
             public ushort Period;
         }
 
-		public struct NameDateRec
-		{
-			public string Name;
-			public int Date;
-		}
-
 		public struct EnrolledSubjectsRec
 		{
 			public uint Sub;
@@ -248,14 +213,6 @@ namespace ValtaRia.Controllers
 			public byte Term;
 		}
 
-		public struct PreEnlistmentListRec
-		{
-			public uint Sub;
-			public ushort Course;
-			public byte Year;
-			public ushort Subject;
-		}
-
 		/// <summary>
 		/// One student queued for promotion. Year is the student's level before promotion, and
 		/// MaxUnits is the course cap, with 255 meaning no cap.
@@ -308,25 +265,6 @@ namespace ValtaRia.Controllers
         }
 
         [HttpPost]
-        public async Task<IHttpActionResult> CurrYear()
-        {
-            try
-            {
-                RequestCurrYear Req = await TWebUtil.RequestJson<RequestCurrYear>(Request);
-
-                // CurrYear returns the year level and two flags through out parameters. They are
-                // sent as 1 or 0 so the JSON result holds plain integers.
-                using (PooledCommand pcm = new PooledCommand(Connection, out MySqlCommand cm))
-                    return Ok(JSON.Serialize(new CurrYearResult<byte, int, int>(Enroll.CurrYear(cm, Req.Sub, Req.Level, Req.Curr, Req.Term, Req.AutoEval, Req.Regular, Req.MaxUnits, true, out bool elem, out bool cls)
-                        , elem ? 1 : 0, cls ? 1 : 0)));
-            }
-            catch (Exception ex)
-            {
-                return new ErrorResult(ex);
-            }
-        }
-
-        [HttpPost]
         public async Task<IHttpActionResult> EnlistedAll()
         {
             try
@@ -345,16 +283,14 @@ namespace ValtaRia.Controllers
             }
         }
 
+        public static partial class Enroll2 {
         /// <summary>
         /// Saves the subjects a student enlists in for a term, creating the enlistment header if
-        /// needed, then returns the current enlisted list.
+        /// needed.
         /// </summary>
-        [HttpPost]
-        public async Task<IHttpActionResult> Enlisted()
+        public static void Enlist(RequestEnlist Req)
         {
-            try
             {
-                RequestEnlist Req = await TWebUtil.RequestJson<RequestEnlist>(Request);
                 int ago = TConvert.ToDateMin(DateTime.Now);
 
                 MySqlParameter pidt = TConnection.Parameter("@ido", MySqlDbType.UInt32, Req.Enlist);
@@ -402,15 +338,6 @@ namespace ValtaRia.Controllers
                     }
                 }
 
-                // The full enlisted list is read back after saving, so the reply also shows
-                // subjects saved by earlier requests.
-                List<string[]> s = Enroll.EnlistedSubjects(Connection, Req.Sub, Req.Period);
-
-                return Ok(JSON.Serialize(s));
-            }
-            catch (Exception ex)
-            {
-                return new ErrorResult(ex);
             }
         }
 
@@ -418,12 +345,9 @@ namespace ValtaRia.Controllers
         /// Promotes every active student in the current term to a year level in the next term,
         /// reporting progress under Req.ProgressId.
         /// </summary>
-        [HttpPost]
-        public async Task<IHttpActionResult> Promote()
+        public static void YearLevelPromotion(RequestYearLevelPromotion Req)
         {
-            try
             {
-                RequestYearLevelPromotion Req = await TWebUtil.RequestJson<RequestYearLevelPromotion>(Request);
 
                 TWebUtil.InitProgress(Req.ProgressId, 0, 1);
 
@@ -503,13 +427,8 @@ namespace ValtaRia.Controllers
                     }
 
                 TWebUtil.CloseProgress(Req.ProgressId);
-
-                return Ok<object>(null);
             }
-            catch (Exception ex)
-            {
-                return new ErrorResult(ex);
-            }
+        }
         }
     }
 }

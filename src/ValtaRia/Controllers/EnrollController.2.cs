@@ -266,18 +266,6 @@ namespace ValtaRia.Controllers
             catch (Exception ex) { return new ErrorResult(ex); }
         }
 
-        [MessagePackObject(AllowPrivate = true)]
-        private class RequestPreEnlistmentList
-        {
-            [Key("A1")] public readonly ushort Period;
-            [Key("A2")] public readonly uint Sub;
-            [Key("A3")] public readonly ushort Subject;
-            [Key("A4")] public readonly byte Year;
-            [Key("A5")] public readonly byte Level;
-            [Key("A6")] public readonly byte Dept;
-            [Key("A7")] public readonly ushort Course;
-        }
-
         [MessagePackObject]
         public class PreEnlistmentListRec
         {
@@ -285,38 +273,6 @@ namespace ValtaRia.Controllers
             [Key("A2")] public ushort Course;
             [Key("A3")] public byte Year;
             [Key("A4")] public ushort Subject;
-        }
-
-        [MessagePackObject(AllowPrivate = true)]
-        private class RequestEnrollSumNewOld
-        {
-            [Key("A1")] public readonly string Cond;
-            [Key("A2")] public readonly string Field;
-            [Key("A3")] public readonly bool Departmental;
-            [Key("A4")] public readonly bool JoinStud;
-        }
-
-        [MessagePackObject(AllowPrivate = true)]
-        private class RequestInstLoad
-        {
-            [Key("A1")] public readonly ushort Period;
-            [Key("A2")] public readonly ushort Inst;
-            [Key("A3")] public readonly byte Level;
-            [Key("A4")] public readonly byte Dept;
-        }
-
-        [MessagePackObject(AllowPrivate = true)]
-        private class RequestInstLoadUnits
-        {
-            [Key("A1")] public readonly ushort Period;
-            [Key("A2")] public readonly ushort Inst;
-        }
-
-        [MessagePackObject(AllowPrivate = true)]
-        private class RequestCourseYear
-        {
-            [Key("A1")] public readonly ushort Period;
-            [Key("A2")] public readonly uint Sub;
         }
 
         // ~/api/enroll/genclasscodes
@@ -375,7 +331,7 @@ namespace ValtaRia.Controllers
             catch (Exception ex) { return new ErrorResult(ex); }
         }
 
-        [MessagePackObject(AllowPrivate = true)]
+        [MessagePackObject]
         private class RequestGenClassCodes
         {
             [Key("A1")] public readonly List<uint> List;

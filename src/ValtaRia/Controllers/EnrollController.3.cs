@@ -11,47 +11,6 @@ namespace ValtaRia.Controllers
     public partial class EnrollController : ApiController
     {
         [HttpPost]
-        public async Task<IHttpActionResult> PostGenClassCodes()
-        {
-            try
-            {
-                var assigner = new ClassCodeAssigner();
-                RequestGenClassCodes request = await Request.RequestJson<RequestGenClassCodes>();
-                assigner.CourseParam = TConnection.Parameter(Schedule.Field_Period, MySqlDbType.UInt16, request.Period);
-                assigner.PeriodParam = TConnection.Parameter(Department.Field_Name, MySqlDbType.UByte, request.Dept);
-                assigner.ClassIdParam = TConnection.Parameter(Enroll.Field_Subject, MySqlDbType.UInt32, 0);
-                assigner.CodeParam = TConnection.Parameter(Department.Field_Description, MySqlDbType.String, string.Empty);
-                assigner.CodePrefix = request.Sched;
-                assigner.Sequence = 0;
-                assigner.ClassIds = new List<uint>();
-                MySqlDataReader reader;
-                MySqlCommand command;
-                using (new PooledReaderCommand(Connection, out reader, out command, ResourceStrings.LookupString(108211),
-                    new MySqlParameter[] { assigner.CourseParam, assigner.PeriodParam }))
-                {
-                    while (reader.Read()) assigner.ClassIds.Add(reader.GetUInt32(0));
-                }
-                Connection.ExecAction(assigner.AssignNewCodes);
-                assigner.ClassCodePairs = new List<(uint, string)>();
-                using (new PooledReaderCommand(Connection, out reader, out command, ResourceStrings.LookupString(108070),
-                    new MySqlParameter[] { assigner.CourseParam, assigner.PeriodParam }))
-                {
-                    while (reader.Read())
-                    {
-                        uint classId = reader.GetUInt32(0);
-                        string code = reader.GetString(1);
-                        assigner.ClassCodePairs.Add((classId, code));
-                    }
-                }
-                Connection.ExecAction(assigner.AssignSuffixCodes);
-                return TWebUtil.OkJson(assigner.Sequence);
-            }
-            catch (Exception e)
-            {
-                return new ErrorResult(e);
-            }
-        }
-        [HttpPost]
         public async Task<IHttpActionResult> PostClassScheds()
         {
             try
@@ -253,7 +212,7 @@ namespace ValtaRia.Controllers
                     TConnection.Parameter(Subject.Field_Subject, MySqlDbType.UInt32, request.FromClassId),
                     TConnection.Parameter(Committee.Field_FromClass, MySqlDbType.UInt32, request.ToClassId));
                 Lookup.EnrollNoCache.Delete(enrollno, true);
-                TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)LogType.Change, request.Sub,
+                TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)UserActType.Edit, request.Sub,
                     $"Change subject for {request.Sub} from section # {request.FromSubjId} to section # {request.ToSubjId}");
                 return Ok();
             }
@@ -293,7 +252,7 @@ namespace ValtaRia.Controllers
                 }
                 Connection.ExecNonQuery(ResourceStrings.LookupString(113200), callness, col1val);
                 Lookup.EnrollNoCache.Delete(enrlNo, true);
-                TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)LogType.Change, request.Sub, $@"Academic Period {request.Period} Status {request.Cancelled}");
+                TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)UserActType.Edit, request.Sub, $@"Academic Period {request.Period} Status {request.Cancelled}");
                 return Ok();
             }
             catch (Exception e)
@@ -322,7 +281,7 @@ namespace ValtaRia.Controllers
                     if (affected > 0)
                     {
                         Lookup.EnrollNoCache.Delete(enrollno, true);
-                        TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)LogType.Change, request.Sub, $"Academic Period {request.Period} validated status {request.Validated}");
+                        TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)UserActType.Edit, request.Sub, $"Academic Period {request.Period} validated status {request.Validated}");
                     }
                     return TWebUtil.OkJson(affected);
                 }
@@ -332,7 +291,7 @@ namespace ValtaRia.Controllers
                 if (affected2 > 0)
                 {
                     Lookup.EnrollNoCache.Clear(true);
-                    TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)LogType.Change, 0,
+                    TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)UserActType.Edit, 0,
                         $"Level {request.Level} Academic Period {request.Period} validated status {request.Validated}");
                 }
                 return TWebUtil.OkJson(affected2);

@@ -14,7 +14,7 @@ namespace ValtaRia.Controllers {
                 CacheUIntKey<ClassCacheRec> ClassCache = Lookup.ClassCache;
                 CacheUIntKey<ushort> ClassCountCache = Lookup.ClassCountCache;
                 CacheUIntKey<SubjectCacheRec> SubjectCache = Lookup.SubjectCache;
-                LookupIndex LIndex = TLookup.Indexes[Lookup.Table_Section];
+                int[] LIndex = TLookup.Indexes[Lookup.Table_Section];
                 var vals = new List<string[]>();
                 using (var reader = new PooledReaderCommand(Connection, out MySqlDataReader r, out MySqlCommand cmd,
                                                 ResourceStrings.LookupString(110877) + Param.Cond,

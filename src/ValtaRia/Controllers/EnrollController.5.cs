@@ -54,13 +54,13 @@ namespace ValtaRia.Controllers
 				switch (num)
 				{
 					case AddDropType.AddSubject:
-					case AddDropType.ChangeSubject:
+					case AddDropType.CrossEnroll:
 						if (obj == null)
 						{
 							Connection.ExecNonQuery(
 								"INSERT INTO enrolled SET id = 0, no = @EnrollNo, subid = 0, classid = @ClassId, addtype = 0, pf = 2",
 								parameterEnrollNo, parameterClassId);
-							Lookup.ClassCountCache.Delete(req.ClassId, notify: true);
+							Lookup.ClassCountCache.Delete(req.ClassId, notifyOthers: true);
 							TLookup.DeleteObject(Lookup.Object_EnrolledClasses, req.EnrollNo);
 							TSql.UserAct(Connection, (uint)req.UserId, 2, req.ActForm, 1, subId, $"Period: {period} - Class: {req.ClassId}");
 							success = 1;
@@ -72,7 +72,7 @@ namespace ValtaRia.Controllers
 						{
 							Connection.ExecNonQuery("DELETE FROM enrolled WHERE no = @EnrollNo AND classid = @ClassId", parameterEnrollNo,
 								parameterClassId);
-							Lookup.ClassCountCache.Delete(req.ClassId, notify: true);
+							Lookup.ClassCountCache.Delete(req.ClassId, notifyOthers: true);
 							TLookup.DeleteObject(Lookup.Object_EnrolledClasses, req.EnrollNo);
 							TSql.UserAct(Connection, (uint)req.UserId, 2, req.ActForm, 3, subId, $"Period: {period} - Class: {req.ClassId}");
 							success = 1;

@@ -6,23 +6,13 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using ValtaRia;
 using TWebApi;
-using static Account;
-using static Lookup;
+using static ValtaRia.Account;
+using static ValtaRia.Lookup;
 
 namespace ValtaRia.Controllers
 {
 	public partial class EnrollController : ApiController
 	{
-		class RequestDiscontinuedList
-		{
-			public ushort Period;
-			public ushort PrevPeriod;
-			public byte Level;
-			public byte Dept;
-			public ushort Course;
-			public byte Year;
-		};
-
 		public async Task<IHttpActionResult> PostRetrieveElcDiscontinuedSub()
 		{
 			try
@@ -97,16 +87,6 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		class RequestEnrolledListPaySched
-		{
-			public ushort Period;
-			public byte Level;
-			public byte Dept;
-			public ushort Course;
-			public byte Year;
-			public bool PaySched;
-		};
-
 		public class NameDateRec
 		{
 			public string Name;
@@ -149,17 +129,6 @@ namespace ValtaRia.Controllers
 				return new ErrorResult(ex);
 			}
 		}
-
-		class RequestEnrollmentListChed
-		{
-			public ushort Period;
-			public byte Level;
-			public byte Dept;
-			public ushort Course;
-			public byte Year;
-			public bool Grades;
-			public byte Discount;
-		};
 
 		public async Task<IHttpActionResult> PostRetrieveElcEnrollmentListChed()
 		{
@@ -307,16 +276,6 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		class RequestWebMailAcctList
-		{
-			public ushort Period;
-			public byte Level;
-			public byte Dept;
-			public ushort Course;
-			public byte Year;
-			public string Cond;
-		};
-
 		public async Task<IHttpActionResult> PostWebMailAcctList()
 		{
 			try
@@ -375,14 +334,6 @@ namespace ValtaRia.Controllers
 			}
 		}
 
-		class RequestClassStudentsFields
-		{
-			public ulong ClassId;
-			public bool MergeIn;
-			public List<string> AddFields;
-			public string OrderBy;
-		};
-
 		public async Task<IHttpActionResult> PostClassStudentsFields()
 		{
 			try
@@ -399,15 +350,5 @@ namespace ValtaRia.Controllers
 				return new ErrorResult(ex);
 			}
 		}
-
-		class RequestClassId
-		{
-			public ushort Period;
-			public byte Level;
-			public byte Dept;
-			public ushort Course;
-			public byte Year;
-			public byte Section;
-		};
 	}
 }

@@ -24,11 +24,6 @@ namespace ValtaRia.Controllers
             }
         }
 
-        public class RequestEnlistPeriod {
-            public uint Level { get; set; }
-            public uint Course { get; set; }
-        }
-
         public async Task<IHttpActionResult> PostEnlistPeriod() {
             try {
                 RequestEnlistPeriod req = await TWebUtil.RequestJson<RequestEnlistPeriod>(Request);
@@ -94,10 +89,6 @@ namespace ValtaRia.Controllers
             public int DateAge { get; set; }
         }
 
-        public class RequestEnrollPeriod {
-            public byte Premier { get; set; }
-        }
-
         public async Task<IHttpActionResult> PostEnrollSched() {
             try {
                 byte premier = await TWebUtil.RequestJson<byte>(Request);
@@ -149,18 +140,12 @@ namespace ValtaRia.Controllers
                 else return TWebUtil.OkNull();
                 Connection.ExecNonQuery("DELETE FROM " + table + " WHERE Code=0 AND Start < @date", out long rowAffected, out int warning, param);
                 if(warning > 0) {
-                    TLookup.DeleteObject((TableIndex)objectIndex);
+                    TLookup.DeleteObject((TableIndex)objectIndex, 1);
                 }
                 return TWebUtil.OkNull();
             } catch(Exception e) {
                 return new ErrorResult(e);
             }
-        }
-
-        public class RequestNotEnrolledGrades {
-            public uint Sub { get; set; }
-            public ushort Period { get; set; }
-            public int ProgressId { get; set; }
         }
 
         public async Task<IHttpActionResult> PostNotEnrolledGrades() {
@@ -215,17 +200,6 @@ namespace ValtaRia.Controllers
         }
 
 
-        public class RequestDeleteGradeDet {
-            public int DetId { get; set; }
-            public int ControlNo { get; set; }
-            public int UserId { get; set; }
-            public byte UserType { get; set; }
-            public int ActForm { get; set; }
-            public uint Sub { get; set; }
-            public string Subject { get; set; }
-            public ushort Period { get; set; } 
-        }
-
         public async Task<IHttpActionResult> PostDeleteGradeDet() {
             try {
                 RequestDeleteGradeDet req = await TWebUtil.RequestJson<RequestDeleteGradeDet>(Request);
@@ -236,7 +210,7 @@ namespace ValtaRia.Controllers
                 if(cntDet == null || TConvert.ToUInt(cntDet) == 0) {
                     Connection.ExecNonQuery("DELETE FROM sias_grade WHERE ControlNo=@ControlNo", pControlNo);
                 }
-                ValtaRia.TSql.UserAct(Connection, (uint)req.UserId, req.UserType, req.ActForm, (byte)TActLog.Delete, req.Sub, "Học kỳ ID:" + req.Period + " - Môn học ID:" + req.Subject);
+                ValtaRia.TSql.UserAct(Connection, (uint)req.UserId, req.UserType, req.ActForm, (byte)UserActType.Delete, req.Sub, "Học kỳ ID:" + req.Period + " - Môn học ID:" + req.Subject);
                 return TWebUtil.OkNull();
             } catch(Exception e) {
                 return new ErrorResult(e);

@@ -28,7 +28,7 @@ namespace ValtaRia.Controllers
                 List<EnrollPeriodRec> res = new List<EnrollPeriodRec>();
 
                 List<Enroll.EnrollSchedRec> list = TLookup.ObjectCache.GetOrAddX<List<Enroll.EnrollSchedRec>>
-                    (new LookupObject { Id = 1, ObjectIndex = Lookup.Object_EnrollSched }, Enroll.GetEnrollSched);
+                    (new LookupObject { Id = 1, ObjectIndex = Lookup.Object_EnrollSched }, (c, l) => Enroll.GetEnrollSched(c));
 
                 int[] idx = TLookup.Indexes[Lookup.Table_Period];
 
@@ -383,7 +383,7 @@ WHERE d.Period=@Period AND CodeClass IN (SELECT CodeClass FROM sias_data WHERE C
                             {
                                 Enroll.EnrollClasses(cmd, enroll_no, opens, hide_nosched, out ushort count);
 
-                                if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular))
+                                if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular, 1))
                                 {
                                     Enroll.SetEnrolledRegular(cmd, opens, enroll_no, dat.Period, dat.Curr, dat.Year);
                                 }
@@ -430,7 +430,7 @@ WHERE d.Period=@Period AND CodeClass IN (SELECT CodeClass FROM sias_data WHERE C
                             {
                                 Enroll.EnrollClasses(cmd, enroll_no, opens, hide_nosched, out ushort count);
 
-                                if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular))
+                                if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular, 1))
                                 {
                                     Enroll.SetEnrolledRegular(cmd, opens, enroll_no, dat.Period, dat.Curr, dat.Year);
                                 }

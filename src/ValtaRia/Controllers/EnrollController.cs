@@ -9,15 +9,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using ValtaRia.Models.StudentRepository;
-using TDataServer;
-using TDatabaseMetaLibs;
-using TDbServices;
 using ValtaRia;
-using TModelClass;
-using TService;
 using TWebApi;
-using MESC = ValtaRia.Models.Enrollment.MESC;
 
 namespace ValtaRia.Controllers {
   public partial class EnrollController : ApiController {
@@ -62,12 +55,6 @@ namespace ValtaRia.Controllers {
     public class RequestCourseYear {
       public uint Sub;
       public ushort Period;
-    }
-
-    public class RequestGenClassCodes {
-      public ushort Period;
-      public byte Dept;
-      public string Sched;
     }
 
     public class RequestChangeSubject {
@@ -163,8 +150,7 @@ namespace ValtaRia.Controllers {
       /// </response>
       try {
         RequestCopySched x = await TWebUtil.RequestJson<RequestCopySched>(Request);
-        await Task.Run(() => Enroll.CopySched(Connection, x.PeriodFrom, x.PeriodTo, x.UserId, x.UserType));
-        return Ok();
+        return await Task.Run(() => Enroll2.CopySched(x));
       } catch (Exception x) {
         return new ErrorResult(x);
       }
@@ -356,8 +342,7 @@ namespace ValtaRia.Controllers {
     [HttpPost, Route("deleteclasses")]
     public async Task<IHttpActionResult> DeleteClasses() {
       RequestDeleteClasses x = await TWebUtil.RequestJson<RequestDeleteClasses>(Request);
-      await Task.Run(() => Enroll2.DelClasses(x));
-      return Ok();
+      return await Task.Run(() => Enroll2.DelClasses(x));
     }
 
     public class RequestEnrollClass {
@@ -395,8 +380,7 @@ namespace ValtaRia.Controllers {
         RequestEnrollClass x = await TWebUtil.RequestJson<RequestEnrollClass>(Request);
 
         try {
-          string retVal = await Task.Run(() => Enroll.EnrollClass(Connection, x.Sub, x.Period, x.Level, x.Dept, x.Course, x.Curr, x.Year, x.Section, x.Graduating, x.EnrollNo, x.ClassId, x.Subject, x.CheckPrereq, x.IncExpire, x.Cond, x.EditOffEnr, x.User, x.Override));
-          return Ok(retVal);
+          return await Task.Run(() => Enroll2.EnrollClass(x));
         }
         catch (Exception ex) {
           return Ok("Error : " + ex.ToString());
@@ -437,8 +421,7 @@ namespace ValtaRia.Controllers {
       /// </response>
       try {
         RequestAutoEnroll x = await TWebUtil.RequestJson<RequestAutoEnroll>(Request);
-        await Task.Run(() => Enroll.AutoEnroll(Connection, x.Sub, x.Period, x.Campus, x.Level, x.Dept, x.Course, x.Curr, x.Year, x.SectionNo, x.Regular, x.Graduating, x.MaxUnits, x.Subjects, x.EnrCount, x.IncExpire, x.MajorMinor, x.User));
-        return Ok();
+        return await Task.Run(() => Enroll2.AutoEnroll(x));
       } catch (Exception x) {
         return new ErrorResult(x);
       }
@@ -605,7 +588,7 @@ namespace ValtaRia.Controllers {
       public byte MaxUnits;
     }
 
-    private void ApplyEnrollment(MySqlParameter subParam, MySqlParameter enrParam, MySqlParameter currParam, MySqlParameter courseParam, MySqlParameter sectParam, MySqlParameter yearParam, bool incExpire, bool preReq, List<ushort> autoEnl) {
+    private static void ApplyEnrollment(MySqlParameter subParam, MySqlParameter enrParam, MySqlParameter currParam, MySqlParameter courseParam, MySqlParameter sectParam, MySqlParameter yearParam, bool incExpire, bool preReq, List<ushort> autoEnl) {
       uint enrollNo = 0;
       bool checkedOnline = false;
       using (new PooledReader(Connection, out MySqlDataReader mysqlReader, "SELECT `EnrollNo`, `CheckedOnline` FROM `isis_sia`.`d_enrollees` WHERE `Period`=@Period AND `levelterm`=1 AND `Sub`=@Sub LIMIT 1;", new MySqlParameter[] { enrParam, subParam })) {

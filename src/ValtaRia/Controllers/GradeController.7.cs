@@ -22,7 +22,7 @@ namespace ValtaRia.Controllers {
 				CurrEvalContext context = new CurrEvalContext();
 				RequestCurrEval req;
 				bool prevGrades;
-				req = await RequestJson<RequestCurrEval>(Request);
+				req = await TWebUtil.RequestJson<RequestCurrEval>(Request);
 				// Only the value 1 turns these flags on; any other value counts as off.
 				prevGrades = req.PrevGrades == 1;
 				context.RemoveFailed = req.Unfinished == 1;
@@ -161,7 +161,7 @@ namespace ValtaRia.Controllers {
 				// Conversion and filtering run after all rows are merged, since they need the
 				// final EvalRecs and the grade conversion set just above.
 				Connection.ExecAction(context.ConvertAndFilter);
-				res = OkJson(new GradeEvalBundle<List<EvalRec>, Dictionary<ushort, ShowGradeCacheRec>, Dictionary<ushort, List<ushort>>, int>(
+				res = TWebUtil.OkJson(new GradeEvalBundle<List<EvalRec>, Dictionary<ushort, ShowGradeCacheRec>, Dictionary<ushort, List<ushort>>, int>(
 					context.EvalRecs, showGradeCache, instEvalCache, TConvert.ToDateInt(DateTime.Now)));
 			} catch (Exception e) {
 				// Any failure, including a bad request body or a database error, comes back as an
@@ -173,7 +173,7 @@ namespace ValtaRia.Controllers {
 		[Route("api/grade/finalaverage")]
 		public async Task<IHttpActionResult> PostFinalAverageGrades() {
 			try {
-				RequestFinalAverageGrades req = await RequestJson<RequestFinalAverageGrades>(Request);
+				RequestFinalAverageGrades req = await TWebUtil.RequestJson<RequestFinalAverageGrades>(Request);
 				Program.LoadSetup(Connection);
 				bool ignoreCurr = req.IgnoreCurr == 1;
 				MySqlParameter mpro = Parameter(ResourceStrings.LookupString(121691), MySqlDbType.UInt32, 0);
@@ -273,7 +273,7 @@ namespace ValtaRia.Controllers {
 											useCredits[per] += credit;
 											grades.Add(new GradeFinalAverageRec {
 												Start = start, Period = per, School = schl, Subject = 0,
-												OrigGrade = subj, Units = credit, Remark = rgrad, GrSys = grsys,
+												OrigGrade = subj, Units = credit, Remark = rgrad, GradingSystem = grsys,
 												EvalResult = (byte)evalRes
 											});
 										}
@@ -307,7 +307,7 @@ namespace ValtaRia.Controllers {
 										useCredits[per] += credit1;
 										neva.Add(new GradeFinalAverageRec {
 											Start = runroll, Period = per, School = 0, Subject = subj,
-											OrigGrade = osubj, Units = credit1, Remark = rgrad, GrSys = grsys,
+											OrigGrade = osubj, Units = credit1, Remark = rgrad, GradingSystem = grsys,
 											EvalResult = (byte)arem
 										});
 									}
@@ -326,7 +326,7 @@ namespace ValtaRia.Controllers {
 								// conversion.
 								byte sysForm9 = rat.Subject == 0 ? (byte)0 : substud.GetOrAdd(mc, rat.Subject).Form9;
 								ushort convRate = Grade.GradeConvert(gradeCon, rat.School, sysForm9, rat.OrigGrade,
-										rat.GrSys, rat.Period, noRound);
+										rat.GradingSystem, rat.Period, noRound);
 								// Units and converted grades are both in hundredths. Units 300 and
 								// a rating of 8550 add 85.5 * 3.0 to sumRated and 3.0 to sumUnits.
 								double creditg = rat.Units / 100.0;

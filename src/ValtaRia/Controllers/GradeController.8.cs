@@ -98,10 +98,10 @@ public partial class GradeController : ApiController {
 							Hours = 0,
 							Remark = rk,
 							PreRem = pr2,
-							GrSys = gsys,
+							GradingSystem = gsys,
 							EvalResult = (byte) evalResult,
 							CurrSubj = currSubj,
-							ExcAvg = 0,
+							ExcludeFromAverage = 0,
 							External = true
 						});
 					}
@@ -195,12 +195,12 @@ public partial class GradeController : ApiController {
 						Hours = sres.TotHours,
 						Remark = rk,
 						PreRem = pr2,
-						GrSys = grsys,
+						GradingSystem = grsys,
 						Inst = inst,
 						Form9Type = (byte) form9,
 						EvalResult = (byte) evalResult,
 						CurrSubj = currSubj,
-						ExcAvg = anon,
+						ExcludeFromAverage = anon,
 						External = false
 					});
 				}
@@ -309,10 +309,10 @@ public partial class GradeController : ApiController {
 							Hours = 0,
 							Remark = rk,
 							PreRem = pr2,
-							GrSys = gsys,
+							GradingSystem = gsys,
 							EvalResult = (byte) evalResult,
 							CurrSubj = currSubj,
-							ExcAvg = 0,
+							ExcludeFromAverage = 0,
 							External = true
 						});
 					}
@@ -408,12 +408,12 @@ public partial class GradeController : ApiController {
 						Hours = scr.TotHours,
 						Remark = rk,
 						PreRem = pr2,
-						GrSys = grsys,
+						GradingSystem = grsys,
 						Inst = inst,
 						Form9Type = (byte) form9,
 						EvalResult = (byte) evalResult,
 						CurrSubj = currSubj,
-						ExcAvg = anon,
+						ExcludeFromAverage = anon,
 						External = false
 					});
 				}

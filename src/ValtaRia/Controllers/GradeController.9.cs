@@ -3,14 +3,12 @@ using Flurl;
 using Flurl.Http;
 using MessagePack;
 using MySqlConnector;
-using ValtaRia.Utils;
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Web.Http;
 using System.Web.Management;
-using static ValtaRia.Controllers.StaffController;
 
 namespace ValtaRia.Controllers
 {

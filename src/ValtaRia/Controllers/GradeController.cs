@@ -9,7 +9,7 @@ using TWebApi;
 using System.Collections.Generic;
 using System.Web;
 using System.Security.Cryptography;
-using static Lookup;
+using static ValtaRia.Lookup;
 using static ResourceStrings;
 using ExcelDataReader;
 using Jil;
@@ -18,6 +18,8 @@ namespace ValtaRia.Controllers
 {
     public partial class GradeController : ApiController
     {
+        private static readonly TConnection Connection = new TConnection();
+
         #region CLASSES AND GRADES
 
         public class ClassesGrRec

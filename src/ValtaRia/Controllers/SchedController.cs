@@ -237,7 +237,7 @@ namespace ValtaRia.Controllers {
         MySqlParameter prmDept = TConnection.Parameter(ada.gck(82657), MySqlDbType.UInt16, rec.Dept);
         MySqlParameter prmSubject = TConnection.Parameter(ada.gck(82666), MySqlDbType.UInt16, rec.Subject);
         MySqlParameter prmRoom = TConnection.Parameter(ada.gck(82674), MySqlDbType.UInt16, rec.Room);
-        MySqlParameter prmCode = TConnection.Parameter(ada.gck(82679), MySqlDbType.VarChar, Enroll.ClassCodeEx(rec.Code));
+        MySqlParameter prmCode = TConnection.Parameter(ada.gck(82679), MySqlDbType.VarChar, Program.ClassCodeEx(rec.Code));
         using (new PooledReaderCommand(conn, out MySqlDataReader reader, out MySqlCommand cmd,
                   ada.gck(82863) + rec.Cond + ada.gck(82525), prmPeriod, prmSection, prmInst,
                   prmCourse, prmDept, prmSubject, prmRoom, prmCode)) {
@@ -413,7 +413,7 @@ namespace ValtaRia.Controllers {
         MySqlParameter section = TConnection.Parameter(ada.gck(86908), MySqlDbType.UInt16, rec.SectionId);
         var list = new List<ushort[]>();
         string cond = string.Empty;
-        using (new PooledCommand(out MySqlCommand mergeCmd)) {
+        using (new PooledCommand(conn, out MySqlCommand mergeCmd)) {
           using (new PooledReader(conn, out MySqlDataReader reader, ada.gck(86848), prmMotherId)) {
             while (reader.Read()) {
               byte ii = reader.GetByte(2);
@@ -431,7 +431,7 @@ namespace ValtaRia.Controllers {
               object objexist = TConnection.NewScalar(mergeCmd, ada.gck(86636) + condover + ada.gck(86610) +
                         cond.Substring(4) + ada.gck(86613), over.ToArray());
               if (objexist != null) {
-                string conflict = Enroll.ConflictMsg(mergeCmd, objexist, ada.gck(86628));
+                string conflict = Program.ConflictMsg(mergeCmd, objexist, ada.gck(86628));
                 return new InfoResult(conflict);
               }
             }
@@ -485,7 +485,7 @@ namespace ValtaRia.Controllers {
               object objexist = TConnection.NewScalar(cmd, ada.gck(85185) + condover + ada.gck(85799), over.ToArray());
               if (objexist != null) {
                 string confl = TLookup.GetString(cmd, Lookup.Table_Inst, Lookup.Field_Code, rec.Inst);
-                return TWebUtil.OkJson<string>(Enroll.ConflictMsg(cmd, objexist, ada.gck(85898) + confl +
+                return TWebUtil.OkJson<string>(Program.ConflictMsg(cmd, objexist, ada.gck(85898) + confl +
                           ada.gck(85914)));
               }
             }
@@ -537,7 +537,7 @@ namespace ValtaRia.Controllers {
               object objexist = TConnection.NewScalar(cmd, ada.gck(84241) + condover + ada.gck(84343), over.ToArray());
               if (objexist != null) {
                 string confl = TLookup.GetString(cmd, Lookup.Table_Room, Lookup.Field_Code, rec.Room);
-                return TWebUtil.OkJson<string>(Enroll.ConflictMsg(cmd, objexist, ada.gck(84442) + confl +
+                return TWebUtil.OkJson<string>(Program.ConflictMsg(cmd, objexist, ada.gck(84442) + confl +
                           ada.gck(84000)));
               }
             }
@@ -597,7 +597,7 @@ namespace ValtaRia.Controllers {
           Lookup.InstLoadUnitsCache.Delete(new InstPeriodRec { Inst = rec.Inst, Period = rec.Period });
           return TWebUtil.OkJson(ada.gck(84530));
         }
-        using (new PooledCommand(out MySqlCommand cmd)) {
+        using (new PooledCommand(conn, out MySqlCommand cmd)) {
           TConnection.NewNonQuery(cmd, ada.gck(84529), over);
           TConnection.NewNonQuery(cmd, ada.gck(84580), over);
           TConnection.NewNonQuery(cmd, ada.gck(84571), over);
@@ -650,7 +650,7 @@ namespace ValtaRia.Controllers {
           string msg = TUtil.LockInt.UpgradeableReadLock<string>(1, EnrollClassSched);
 
           string EnrollClassSched(TLock tlock) {
-            using (new PooledCommand(out MySqlCommand cmd)) {
+            using (new PooledCommand(conn, out MySqlCommand cmd)) {
               byte batch = TLookup.GetByte(cmd, Lookup.Table_Section, Lookup.Field_Batch, rec.Section);
               var prmBatch = TConnection.Parameter(ada.gck(84699), MySqlDbType.UByte, batch);
               if (rec.SectionIgnore == 0) { //check overlaps in section
@@ -659,7 +659,7 @@ namespace ValtaRia.Controllers {
                 object obj = TConnection.NewScalar(cmd, ada.gck(83237) + cond1 + ada.gck(83211) + rec.Cond +
                           ada.gck(83299), with1.ToArray());
                 if (obj != null && Enroll.DeleteOrphanClassDet(cmd, obj)) {
-                  return Enroll.ConflictMsg(cmd, obj, ada.gck(84701));
+                  return Program.ConflictMsg(cmd, obj, ada.gck(84701));
                 }
               }
               if (rec.InstIgnore == 0) { //check overlaps in instructor
@@ -668,7 +668,7 @@ namespace ValtaRia.Controllers {
                 object obj = TConnection.NewScalar(cmd, ada.gck(83237) + cond2 + ada.gck(83211) + rec.Cond +
                           ada.gck(83299), with2.ToArray());
                 if (obj != null && Enroll.DeleteOrphanClassDet(cmd, obj)) {
-                  return Enroll.ConflictMsg(cmd, obj, ada.gck(83314));
+                  return Program.ConflictMsg(cmd, obj, ada.gck(83314));
                 }
               }
               if (rec.RoomIgnore == 0) { //check overlaps in room
@@ -677,7 +677,7 @@ namespace ValtaRia.Controllers {
                 object obj = TConnection.NewScalar(cmd, ada.gck(83237) + cond3 + ada.gck(83211) + rec.Cond +
                           ada.gck(83299), with3.ToArray());
                 if (obj != null && Enroll.DeleteOrphanClassDet(cmd, obj)) {
-                  return Enroll.ConflictMsg(cmd, obj, ada.gck(83321));
+                  return Program.ConflictMsg(cmd, obj, ada.gck(83321));
                 }
               }
               var over = new MySqlParameter[] {
@@ -709,8 +709,8 @@ namespace ValtaRia.Controllers {
             return TWebUtil.OkJson(msg);
           }
         }
-        using (new PooledCommand(out MySqlCommand cmd)) {
-          ushort sid = Enroll.AddSched(cmd, rec.Sched, rec.DayTime);
+        using (new PooledCommand(conn, out MySqlCommand cmd)) {
+          ushort sid = Program.AddSched(cmd, rec.Sched, rec.DayTime);
           TConnection.NewNonQuery(cmd, ada.gck(83013), prmClass, TConnection.Parameter(ada.gck(83131), MySqlDbType.UInt16,
                     rec.DayTime));
           Lookup.ClassCache.Delete(rec.Class);
@@ -910,7 +910,7 @@ namespace ValtaRia.Controllers {
     [Route("createclasses"), HttpPost, BasicAuthenticationFilter]
     public async Task<IHttpActionResult> CreateClasses() {
       try {
-        RequestCreateClasses rec = await TWebUtil.RequestJson<RequestCreateClasses>(Request);
+        var rec = await TWebUtil.RequestJson<EnrollController.RequestCreateClasses>(Request);
         string cond = TLookup.GetNumericString(TLookup.GetRowX(Lookup.Table_Setup, 1), Lookup.Table_Setup, Lookup.Field_CreateRegularClasses);
         if (cond == ada.gck(114145)) {
           return Enroll.CreateRegularClasses(conn, rec);
@@ -994,7 +994,7 @@ namespace ValtaRia.Controllers {
         MySqlParameter prmoldid = TConnection.Parameter(ada.gck(113551), MySqlDbType.UInt32, 0);
         MySqlParameter prmnewid = TConnection.Parameter(ada.gck(113556), MySqlDbType.UInt32, 0);
         MySqlParameter prmagain = TConnection.Parameter(ada.gck(113554), MySqlDbType.UInt32, 0);
-        using (new PooledCommand(out MySqlCommand cmd)) {
+        using (new PooledCommand(conn, out MySqlCommand cmd)) {
           foreach (Tuple<uint, uint> rr in oldnews) {
             prmoldid.Value = rr.Item1; prmnewid.Value = rr.Item2;
             object res = TConnection.NewScalar(cmd, ada.gck(113564), prmto, prmnewid);

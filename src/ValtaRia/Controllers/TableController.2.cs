@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 
 using ValtaRia;
-using MyData = TWebApi.TMyData;
 
 namespace ValtaRia.Controllers
 {
@@ -31,13 +30,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                await Task.CompletedTask;
-                return Ok(new
-                {
-                    id = TWebApi.TWebUtil.ProgressId,
-                    pos = TWebApi.TWebUtil.ProgressPos,
-                    max = TWebApi.TWebUtil.ProgressMax,
-                });
+                return await ProgressAsync();
             }
             catch (Exception ex)
             {
@@ -52,24 +45,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestMarkValue req = await TWebApi.TWebUtil.RequestJson<RequestMarkValue>(Request);
-                long count = await MyData.GetCount("UserReportView");
-                string userCond = count > 0L ? string.Format(" and userid in (select id from userreportview where reportkey='{0}')", CentralExp.Exp_Forms.UserLevelApproval) : string.Empty;
-                string table = SqlName(req.TableName);
-                string field = SqlName(req.Field);
-                foreach (uint id in req.IdArr)
-                {
-                    await MyData.ExecAsync(
-                        req.TableName,
-                        "update " + table + " set " + field + " = '" + req.Value + "'" + " where id=" + id + userCond,
-                        null, -1, TAutoAnsi.No);
-                    if (req.UserField.Length > 0)
-                        await MyData.ExecAsync(
-                            req.TableName,
-                            "update " + table + " set " + SqlName(req.UserField) + " = " + req.User + " where id=" + id + userCond,
-                            null, -1, TAutoAnsi.No);
-                }
-                return Ok();
+                return await MarkValueAsync();
             }
             catch (Exception ex)
             {
@@ -84,32 +60,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestMarkTime req = await TWebApi.TWebUtil.RequestJson<RequestMarkTime>(Request);
-                long count = await MyData.GetCount("UserReportView");
-                string userCond = count > 0L ? " and userid in (select id from userreportview where reportkey='" + CentralExp.Exp_Forms.UserLevelApproval + "')" : string.Empty;
-                string table = SqlName(req.TableName);
-                string field = SqlName(req.Field);
-                string userSet = req.UserField.Length > 0 ? (", " + SqlName(req.UserField) + " = " + req.User) : string.Empty;
-                foreach (IdCheckedRec rec in req.Items)
-                {
-                    if (rec.IsChecked == 0)
-                    {
-                        await MyData.ExecAsync(req.TableName,
-                            "update " + table + " set " + field + " = '" + TLib.MinDate_Str + "' "
-                            + userSet
-                            + " where id=" + rec.Id + userCond,
-                            null, -1, TAutoAnsi.No);
-                    }
-                    else if (rec.IsChecked == 1)
-                    {
-                        await MyData.ExecAsync(req.TableName,
-                            "update " + table + " set " + field + " = '" + TLib.Today_Str + "' "
-                            + userSet
-                            + " where id=" + rec.Id + userCond,
-                            null, -1, TAutoAnsi.No);
-                    }
-                }
-                return Ok();
+                return await PostMarkTime();
             }
             catch (Exception ex)
             {
@@ -123,41 +74,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestCountSubAccts req = await TWebApi.TWebUtil.RequestJson<RequestCountSubAccts>(Request);
-                string table = SqlName(req.TableName);
-                string q0 =
-                    "select type as typex, normal as normalx, sub as subx" +
-                    " from " + table +
-                    " where id = " + req.Parent;
-                object[] par0 = await MyData.GetRowX(q0);
-
-                string q9 =
-                    "select ifnull(sum(debitbal), 0) as debit, ifnull(sum(creditbal), 0) as credit" +
-                    " from " + table +
-                    " where parent = " + req.Parent;
-
-                if ((par0[2] != null) && ((byte)par0[2] == 0))
-                {
-                    object[] par9 = await MyData.GetRowX(q9);
-                    if (par9 == null)
-                    {
-                        await MyData.ExecAsync("update " + table +
-                            " set debitbal = 0, creditbal = 0 where id = " + req.Parent + "; ");
-                    }
-                    else
-                    {
-                        await MyData.ExecAsync("update " + table +
-                            " set debitbal = " + TWebApi.TWebUtil.ToSqlStr(par9[0]) + ", creditbal = " + TWebApi.TWebUtil.ToSqlStr(par9[1]) +
-                            " where id = " + req.Parent + "; ");
-                        return Ok(par9);
-                    }
-                    return Ok(new object[2] { 0.00, 0.00 });
-                }
-                else
-                {
-                    object[] par9 = await MyData.GetRowX(q9);
-                    return Ok(par9);
-                }
+                return await PostCountSubAccts();
             }
             catch (Exception ex)
             {
@@ -172,24 +89,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestSaveSignatories req = await TWebApi.TWebUtil.RequestJson<RequestSaveSignatories>(Request);
-                await MyData.ExecTran(
-                    "delete from actformapprovaldata where userid='" + req.UserId + "' and usertype='" + req.UserType + "' and actform='" + req.ActForm + "' and level = " + req.Level,
-                    null, -1, TAutoAnsi.No);
-                string sql = string.Empty;
-                for (int i = 0; i < req.Data.Length; i++)
-                {
-                    sql +=
-                        "insert into actformapprovaldata(userid, usertype, level, actform, userlevel, userdate1, userdate2) values ('" +
-                        SqlText(req.Data[i][0]) + "', '" + SqlText(req.Data[i][1]) + "', '" + SqlText(req.Data[i][2]) + "', '" + SqlText(req.Data[i][3]) + "', '" + SqlText(req.Data[i][4]) + "', '" + SqlText(req.Data[i][5]) + "', '" + SqlText(req.Data[i][6]) + "'); ";
-                }
-                if (sql.Length > 0)
-                {
-                    await MyData.ExecTran(
-                        sql,
-                        null, -1, TAutoAnsi.No);
-                }
-                return Ok();
+                return await PostSaveSignatories();
             }
             catch (Exception ex)
             {
@@ -216,10 +116,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestGetSignatories req = await TWebApi.TWebUtil.RequestJson<RequestGetSignatories>(Request);
-                return Ok(await MyData.ExecTable(
-                    MyData.AddConnId("SELECT * FROM actformapprovaldata WHERE userid='" + req.UserId + "' and usertype='" + req.UserType + "' and actform='" + req.ActForm + "' and level = " + req.Level),
-                    null, -1, TAutoAnsi.No));
+                return await PostGetSignatories();
             }
             catch (Exception ex)
             {
@@ -233,11 +130,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                RequestNewCode req = await TWebApi.TWebUtil.RequestJson<RequestNewCode>(Request);
-                return Ok(new
-                {
-                    code = await TWebApi.TWebUtil.NewCode(req.TableName, req.Prefix, req.Digits, req.Cond),
-                });
+                return await PostNewCode();
             }
             catch (Exception ex)
             {
@@ -252,15 +145,7 @@ namespace ValtaRia.Controllers
         {
             try
             {
-                await MyData.SetProgress(string.Empty, 0, 0);
-                object[][] tables = await MyData.ExecTable("show table status;", null, -1, TAutoAnsi.No);
-                for (int i = 0; i < tables.Length; i++)
-                    await MyData.ExecNow($"CHECK TABLE {tables[i][0]} EXTENDED;", null, -1, TAutoAnsi.No);
-                for (int i = 0; i < tables.Length; i++)
-                    await MyData.ExecNow($"ANALYZE TABLE {tables[i][0]};", null, -1, TAutoAnsi.No);
-                for (int i = 0; i < tables.Length; i++)
-                    await MyData.ExecNow($"OPTIMIZE TABLE {tables[i][0]};", null, -1, TAutoAnsi.No);
-                return Ok();
+                return await PostCheckRepairTables();
             }
             catch (Exception ex)
             {

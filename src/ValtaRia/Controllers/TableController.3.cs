@@ -37,7 +37,7 @@ namespace ValtaRia.Controllers
                 return new InfoResult(e.Message);
             }
         }
-        public async Task<IHttpActionResult> RequestSearchId()
+        public async Task<IHttpActionResult> SearchIdAsync()
         {
             try
             {
@@ -78,7 +78,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestSearchCode()
+        public async Task<IHttpActionResult> SearchCodeAsync()
         {
             try
             {
@@ -120,7 +120,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestSearchNext()
+        public async Task<IHttpActionResult> SearchNextAsync()
         {
             try
             {
@@ -163,7 +163,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestSearchLike()
+        public async Task<IHttpActionResult> SearchLikeAsync()
         {
             try
             {
@@ -216,7 +216,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestIdFieldArr()
+        public async Task<IHttpActionResult> IdFieldArrAsync()
         {
             try
             {
@@ -233,7 +233,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestChangePassword()
+        public async Task<IHttpActionResult> ChangePasswordAsync()
         {
             try
             {
@@ -270,7 +270,7 @@ namespace ValtaRia.Controllers
                         TConnection.Parameter("@password", MySqlDbType.String, np),
                     });
                 bool uact = c.RActInfo.Length > 0 && c.RActInfo[0] == '*';
-                TSql.UserAct(Connection, c.RUserId, c.RUserType, c.RActForm, (byte)UserAct.ChangePassword,
+                TSql.UserAct(Connection, c.RUserId, c.RUserType, c.RActForm, (byte)SqlTranType.Update,
                     (uint)(uact ? c.UserId : 0), uact ? c.RActInfo.Substring(1) : "id=" + c.UserId.ToString() + c.RActInfo);
                 return TWebUtil.OkNull();
             }
@@ -279,7 +279,7 @@ namespace ValtaRia.Controllers
                 return new ErrorResult(e);
             }
         }
-        public async Task<IHttpActionResult> RequestInitPassword()
+        public async Task<IHttpActionResult> InitPasswordAsync()
         {
             try
             {

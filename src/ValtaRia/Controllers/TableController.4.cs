@@ -7,9 +7,7 @@ using MySqlConnector;
 using Jil;
 using ValtaRia;
 using TWebApi;
-using ForSys;
 using System.Data.Common;
-using Log=TWebApi.TLog;
 
 namespace ValtaRia.Controllers
     {
@@ -66,7 +64,7 @@ namespace ValtaRia.Controllers
           RequestNewRecord request=await TWebUtil.RequestJson<RequestNewRecord>(Request);
           if(request.ExecBefore!=0)
             {
-            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.Pars, SqlTranType.INSERT, 0);
+            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.Pars, SqlTranType.Insert, 0);
             if(rslt!=0)
               return Ok(JSON.Serialize<int>(rslt));
             }
@@ -100,10 +98,10 @@ namespace ValtaRia.Controllers
           sbFld.Append(')');
           Connection.ExecNonQuery(sbFld.ToString(), out long lastId, out int affected, pars);
           if(request.ExecAfter!=0)
-            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, request.ExecPar, SqlTranType.INSERT, (uint)lastId);
+            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, request.ExecPar, SqlTranType.Insert, (uint)lastId);
 
           TSql.UserActInfo(request.ActInfo, (uint) lastId, out uint row, out string info);
-          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.INSERT, row, info);
+          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.Insert, row, info);
           return Ok(JSON.Serialize<long>(lastId));
           }
         catch(Exception ex)
@@ -119,7 +117,7 @@ namespace ValtaRia.Controllers
           RequestUpdateRecord request=await TWebUtil.RequestJson<RequestUpdateRecord>(Request);
           if(request.ExecBefore!=0)
             {
-            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.Pars, SqlTranType.UPDATE, request.Id);
+            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.Pars, SqlTranType.Update, request.Id);
             if(rslt!=0)
               return Ok(JSON.Serialize<int>(rslt));
             }
@@ -160,13 +158,13 @@ namespace ValtaRia.Controllers
           Connection.ExecNonQuery(sb.ToString(), out long lastId, out int affected, pars);
           
           if(request.ExecAfter!=0)
-            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, request.ExecPar, SqlTranType.UPDATE, request.Id);
+            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, request.ExecPar, SqlTranType.Update, request.Id);
 
           if(request.TableIndex!=-1)
             TLookup.DeleteRow((TableIndex)request.TableIndex, request.Id);
 
           TSql.UserActInfo(request.ActInfo, request.Id, out uint row, out string info);
-          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.UPDATE, row, info);
+          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.Update, row, info);
 
           return Ok(JSON.Serialize<int>(affected));
           }
@@ -187,7 +185,7 @@ namespace ValtaRia.Controllers
             TConnection.Parameter("@value",  TWebUtil.SqlDataTypes[paramType],  TWebUtil.ParamValue[paramType](request.Par.Value))
             );
           if(request.ExecAfter!=0)
-            Program.ExecAfter[request.ExecAfter](Connection, new RequestParam[] {request.Par}, -1, SqlTranType.SILENT, request.Id);
+            Program.ExecAfter[request.ExecAfter](Connection, new RequestParam[] {request.Par}, -1, SqlTranType.UpdateFields, request.Id);
 
           if(request.TableIndex!=-1)
             TLookup.DeleteRow((TableIndex)request.TableIndex, request.Id);
@@ -209,7 +207,7 @@ namespace ValtaRia.Controllers
           TWebUtil.UpdateSql(request.TableName, sb, " where Id="+request.Id.ToString());
           Connection.ExecNonQuery(sb.ToString(),pars);
           if(request.ExecAfter!=0)
-            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, -1, SqlTranType.SILENT, request.Id);
+            Program.ExecAfter[request.ExecAfter](Connection, request.Pars, -1, SqlTranType.UpdateFields, request.Id);
 
           if(request.TableIndex!=-1)
             TLookup.DeleteRow((TableIndex)request.TableIndex, request.Id);
@@ -229,7 +227,7 @@ namespace ValtaRia.Controllers
           RequestDeleteRecord request=await TWebUtil.RequestJson<RequestDeleteRecord>(Request);
           if(request.ExecBefore!=0)
             {
-            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.ExecPars, SqlTranType.DELETE, request.Id);
+            int rslt=Program.ExecBefore[request.ExecBefore](Connection, request.ExecPars, SqlTranType.Delete, request.Id);
             if(rslt!=0)
               return Ok(JSON.Serialize<int>(rslt));
             }
@@ -249,13 +247,13 @@ namespace ValtaRia.Controllers
 
           Connection.ExecNonQuery("delete from "+request.TableName+" where Id="+request.Id.ToString()+request.Cond, out long lastId, out int affected);
           if(request.ExecAfter!=0)
-            Program.ExecAfter[request.ExecAfter](Connection, request.ExecPars, 0, SqlTranType.DELETE, request.Id);
+            Program.ExecAfter[request.ExecAfter](Connection, request.ExecPars, 0, SqlTranType.Delete, request.Id);
 
           if(request.TableIndex!=-1)
             TLookup.DeleteRow((TableIndex)request.TableIndex, request.Id);
 
           TSql.UserActInfo(request.ActInfo, request.Id, out uint row, out string info);
-          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.DELETE, row, info);
+          TSql.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)SqlTranType.Delete, row, info);
           return Ok(JSON.Serialize<int>(affected));
           }
         catch(Exception ex)

@@ -18,7 +18,7 @@ namespace ValtaRia.Controllers
 {
     public partial class TableController : ApiController
     {
-        async Task<IHttpActionResult> IdName()
+        async Task<IHttpActionResult> IdNameAsync()
         {
             try
             {
@@ -45,7 +45,7 @@ namespace ValtaRia.Controllers
             }
         }
 
-        async Task<IHttpActionResult> NonQuery()
+        async Task<IHttpActionResult> NonQueryAsync()
         {
             try
             {
@@ -79,7 +79,7 @@ namespace ValtaRia.Controllers
                 if (_Que.ExecAfter != 0)
                     Program.ExecAfter[(int)_Que.ExecAfter](Connection, _Que.Pars, _Que.ExecPar, SqlTranType.Delete, (uint)_Size);
                 if (_Que.UserId != 0)
-                    TSql.UserAct(Connection, _Que.UserId, _Que.UserType, _Que.ActForm, LogType.Delete, 0, $"{(_Size == 0 ? string.Empty : "Size:" + _Size.ToString())}{_Que.ActInfo}");
+                    TSql.UserAct(Connection, _Que.UserId, _Que.UserType, _Que.ActForm, (byte)SqlTranType.Delete, 0, $"{(_Size == 0 ? string.Empty : "Size:" + _Size.ToString())}{_Que.ActInfo}");
                 return Ok(JSON.Serialize(new long[] { _Size, _Status }));
             }
             catch (Exception _E)
@@ -138,7 +138,7 @@ namespace ValtaRia.Controllers
             }
         }
 
-        async Task<IHttpActionResult> RetrieveFile()
+        async Task<IHttpActionResult> RetrieveFileAsync()
         {
             try
             {
@@ -204,7 +204,7 @@ namespace ValtaRia.Controllers
             }
         }
 
-        async Task<IHttpActionResult> Progress()
+        async Task<IHttpActionResult> ProgressAsync()
         {
             try
             {
@@ -217,7 +217,7 @@ namespace ValtaRia.Controllers
             }
         }
 
-        async Task<IHttpActionResult> MarkValue()
+        async Task<IHttpActionResult> MarkValueAsync()
         {
             try
             {
@@ -234,35 +234,6 @@ namespace ValtaRia.Controllers
                     foreach (uint _Id in _Que.IdArr)
                     {
                         _Pars[0].Value = _Id;
-                        TConnection.NewNonQuery(_Comm, _Sql, _Pars);
-                    }
-                });
-                return Ok<object>(null);
-            }
-            catch (Exception _E)
-            {
-                return new ErrorResult(_E);
-            }
-        }
-
-        async Task<IHttpActionResult> MarkTime()
-        {
-            try
-            {
-                RequestMarkTime _Que = await TWebUtil.RequestJson<RequestMarkTime>(Request);
-                MySqlParameter[] _Pars = new MySqlParameter[]
-                {
-                TConnection.Parameter("Id", MySqlDbType.UInt32, 0),
-                TConnection.Parameter("Value", MySqlDbType.Int64, 0),
-                };
-                int _Value = _Que.DateSet ? -1 : 0;
-                string _Sql = $"UPDATE `my{_Que.TableName?.Replace("`", "``")}s` SET `{_Que.Field?.Replace("`", "``")}`=@Value, `{_Que.UTimeField?.Replace("`", "``")}`=@Time WHERE `{_Que.UserField?.Replace("`", "``")}`=@User AND `Id`=@Id;";
-                Connection.ExecAction((MySqlCommand _Comm) =>
-                {
-                    foreach (IdCheckedRec _Rec in _Que.Items)
-                    {
-                        _Pars[0].Value = _Rec.Id;
-                        _Pars[1].Value = _Rec.Checked == 1 ? _Value : 0;
                         TConnection.NewNonQuery(_Comm, _Sql, _Pars);
                     }
                 });

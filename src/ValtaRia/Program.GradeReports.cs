@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using MySqlConnector;
+
+namespace ValtaRia
+{
+    public partial class Program
+    {
+        // Moves the records of src that start before start to the end of dest, in their order.
+        private static void AddImportedBefore<T>(List<T> dest, List<T> src, int start, Func<T, int> startOf)
+        {
+            dest.AddRange(src.FindAll(r => startOf(r) < start));
+            src.RemoveAll(r => startOf(r) < start);
+        }
+
+        public static void AddImportedFinal(List<GradeFinalRec> dest, List<GradeFinalRec> src, int start) => AddImportedBefore(dest, src, start, r => r.Start);
+
+        public static void AddImportedFinal(List<GradeFinalAverageRec> dest, List<GradeFinalAverageRec> src, int start) => AddImportedBefore(dest, src, start, r => r.Start);
+
+        public static void AddImportedTerm(List<GradeTermRec> dest, List<GradeTermRec> src, int start) => AddImportedBefore(dest, src, start, r => r.Start);
+
+        // Fills the value of each key of dict with field of the table row whose id is the key.
+        public static void GetDictField(string table, string field, Dictionary<ushort, string> dict)
+        {
+            if (dict.Count == 0) return;
+            using (new PooledReader(TApp.Conn, out MySqlDataReader rdr, "select id," + field + " from " + table + " where id in (" + string.Join(",", dict.Keys) + ")"))
+                while (rdr.Read())
+                    dict[rdr.GetUInt16(0)] = rdr.GetString(1);
+        }
+    }
+}
