@@ -118,7 +118,9 @@ namespace TWebApi
                     // list. Example: FieldIndexes {Name, Code} gives indexes[(int)Name]=0 and
                     // indexes[(int)Code]=1, matching the order of the columns in table.Fields.
                     indexes[(int)fieldIndex] = j;
-                    fields2 += "," + fields[(int)fieldIndex].Field;
+                    // A name registered by nameof (Field_Code) names the column without its
+                    // prefix (Code), as the code lookups below read it.
+                    fields2 += "," + fields[(int)fieldIndex].Field.Replace("Field_", string.Empty);
                 }
                 Indexes[i] = indexes;
                 // Each name is added with a leading comma, so the first character is dropped; a

@@ -389,7 +389,7 @@ namespace TWebApi
                 // Startup fails unless some connection upgrade row has a version newer than
                 // TApp.UpgradeVersion.
                 if (TApp.Conn.ExecScalar(
-                        "SELECT url FROM software_upgrades WHERE version > :version AND is_connection = TRUE ORDER BY version DESC",
+                        "SELECT url FROM software_upgrades WHERE version > @version AND is_connection = TRUE ORDER BY version DESC",
                         TConnection.Parameter("@version", MySqlDbType.VarChar, TApp.UpgradeVersion)) == null)
                     throw new Exception($"No valid upgrade exists in version {TApp.UpgradeVersion}! Please hit database server and run the following SQL CMD: INSERT INTO {database}.software_upgrades (version, is_connection) VALUES ({TApp.UpgradeVersion}, 1)");
 
@@ -443,7 +443,7 @@ namespace TWebApi
 
         #region Request URI
 
-        public static async Task<T> RequestJson<T>(this HttpRequestMessage request)
+        public static async Task<T> RequestJson<T>(HttpRequestMessage request)
         {
             var data = await request.Content.ReadAsStringAsync();
             return Jil.JSON.Deserialize<T>(TSecurity.DecryptXar(Base64Encoder.Default.FromBase(data), 64));
@@ -463,7 +463,7 @@ namespace TWebApi
         #endregion
 
         #region Request String
-        public static async Task<string> RequestString(this HttpRequestMessage request)
+        public static async Task<string> RequestString(HttpRequestMessage request)
         {
             var data = await request.Content.ReadAsStringAsync();
             return TSecurity.DecryptXar(Base64Encoder.Default.FromBase(data), 64);
@@ -480,7 +480,7 @@ namespace TWebApi
 
         #region OK Json
 
-        public static IHttpActionResult OkJson<T>(this T data)
+        public static IHttpActionResult OkJson<T>(T data)
         {
             return new JsonResult<T>(data);
         }

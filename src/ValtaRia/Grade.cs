@@ -511,12 +511,12 @@ namespace ValtaRia
             if (grade == 0)
                 return cust + GradeRemCode[(byte)remark];
 
-            // 65001 and 65002 are sentinels shown as the Fail and Stop remark codes.
+            // 65001 and 65002 are sentinels shown as the Failed and Dropped remark codes.
             if (grade == 65001)
-                return cust + GradeRemCode[(int)GradeRemark.Fail];
+                return cust + GradeRemCode[(int)GradeRemark.Failed];
 
             if (grade == 65002)
-                return cust + GradeRemCode[(int)GradeRemark.Stop];
+                return cust + GradeRemCode[(int)GradeRemark.Dropped];
 
             // Letter index is grade/100-200, e.g. 20300 gives index 3, "D". A percentile of 8500
             // shows as "85" and 8550 as "85.5". A numeric 250 shows as "2.5".

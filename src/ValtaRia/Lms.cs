@@ -1,6 +1,5 @@
 using ValtaRia;
 using TWebApi;
-using TWebApi._NVar;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -12,10 +11,8 @@ using System.Web.Http.Controllers;
 using System.Net.Http.Headers;
 using System.Management;
 using Newtonsoft.Json;
-using SiaSignalR;
 using ExcelDataReader;
 using System.Data;
-using TWebApi.SignalR;
 using static ValtaRia.Lookup;
 #nullable disable
 #pragma warning disable CS8600

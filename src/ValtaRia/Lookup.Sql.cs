@@ -41,7 +41,7 @@ namespace ValtaRia
         public static readonly string SQL_DeptParentLevelNoDeptCmp = "(ID=?Dept OR PARENT=?Dept)";
         public static readonly string SQL_DeptParentLevelNoCampusCmp = "CAMPUS=?Campus";
         public static readonly string SQL_ClassCodeSectionProfCoursePeriodDept = " AND DEPT=?Dept";
-        public static readonly string SQL_ClassCourseCampusCmp = "CAMPUS=?Campus";
+        public static readonly string SQL_ClassCourseCampusCmp = "st.CAMPUS=?Campus";
         public static readonly string SQL_SubjectTotalsDeptCurrLevelFrom = "SELECT cd.SUBJECT, st.YEAR, MAX(s.DEPT), COUNT(st.ID), MAX(s.UNITS), MAX(s.TF_UNITS), MAX(s.LEC_UNITS), MAX(s.LAB_UNITS), MAX(s.LEVEL), MAX(cu.VALIDATED), cd.TERM, MAX(s.MAXIMUM), MAX(st.DEPT) FROM SUB st INNER JOIN CURR cu ON cu.ID=st.CURR INNER JOIN CURR_DET cd ON cd.CURR=st.CURR AND cd.YEAR=st.YEAR INNER JOIN SUBJECT s ON s.ID=cd.SUBJECT WHERE ";
         public static readonly string SQL_SubjectTotalsDeptDeptCmp = "st.DEPT=?Dept";
         public static readonly string SQL_SubjectTotalsDeptYearCurrLevel = "cd.TERM=?Term";

@@ -143,14 +143,17 @@ namespace ValtaRia
         static public readonly TableIndex Table_DbFilesEPayPics = (TableIndex)56;
         static public readonly TableIndex Table_DbFilesResFiles = (TableIndex)57;
         static public readonly TableIndex Table_DbFilesReceiptPics = (TableIndex)58;
+        static public readonly TableIndex Table_Num = (TableIndex)59;
+        static public readonly TableIndex Table_Subj = (TableIndex)60;
+        static public readonly TableIndex Table_SubBillControl = (TableIndex)61;
 
         /// <summary>
-        /// Count of table indexes, 59, which is one past Table_DbFilesReceiptPics at 58. Raise it
+        /// Count of table indexes, 62, which is one past Table_SubBillControl at 61. Raise it
         /// whenever a table index is added.
         /// </summary>
-        static public readonly TableIndex Table_EnumCount = (TableIndex)59;
+        static public readonly TableIndex Table_EnumCount = (TableIndex)62;
         /// <summary>
-        /// Field indexes run without gaps from 0 to 198. Field_EnumCount, 199, is passed to
+        /// Field indexes run without gaps from 0 to 208. Field_EnumCount, 209, is passed to
         /// TLookup.Initialize as the field count.
         /// </summary>
         static public readonly FieldIndex Field_None = (FieldIndex)(-1);
@@ -353,11 +356,21 @@ namespace ValtaRia
         static public readonly FieldIndex Field_Batch = (FieldIndex)196;
         static public readonly FieldIndex Field_Overlap1 = (FieldIndex)197;
         static public readonly FieldIndex Field_Overlap2 = (FieldIndex)198;
+        static public readonly FieldIndex Field_DescA = (FieldIndex)199;
+        static public readonly FieldIndex Field_SubCode = (FieldIndex)200;
+        static public readonly FieldIndex Field_SubName = (FieldIndex)201;
+        static public readonly FieldIndex Field_Abbrev = (FieldIndex)202;
+        static public readonly FieldIndex Field_ContactStreet = (FieldIndex)203;
+        static public readonly FieldIndex Field_ContactNo = (FieldIndex)204;
+        static public readonly FieldIndex Field_RegularPeriod = (FieldIndex)205;
+        static public readonly FieldIndex Field_StartDate = (FieldIndex)206;
+        static public readonly FieldIndex Field_EndDate = (FieldIndex)207;
+        static public readonly FieldIndex Field_PaymentPrefixes = (FieldIndex)208;
         /// <summary>
         /// One past the highest field index. Raise it whenever a field index is added, or the new
         /// field falls outside the count given to TLookup.Initialize.
         /// </summary>
-        static public readonly FieldIndex Field_EnumCount = (FieldIndex)199;
+        static public readonly FieldIndex Field_EnumCount = (FieldIndex)209;
 
         /// <summary>
         /// The caches stay null until Initialize assigns them, after TLookup.Initialize has
@@ -388,12 +401,12 @@ namespace ValtaRia
         /// </summary>
         public static async Task Initialize(byte branchId, string cacheUrl) {
             (TableIndex, TableData)[] tableDatas = {
-				(Table_Setup, new TableData { TableName = "SETUP", FieldIndexes = new FieldIndex[] { Field_Company, Field_CompanyHide, Field_CompanyStyle, Field_Acronym, Field_LogoMain, Field_LogoWidth, Field_LogoHeight, Field_MenuColor, Field_Address, Field_TelNo, Field_Region, Field_RegionNo, Field_Division, Field_Govt, Field_School, Field_AssLatest, Field_AssSubjLevel, Field_AssSubjDept, Field_AssTotMisc, Field_AssTotLab, Field_AssTotOther, Field_AssTotSupp, Field_AssTotDisc, Field_AssParentFee, Field_AssPrevBal, Field_AssRoundTenth, Field_AssDownFirstPay, Field_AssApproved, Field_AssStudSign, Field_AssStudNote, Field_AssStmtAcct, Field_AssShowTfAmt, Field_AssShowDue, Field_AssLongSize, Field_StudHideAssess, Field_StudHideStmtAcct, Field_AssNote, Field_AssTitle, Field_AssDownPlan, Field_ExpPayRec, Field_GCashRec, Field_IncExpire, Field_CheckPrereq, Field_CheckCurr, Field_ZeroFailUnit, Field_DecUnit, Field_LicLms, Field_EnrollMinBal, Field_EnrollChangeYear, Field_EnrollBlockFailed, Field_Year1Auto, Field_Year0Auto, Field_AddDropValidatedOnly, Field_MajorMinor, Field_DpEnable, Field_DpMerchantId, Field_DpPassword, Field_DpSubDomain, Field_DpFeeComp, Field_DpFeeDstc, Field_LogoAssess, Field_LogoLeft, Field_LogoRight, Field_LogoGradeRep, Field_UnifastSign1, Field_UnifastSign2, Field_UnifastCertFile, Field_EditParentContact, Field_AssNoteStud, Field_AssNoteReg, Field_AssNoteImp, Field_AllowEnroll, Field_NoEvalNoEnroll, Field_DisableAdmission, Field_MultiCampus, Field_MainCampus, Field_CreateRegularClasses, Field_DisableEnrollAuto, Field_AutoRegular, Field_NoRoundGrade, Field_NoMissGrade, Field_CoeHeight, Field_CoeTopMargin, Field_CorTopMargin, Field_CorShowLogo, Field_DisableAssPdfStud, Field_DisableAssCertStud, Field_AdmDisNursery, Field_AdmDisCollege, Field_AdmDisPostBac, Field_AdmDisMasteral, Field_AdmDisDoctoral, Field_AdmDisLaw, Field_AdmDisTechVoc, Field_AdmDis2ndCrs, Field_AdmDis3rdCrs, Field_AdmDisPermit, Field_AdmFaceToFace, Field_AdmMunicipality, Field_Country, Field_SchedOnlyAssInst, Field_JevSumDept, Field_OrAutoNo, Field_RegOffice, Field_RegName, Field_RegPosition, Field_RegSignature, Field_RegLgu, Field_RegAddr, Field_RegPhone, Field_RegWeb, Field_Autonomy, Field_AutonomyRes, Field_GradeCodes, Field_GradeCodeUnit, Field_TorLastLine, Field_LetterVersion, Field_EnrollHideNoSched, Field_EnableEnrollData, Field_AssessLock, Field_PayFailedSubj, Field_IdleTimeout } }),
+				(Table_Setup, new TableData { TableName = "SETUP", FieldIndexes = new FieldIndex[] { Field_Company, Field_CompanyHide, Field_CompanyStyle, Field_Acronym, Field_LogoMain, Field_LogoWidth, Field_LogoHeight, Field_MenuColor, Field_Address, Field_TelNo, Field_Region, Field_RegionNo, Field_Division, Field_Govt, Field_School, Field_AssLatest, Field_AssSubjLevel, Field_AssSubjDept, Field_AssTotMisc, Field_AssTotLab, Field_AssTotOther, Field_AssTotSupp, Field_AssTotDisc, Field_AssParentFee, Field_AssPrevBal, Field_AssRoundTenth, Field_AssDownFirstPay, Field_AssApproved, Field_AssStudSign, Field_AssStudNote, Field_AssStmtAcct, Field_AssShowTfAmt, Field_AssShowDue, Field_AssLongSize, Field_StudHideAssess, Field_StudHideStmtAcct, Field_AssNote, Field_AssTitle, Field_AssDownPlan, Field_ExpPayRec, Field_GCashRec, Field_IncExpire, Field_CheckPrereq, Field_CheckCurr, Field_ZeroFailUnit, Field_DecUnit, Field_LicLms, Field_EnrollMinBal, Field_EnrollChangeYear, Field_EnrollBlockFailed, Field_Year1Auto, Field_Year0Auto, Field_AddDropValidatedOnly, Field_MajorMinor, Field_DpEnable, Field_DpMerchantId, Field_DpPassword, Field_DpSubDomain, Field_DpFeeComp, Field_DpFeeDstc, Field_LogoAssess, Field_LogoLeft, Field_LogoRight, Field_LogoGradeRep, Field_UnifastSign1, Field_UnifastSign2, Field_UnifastCertFile, Field_EditParentContact, Field_AssNoteStud, Field_AssNoteReg, Field_AssNoteImp, Field_AllowEnroll, Field_NoEvalNoEnroll, Field_DisableAdmission, Field_MultiCampus, Field_MainCampus, Field_CreateRegularClasses, Field_DisableEnrollAuto, Field_AutoRegular, Field_NoRoundGrade, Field_NoMissGrade, Field_CoeHeight, Field_CoeTopMargin, Field_CorTopMargin, Field_CorShowLogo, Field_DisableAssPdfStud, Field_DisableAssCertStud, Field_AdmDisNursery, Field_AdmDisCollege, Field_AdmDisPostBac, Field_AdmDisMasteral, Field_AdmDisDoctoral, Field_AdmDisLaw, Field_AdmDisTechVoc, Field_AdmDis2ndCrs, Field_AdmDis3rdCrs, Field_AdmDisPermit, Field_AdmFaceToFace, Field_AdmMunicipality, Field_Country, Field_SchedOnlyAssInst, Field_JevSumDept, Field_OrAutoNo, Field_RegOffice, Field_RegName, Field_RegPosition, Field_RegSignature, Field_RegLgu, Field_RegAddr, Field_RegPhone, Field_RegWeb, Field_Autonomy, Field_AutonomyRes, Field_GradeCodes, Field_GradeCodeUnit, Field_TorLastLine, Field_LetterVersion, Field_EnrollHideNoSched, Field_EnableEnrollData, Field_AssessLock, Field_PayFailedSubj, Field_IdleTimeout, Field_PaymentPrefixes } }),
 				(Table_Users, new TableData { TableName = "USERS", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Photo, Field_Period, Field_SchedStart, Field_SchedEnd, Field_SchedQtrLong, Field_Master, Field_Dept, Field_Excel, Field_Campus, Field_Level, Field_Passwordh } }),
 				(Table_UserLevel, new TableData { TableName = "USERLEVEL", FieldIndexes = new FieldIndex[] { Field_Menu, Field_Priv } }),
 				(Table_Sub, new TableData { TableName = "SUB", FieldIndexes = new FieldIndex[] { } }),
 				(Table_Inst, new TableData { TableName = "INST", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_CallName, Field_Photo, Field_Dept, Field_Campus, Field_Period, Field_Passwordh, Field_MaxUnits, Field_IgnoreConflict, Field_Disabled } }),
-				(Table_Period, new TableData { TableName = "PERIOD", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Year, Field_Term, Field_NStart, Field_ObsVal, Field_DateAge, Field_Overlap1, Field_Overlap2 } }),
+				(Table_Period, new TableData { TableName = "PERIOD", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Year, Field_Term, Field_NStart, Field_ObsVal, Field_DateAge, Field_Overlap1, Field_Overlap2, Field_StartDate, Field_EndDate } }),
 				(Table_Dept, new TableData { TableName = "DEPT", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_Sched, Field_Parent, Field_OrPeriod } }),
 				(Table_Course, new TableData { TableName = "COURSE", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name, Field_CLevel, Field_Dept, Field_MaxUnits, Field_PassScore, Field_AutoValidate } }),
 				(Table_Curr, new TableData { TableName = "CURR", FieldIndexes = new FieldIndex[] { Field_Code, Field_Name } }),
@@ -447,7 +460,10 @@ namespace ValtaRia
 				(Table_DbFilesIdDoc, new TableData { TableName = TApp.Database+".id_doc", FieldIndexes = new FieldIndex[] { Field_FileName } }),
 				(Table_DbFilesEPayPics, new TableData { TableName = TApp.Database+".epay_pics", FieldIndexes = new FieldIndex[] { Field_FileName } }),
 				(Table_DbFilesResFiles, new TableData { TableName = TApp.Database+".res_files", FieldIndexes = new FieldIndex[] { Field_FileName } }),
-				(Table_DbFilesReceiptPics, new TableData { TableName = TApp.Database+".receipt_pics", FieldIndexes = new FieldIndex[] { Field_FileName } })
+				(Table_DbFilesReceiptPics, new TableData { TableName = TApp.Database+".receipt_pics", FieldIndexes = new FieldIndex[] { Field_FileName } }),
+				(Table_Num, new TableData { TableName = "NUM", FieldIndexes = new FieldIndex[] { Field_DescA } }),
+				(Table_Subj, new TableData { TableName = "SUBJ", FieldIndexes = new FieldIndex[] { Field_SubCode, Field_SubName, Field_Abbrev, Field_ContactStreet, Field_ContactNo } }),
+				(Table_SubBillControl, new TableData { TableName = "SUB_BILL_CONTROL", FieldIndexes = new FieldIndex[] { Field_RegularPeriod } })
 			};
             (FieldIndex FieldIndex, string FieldName)[] fields = {
 				( Field_Id , nameof(Field_Id)),
@@ -648,7 +664,17 @@ namespace ValtaRia
 				( Field_IdleTimeout , nameof(Field_IdleTimeout)),
 				( Field_Batch , nameof(Field_Batch)),
 				( Field_Overlap1 , nameof(Field_Overlap1)),
-				( Field_Overlap2 , nameof(Field_Overlap2))
+				( Field_Overlap2 , nameof(Field_Overlap2)),
+				( Field_DescA , nameof(Field_DescA)),
+				( Field_SubCode , nameof(Field_SubCode)),
+				( Field_SubName , nameof(Field_SubName)),
+				( Field_Abbrev , nameof(Field_Abbrev)),
+				( Field_ContactStreet , nameof(Field_ContactStreet)),
+				( Field_ContactNo , nameof(Field_ContactNo)),
+				( Field_RegularPeriod , nameof(Field_RegularPeriod)),
+				( Field_StartDate , nameof(Field_StartDate)),
+				( Field_EndDate , nameof(Field_EndDate)),
+				( Field_PaymentPrefixes , nameof(Field_PaymentPrefixes))
 			};
 
             // Four callbacks follow, in this order: delete by uint key, delete by ulong key,

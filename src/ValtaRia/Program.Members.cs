@@ -115,11 +115,21 @@ namespace ValtaRia {
 		}
 
 		public static uint SaveAnswerMultipleChoice(TConnection conn, ExamController.RequestSaveAnswerMultipleChoice data) {
+			var saver = new AnswerSaver { Request = data, Connection = conn, DetailId = ExamAnsId(conn, data.Class, data.Exam, data.Sub, data.Period) };
+			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.ExamAnsDet, saver.SaveMultipleChoiceAnswer);
+		}
+
+		public static uint SaveAnswerComments(TConnection conn, ExamController.RequestSaveAnswerComments data) {
+			var saver = new CommentSaver { Request = data, Connection = conn, DetailId = ExamAnsId(conn, data.Class, data.Exam, data.Sub, data.Period) };
+			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.ExamAnsCom, saver.SaveComment);
+		}
+
+		// the answer header of a student's exam in a class and period, added when missing
+		static uint ExamAnsId(TConnection conn, uint cls, ushort exam, uint sub, ushort period) {
 			var p = new MySqlParameter[] {
-				TConnection.Parameter("class", MySqlDbType.UInt32, data.Class), TConnection.Parameter("exam", MySqlDbType.UInt16, data.Exam),
-				TConnection.Parameter("sub", MySqlDbType.UInt32, data.Sub), TConnection.Parameter("period", MySqlDbType.UInt16, data.Period) };
-			var saver = new AnswerSaver { Request = data, Connection = conn };
-			saver.DetailId = ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.ExamAnsId, delegate (TLock tlock) {
+				TConnection.Parameter("class", MySqlDbType.UInt32, cls), TConnection.Parameter("exam", MySqlDbType.UInt16, exam),
+				TConnection.Parameter("sub", MySqlDbType.UInt32, sub), TConnection.Parameter("period", MySqlDbType.UInt16, period) };
+			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.ExamAnsId, delegate (TLock tlock) {
 				object id = conn.ExecScalar("SELECT `Id` FROM `EXAM_ANS` WHERE `Class`=?class AND `Exam`=?exam AND `Sub`=?sub AND `Period`=?period", p);
 				if (id != null) return Convert.ToUInt32(id);
 				using (tlock.WriteLock()) {
@@ -127,7 +137,6 @@ namespace ValtaRia {
 					return (uint)newId;
 				}
 			});
-			return ValtaRia.TUtil.LockInt.UpgradeableReadLock((int)TLockInt.ExamAnsDet, saver.SaveMultipleChoiceAnswer);
 		}
 	}
 }

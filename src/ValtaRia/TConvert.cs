@@ -138,7 +138,7 @@ namespace ValtaRia
 
 		public static DateTime ToDateTime(int date) => date1st.AddDays(date);
 
-		public static DateTime ToDateTime(this string s)
+		public static DateTime ToDateTime(string s)
 		{
 			if (DateTime.TryParse(s, out DateTime result)) { return result; }
 			return date1st;
@@ -188,7 +188,7 @@ namespace ValtaRia
 		
 		public static char ToChar(object value) => value != DBNull.Value ? Convert.ToChar(value) : '\0';
 
-		public static int ToInt(this string value)
+		public static int ToInt(string value)
 		{
 			if (Int32.TryParse(value, out int result)) { return result; }
 			return 0;
@@ -207,9 +207,9 @@ namespace ValtaRia
 
 		public static int ToInt(DateTime date) => (date - date1st).Days;
 
-		public static int ToInt(this object value) => value != DBNull.Value ? Convert.ToInt32(value) : 0;
+		public static int ToInt(object value) => value != DBNull.Value ? Convert.ToInt32(value) : 0;
 
-		public static ushort ToUShort(this string value)
+		public static ushort ToUShort(string value)
 		{
 			if (UInt16.TryParse(value, out ushort result)) { return result; }
 			return 0;
@@ -224,7 +224,7 @@ namespace ValtaRia
 
 		public static ushort ToUShort(object value) => value != DBNull.Value ? Convert.ToUInt16(value) : (ushort)0;
 
-		public static byte ToByte(this string value)
+		public static byte ToByte(string value)
 		{
 			if (Byte.TryParse(value, out byte result)) { return result; }
 			return 0;
@@ -239,7 +239,7 @@ namespace ValtaRia
 
 		public static byte ToByte(object value) => value != DBNull.Value ? Convert.ToByte(value) : (byte)0;
 
-		public static uint ToUInt(this string value)
+		public static uint ToUInt(string value)
 		{
 			if (UInt32.TryParse(value, out uint result)) { return result; }
 			return 0;
@@ -259,7 +259,7 @@ namespace ValtaRia
 			return result;
 		}
 
-		public static uint ToUInt(this object value) => value != DBNull.Value ? Convert.ToUInt32(value) : 0;
+		public static uint ToUInt(object value) => value != DBNull.Value ? Convert.ToUInt32(value) : 0;
 
 		public static long ToLong(string value)
 		{
@@ -284,7 +284,7 @@ namespace ValtaRia
 
 		public static ulong ToULong(object value) => value != DBNull.Value ? Convert.ToUInt64(value) : 0;
 
-		public static decimal ToDecimal(this string value)
+		public static decimal ToDecimal(string value)
 		{
 			if (Decimal.TryParse(value, out decimal result)) { return result; }
 			return 0;
@@ -304,7 +304,7 @@ namespace ValtaRia
 		/// Only the first character counts. An empty string throws, because there is no character
 		/// at index 0.
 		/// </summary>
-		public static bool ToBool(this string value) => ToBool(value[0]);
+		public static bool ToBool(string value) => ToBool(value[0]);
 
 		public static bool ToBool(char value)
 		{

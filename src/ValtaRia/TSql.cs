@@ -6,7 +6,7 @@ using System.Text;
 using MySqlConnector;
 
 namespace ValtaRia {
-  public static class TSql {
+  public class TSql {
     /// <summary>
     /// Parameters use the ?name prefix; ReplaceSubField edits this text in place for every later
     /// call.
@@ -41,7 +41,7 @@ namespace ValtaRia {
       conn.ExecNonQuery(tranLogSql, TConnection.Parameter("recoTranType", MySqlDbType.UInt32, userId), TConnection.Parameter("recoTranRefer", MySqlDbType.UByte, userType), TConnection.Parameter("recoFormType", MySqlDbType.UByte, form), TConnection.Parameter("recoFormAct", MySqlDbType.UByte, type), TConnection.Parameter("recoRecordId", MySqlDbType.UInt32, sub), TConnection.Parameter("recoInformation", MySqlDbType.VarChar, info), TConnection.Parameter("recoTimeUtc", MySqlDbType.Int32, TConvert.ToDateMin(DateTime.Now)));
     }
 
-    public static void UserAct(this MySqlCommand cm, uint userId, byte userType, byte form, byte type, uint sub, string info) {
+    public static void UserAct(MySqlCommand cm, uint userId, byte userType, byte form, byte type, uint sub, string info) {
       if (form == 0)
         return;
       TConnection.NewNonQuery(cm, tranLogSql, TConnection.Parameter("recoTranType", MySqlDbType.UInt32, userId), TConnection.Parameter("recoTranRefer", MySqlDbType.UByte, userType), TConnection.Parameter("recoFormType", MySqlDbType.UByte, form), TConnection.Parameter("recoFormAct", MySqlDbType.UByte, type), TConnection.Parameter("recoRecordId", MySqlDbType.UInt32, sub), TConnection.Parameter("recoInformation", MySqlDbType.VarChar, info), TConnection.Parameter("recoTimeUtc", MySqlDbType.Int32, TConvert.ToDateMin(DateTime.Now)));
@@ -255,7 +255,7 @@ namespace ValtaRia {
       return -1;
     }
 
-    public static void ReadAll(this MySqlDataReader reader, List<string[]> list) {
+    public static void ReadAll(MySqlDataReader reader, List<string[]> list) {
       var cols = reader.FieldCount;
       while (reader.Read()) {
         var vals = new string[cols];
@@ -269,7 +269,7 @@ namespace ValtaRia {
     /// The first start slots stay null, so callers can fill leading columns themselves; cols values
     /// are copied from reader index 0 onward.
     /// </summary>
-    public static string[] ReadRow(this MySqlDataReader reader, int cols, int start = 0) {
+    public static string[] ReadRow(MySqlDataReader reader, int cols, int start = 0) {
       var vals = new string[cols + start];
       for (var c = 0; c < cols; c++)
         vals[c + start] = reader[c].ToString();

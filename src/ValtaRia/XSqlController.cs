@@ -342,7 +342,7 @@ namespace ValtaRia
             CampusId = TConnection.Parameter("CampusId", MySqlDbType.UByte, campusId);
             UserId   = TConnection.Parameter("UserId", MySqlDbType.UInt16, userId);
             iNewNo   = TConnection.Parameter("NewNo", MySqlDbType.UInt32, 0);
-            return TUtil.LockStr.UpgradeableReadLock(MODULE.SCH + MODULE.RcpTyp + docType.ToString().PadLeft(2, '0') + campusId.ToString().PadLeft(5, '0'), (l) =>
+            return TUtil.LockStr.UpgradeableReadLock("SchRcpTyp" + docType.ToString().PadLeft(2, '0') + campusId.ToString().PadLeft(5, '0'), (l) =>
             {
                 uint newNo;
                 string com;

@@ -228,9 +228,10 @@ namespace ValtaRia
         }
 
         /// <summary>
-        /// The name gets a "?" prefix, so the SQL must refer to it as ?field.
+        /// The name gets a "?" prefix (callers write the name bare or with its own "?" or "@"),
+        /// and the SQL refers to it as ?field or @field.
         /// </summary>
-        public static MySqlParameter Parameter(string field, MySqlDbType type, object value) => new MySqlParameter("?" + field, type) { Value = value };
+        public static MySqlParameter Parameter(string field, MySqlDbType type, object value) => new MySqlParameter("?" + field.TrimStart('?', '@'), type) { Value = value };
 
         /// <summary>
         /// Always named ?ndate, so SQL using this helper must use that placeholder.

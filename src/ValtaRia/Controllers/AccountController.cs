@@ -1027,7 +1027,7 @@ namespace ValtaRia.Controllers
                 var res = await Task.Run(() =>
                 {
                     var simplified = new List<Period.Billing[]>();
-                    var day = DateTime.Now.ToString("MM/dd/yyyy");
+                    var day = TDate.Now;
                     var periods = Period.BillingPeriods.Get(connection).Where(i =>
                         (i.BillPrefix == 0 || i.BillPrefix == req.Level) &&
                         (i.Course == 0 || i.Course == req.Course) &&
@@ -1692,8 +1692,8 @@ namespace ValtaRia.Controllers
                 var res = await Task.Run(() => new
                 {
                     Forms = connection.GetTable($"select \"{Cds.Form}\", \"{Cds.Form}\", \"{Cds.CashAdvance}\" from \"{TableName.Cds}\" where \"{Cds.Type}\" = 1"),
-                    Search = new TSearchGrid(connection, TableName.ExpPay, p => p.Includes(ExpPay.Date, ExpPay.Receipt, ExpPay.Sub, ExpPay.Province, ExpPay.PayTo, ExpPay.Amount, ExpPay.Bank, ExpPay.EPayPic)).ExecuteSQL(
-                        new ExpPay().ParseString(req.Student == true, req.Sub, req.Payment, req.PayTo, req.Start, req.End))
+                    Search = new TSearchGrid(connection, TableName.ExpPay, p => p.Includes(Database.ExpPay.Date, Database.ExpPay.Receipt, Database.ExpPay.Sub, Database.ExpPay.Province, Database.ExpPay.PayTo, Database.ExpPay.Amount, Database.ExpPay.Bank, Database.ExpPay.EPayPic)).ExecuteSQL(
+                        new Database.ExpPay().ParseString(req.Student == true, req.Sub, req.Payment, req.PayTo, req.Start, req.End))
                 });
 
                 return TWebUtil.OkCache(res);

@@ -42,7 +42,7 @@ namespace ValtaRia.Controllers {
 		public const string		TransferToDeptCourse = "Moved to the second course: application ";
 	}
 
-	internal static class Tools {
+	internal static partial class Tools {
 		public const string		InsertStudAcct_Personal_Addr_Ssnp_Scfp_Pref = "UPDATE SUB SET SEX=?Sex, BIRTH_DATE=?BirthDate, HOME_STREET=?HomeStreet, HOME_ADDRESS=?HomeAddress, LEVEL=?Level, DEPT=?Dept, COURSE=?FirstCourse, CURR=?FirstCurriculum, TRANSFEREE=?IsTransferee, FRESHMAN=?IsNotTransferee, PERIOD=?PeriodCreated, DATE=?Date WHERE ID=?Id";
 	}
 

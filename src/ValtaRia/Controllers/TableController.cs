@@ -498,7 +498,7 @@ public partial class TableController : ApiController {
 	    string result = "";
         await TWebLib.XNonQueryAsync(DaybookManager.SetversToCounter_t1, result, null);
         await TWebLib.XNonQueryAsync(DaybookManager.SetversToCounter_t2, result, null);
-        string sqlUpdate = Table_Setup.Stmt().AddRTrim(Field_LetterVersion, Field_Remark).AddWhere(Cst_SetId1).ToString();
+        string sqlUpdate = "UPDATE SETUP SET LetterVersion=RTRIM(Remark) WHERE Id=1";
         await TWebLib.XNonQueryAsync(sqlUpdate, result, null);
 		return Ok(); 
 	} catch (Exception x) {
