@@ -84,12 +84,12 @@ namespace ValtaRia.Controllers
 				List<string[]> rows= new List<string[]>();
 				Dictionary<uint, (string,string)> codes= new Dictionary<uint, (string, string)>();
 
-				string cond= TString.AddCond("WHERE `log`.`sub`=@Sub", req.Sub!=0, string.Empty);
+				string cond= TString.AddCond("`log`.`sub`=@Sub", req.Sub!=0, string.Empty);
 				TString.AddAnd(ref cond, "`log`.`IO`=@Gate", req.Gate!=0, false);
 				TString.AddAnd(ref cond, "`log`.`dt` BETWEEN @Start AND @End", true, false);
 
 				using(PooledReaderCommand cmd= new PooledReaderCommand(db, out MySqlDataReader rd, out MySqlCommand xcmd, "SELECT `log`.`sub`, `log`.`dt`, `log`.`IO`, `util`.`Remarks` "+
-					"FROM `login` AS `log` JOIN `app_utility` AS `util` ON `log`.`remark` = `util`.`id` LEFT JOIN `students` ON `log`.`sub`=`students`.`id` "+cond+";",
+					"FROM `login` AS `log` JOIN `app_utility` AS `util` ON `log`.`remark` = `util`.`id` LEFT JOIN `students` ON `log`.`sub`=`students`.`id` WHERE "+cond+";",
 					TConnection.Parameter("@Sub", MySqlDbType.UInt32, req.Sub), TConnection.Parameter("@Gate", MySqlDbType.UByte, req.Gate), TConnection.Parameter("@Start", MySqlDbType.UInt32, req.Start),
 					TConnection.Parameter("@End", MySqlDbType.UInt32, req.End)))
 				{

@@ -23,6 +23,7 @@ namespace ValtaRia.Controllers
             public string code;
             public string name;
             public byte NstpFlag;
+            public ushort Shared;
         }
 
         public struct SubjectUnitsRec

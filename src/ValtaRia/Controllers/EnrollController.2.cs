@@ -35,7 +35,7 @@ namespace ValtaRia.Controllers
                 Dictionary<ushort, string> progKeyContainer = [];
                 using (new PooledReaderCommand(Connection, out MySqlDataReader dr, out MySqlCommand cmd, 
                     @" SELECT t0.Sub, t0.Program, t0.Year, t0.Subject 
-                        FROM " + Lookup.Table_PreEnl + cond + @" ORDER BY t0.Sub, t0.Sect, t0.SubP1 ", [.. pars]))
+                        FROM " + Lookup.Table_PreEnl + " t0" + cond + @" ORDER BY t0.Sub, t0.Sect, t0.SubP1 ", [.. pars]))
                 {
                     uint subCurrRec = 0;
                     while (dr.Read())

@@ -209,8 +209,8 @@ namespace ValtaRia.Controllers
                 if (validated == 1) return new InfoResult($@"Assessment for the period [Period] has been validated already. It cannot be changed anymore.");
                 Connection.ExecNonQuery($@"update {Schedule.Table} set {Class.Field_Class} = @{Subject.Field_Subject} where {Enroll.Field_EnrollNo} = @{Enroll.Field_EnrollNo} and {Class.Field_Class} = @{Committee.Field_FromClass}",
                     TConnection.Parameter(Enroll.Field_EnrollNo, MySqlDbType.UInt32, enrollno),
-                    TConnection.Parameter(Subject.Field_Subject, MySqlDbType.UInt32, request.FromClassId),
-                    TConnection.Parameter(Committee.Field_FromClass, MySqlDbType.UInt32, request.ToClassId));
+                    TConnection.Parameter(Subject.Field_Subject, MySqlDbType.UInt32, request.ToClassId),
+                    TConnection.Parameter(Committee.Field_FromClass, MySqlDbType.UInt32, request.FromClassId));
                 Lookup.EnrollNoCache.Delete(enrollno, true);
                 TSql.UserAct(Connection, (uint)request.UserId, request.UserType, request.ActForm, (byte)UserActType.Edit, request.Sub,
                     $"Change subject for {request.Sub} from section # {request.FromSubjId} to section # {request.ToSubjId}");

@@ -31,6 +31,16 @@ namespace ValtaRia.Controllers {
       public bool LackReq;
     }
 
+    // Table and column names of PostChangeSubject/PostCancelEnrollment/PostEditValidation (.3): SUB_TAKEN holds the classes
+    // of an enrollment (SUB = the enrollment number), as in Lookup.Sql.cs. Field_Subject/Field_FromClass name parameters.
+    static class Schedule { public const string Table = "SUB_TAKEN"; }
+    static class Class { public const string Field_Class = "CLASS"; }
+    static class Subject { public const string Field_Subject = "SUBJECT"; }
+    static class Committee { public const string Field_FromClass = "FROM_CLASS"; }
+    static class Record { public const string Field_Cancelled = "CANCELLED"; }
+    static class PersonDetail { public const string Field_DetailDate = "DETAIL_DATE"; }
+    const string Col1Col2 = Enroll.Field_EnrollNo + "=@" + Enroll.Field_EnrollNo;
+
     public static partial class Enroll2 {
       public static AssNotes GetAssNotes(RequestEnrollData2 x) {
         int[] index = TLookup.Indexes[(int)Lookup.Table_Setup];

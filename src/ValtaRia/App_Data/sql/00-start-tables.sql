@@ -12,3 +12,8 @@ CREATE TABLE software_upgrades (
   url VARCHAR(255) NOT NULL DEFAULT '',
   is_connection TINYINT(1) NOT NULL DEFAULT 0
 );
+-- Program.ExecOnceAtStartup numbers the grade remarks from this table.
+CREATE TABLE dbtable_41 (
+  id TINYINT UNSIGNED NOT NULL PRIMARY KEY,
+  dbtable_index VARCHAR(10) NOT NULL DEFAULT ''
+);

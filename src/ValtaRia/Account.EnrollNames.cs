@@ -1,0 +1,8 @@
+namespace ValtaRia
+{
+    // Column and parameter names the enrollment cancel/validate jobs (EnrollController.3) pass to the account code.
+    public static partial class Account
+    {
+        public const string Field_Ref = "ref", Field_Validated = "validated";
+    }
+}
