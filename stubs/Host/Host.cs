@@ -144,5 +144,7 @@ public class Host : MarshalByRefObject
         public override void SendResponseFromMemory(byte[] data, int length) { Body.Write(data, 0, length); }
         public override void FlushResponse(bool finalFlush) { }
         public override void EndOfRequest() { Done.TrySetResult(true); }
+        // Mono ends a request that fails before the pipeline (e.g. in Application_Start) here.
+        public override void CloseConnection() { Done.TrySetResult(true); }
     }
 }

@@ -38,3 +38,12 @@ CREATE TABLE lmstestansresultdetail (
   DetailsSaved TINYINT UNSIGNED NOT NULL DEFAULT 0,
   UNIQUE KEY (TestResultId, TestItemId)
 );
+-- When a student last opened a resource (AdminController.SaveResOpened); dt orders the rows.
+CREATE TABLE reslog (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  sub INT UNSIGNED NOT NULL,
+  resource SMALLINT UNSIGNED NOT NULL,
+  period SMALLINT UNSIGNED NOT NULL,
+  LastDate INT NOT NULL,
+  dt TIMESTAMP(6) NOT NULL DEFAULT CURRENT_TIMESTAMP(6)
+);
