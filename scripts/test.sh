@@ -1,10 +1,12 @@
 #!/bin/bash
-# Builds the program and its tests, and runs the tests under Mono against the project's MariaDB
+# Builds the program, its tests and the IIS stand-in host, and runs the tests under Mono against the project's MariaDB
 # (start it first: scripts/db.sh start). Ends with the line "N passed, N failed".
 set -uo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 dotnet build tests/ValtaRia.Tests/ValtaRia.Tests.csproj -nologo -v q || exit 1
+# The start test serves the web root with the IIS stand-in, whose assembly goes into its bin/.
+dotnet build stubs/Host/Host.csproj -nologo -v q -o src/ValtaRia/bin || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export MONO_IOMAP=all
 mono "$runner" tests/ValtaRia.Tests/bin/ValtaRia.Tests.dll -noshadow -xml "$root/tests/ValtaRia.Tests/bin/results.xml" | tee /tmp/xunit.out

@@ -41,8 +41,8 @@ namespace ValtaRia
             {
                 appDir = value;
                 Directory.CreateDirectory(value);
-                FileDir = value + @"\Files";
-                PicDir = value + @"\Pic";
+                FileDir = Path.Combine(value, "Files");
+                PicDir = Path.Combine(value, "Pic");
             }
         }
         static string appDir = string.Empty;

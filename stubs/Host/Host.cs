@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Compilation;
@@ -25,7 +24,7 @@ public class Host : MarshalByRefObject
         host.Run(int.Parse(args[0]));
     }
 
-    public override object InitializeLifetimeService() { return null; }
+    public override object InitializeLifetimeService() => null;
 
     public void Run(int port)
     {
@@ -66,12 +65,10 @@ public class Host : MarshalByRefObject
                 var headers = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
                 var env = new Dictionary<string, object>
                 {
-                    ["owin.Version"] = "1.0", ["owin.CallCancelled"] = CancellationToken.None,
-                    ["owin.RequestMethod"] = req.HttpMethod, ["owin.RequestScheme"] = "http",
-                    ["owin.RequestPathBase"] = "", ["owin.RequestPath"] = path, ["owin.RequestQueryString"] = query,
+                    ["owin.RequestMethod"] = req.HttpMethod, ["owin.RequestPathBase"] = "", ["owin.RequestPath"] = path,
+                    ["owin.RequestQueryString"] = query, ["owin.RequestBody"] = body,
                     ["owin.RequestHeaders"] = req.Headers.AllKeys.ToDictionary(k => k, k => req.Headers.GetValues(k), StringComparer.OrdinalIgnoreCase),
-                    ["owin.RequestBody"] = body, ["owin.ResponseStatusCode"] = 200,
-                    ["owin.ResponseHeaders"] = headers, ["owin.ResponseBody"] = new MemoryStream(),
+                    ["owin.ResponseStatusCode"] = 200, ["owin.ResponseHeaders"] = headers, ["owin.ResponseBody"] = new MemoryStream(),
                 };
                 await _owin(env);
                 Send(ctx.Response, (int)env["owin.ResponseStatusCode"],
@@ -122,29 +119,27 @@ public class Host : MarshalByRefObject
             _verb = verb; _path = path; _query = query; _headers = headers; _body = body;
         }
 
-        public override string GetHttpVerbName() { return _verb; }
-        public override string GetUriPath() { return _path; }
-        public override string GetFilePath() { return _path; }
-        public override string GetPathInfo() { return ""; }
-        public override string GetQueryString() { return _query; }
-        public override string GetRawUrl() { return _query.Length == 0 ? _path : _path + "?" + _query; }
-        public override string GetKnownRequestHeader(int index) { return _headers[GetKnownRequestHeaderName(index)]; }
-        public override string GetUnknownRequestHeader(string name) { return _headers[name]; }
-        public override string[][] GetUnknownRequestHeaders()
-        {
-            return _headers.AllKeys.Where(k => GetKnownRequestHeaderIndex(k) < 0).Select(k => new[] { k, _headers[k] }).ToArray();
-        }
-        public override byte[] GetPreloadedEntityBody() { return _body; }
-        public override int GetPreloadedEntityBodyLength() { return _body.Length; }
-        public override int GetTotalEntityBodyLength() { return _body.Length; }
-        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-        public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
-        public override void SendKnownResponseHeader(int index, string value) { Headers.Add(new KeyValuePair<string, string>(GetKnownResponseHeaderName(index), value)); }
-        public override void SendUnknownResponseHeader(string name, string value) { Headers.Add(new KeyValuePair<string, string>(name, value)); }
-        public override void SendResponseFromMemory(byte[] data, int length) { Body.Write(data, 0, length); }
+        public override string GetHttpVerbName() => _verb;
+        public override string GetUriPath() => _path;
+        public override string GetFilePath() => _path;
+        public override string GetPathInfo() => "";
+        public override string GetQueryString() => _query;
+        public override string GetRawUrl() => _query.Length == 0 ? _path : _path + "?" + _query;
+        public override string GetKnownRequestHeader(int index) => _headers[GetKnownRequestHeaderName(index)];
+        public override string GetUnknownRequestHeader(string name) => _headers[name];
+        public override string[][] GetUnknownRequestHeaders() =>
+            _headers.AllKeys.Where(k => GetKnownRequestHeaderIndex(k) < 0).Select(k => new[] { k, _headers[k] }).ToArray();
+        public override byte[] GetPreloadedEntityBody() => _body;
+        public override int GetPreloadedEntityBodyLength() => _body.Length;
+        public override int GetTotalEntityBodyLength() => _body.Length;
+        public override bool IsEntireEntityBodyIsPreloaded() => true;
+        public override void SendStatus(int statusCode, string statusDescription) => Status = statusCode;
+        public override void SendKnownResponseHeader(int index, string value) => Headers.Add(new KeyValuePair<string, string>(GetKnownResponseHeaderName(index), value));
+        public override void SendUnknownResponseHeader(string name, string value) => Headers.Add(new KeyValuePair<string, string>(name, value));
+        public override void SendResponseFromMemory(byte[] data, int length) => Body.Write(data, 0, length);
         public override void FlushResponse(bool finalFlush) { }
-        public override void EndOfRequest() { Done.TrySetResult(true); }
-        // Mono ends a request that fails before the pipeline (e.g. in Application_Start) here.
-        public override void CloseConnection() { Done.TrySetResult(true); }
+        public override void EndOfRequest() => Done.TrySetResult(true);
+        // Mono ends a request that fails before the pipeline (e.g. in Application_Start) here instead.
+        public override void CloseConnection() => Done.TrySetResult(true);
     }
 }

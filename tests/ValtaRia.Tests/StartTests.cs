@@ -1,4 +1,8 @@
-using System.Reflection;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ValtaRia.Tests
@@ -10,11 +14,27 @@ namespace ValtaRia.Tests
         public StartTests(StartFixture start) { this.start = start; }
 
         [Fact]
-        public void StartStopsAtTheLicenceCheck()
+        public async Task StartStopsAtTheLicenceCheck()
         {
-            var applicationStart = typeof(WebApiApplication).GetMethod("Application_Start", BindingFlags.Instance | BindingFlags.NonPublic);
-            var error = Assert.Throws<TargetInvocationException>(() => applicationStart.Invoke(new WebApiApplication(), null));
-            Assert.Equal("No licence key is installed.", error.InnerException.Message);
+            // Started as scripts/start.sh starts it: the IIS stand-in serving src/ValtaRia runs
+            // Application_Start on the first request.
+            var webRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "src", "ValtaRia"));
+            var info = new ProcessStartInfo("mono", "bin/Host.exe 18080 .") { WorkingDirectory = webRoot, UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var host = Process.Start(info))
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) })
+            {
+                try
+                {
+                    host.StandardOutput.ReadLine();
+                    var response = await client.GetAsync("http://127.0.0.1:18080/date");
+                    Assert.Contains("No licence key is installed.", await response.Content.ReadAsStringAsync());
+                }
+                finally
+                {
+                    host.Kill();
+                }
+            }
         }
 
         [Fact]
