@@ -1,7 +1,8 @@
 -- The tables that Lookup.Initialize registers with TLookup, which reads a row as
 -- `select <fields> from <table> where id=?` and a code as `select id from <table> where code=?`.
 -- Column names are the names Lookup.cs registers for its fields; every value is read as text
--- (SETUP's many columns are TEXT, to fit a row). SUB also has the typed columns that Lookup.SubCache reads.
+-- (SETUP's many columns are TEXT, to fit a row). SUB and ENT_EXAM_SCHED also have the typed columns
+-- that Lookup.SubCache and the entrance exam schedules read.
 CREATE TABLE `SETUP` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
   `Code` TEXT NOT NULL DEFAULT '',
@@ -335,7 +336,15 @@ CREATE TABLE `RANK` (
 CREATE TABLE `ENT_EXAM_SCHED` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
   `Code` VARCHAR(255) NOT NULL DEFAULT '',
-  `PassScore` VARCHAR(255) NOT NULL DEFAULT ''
+  `PassScore` VARCHAR(255) NOT NULL DEFAULT '',
+  NAME VARCHAR(120) NOT NULL DEFAULT '',
+  LEVEL TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  COURSE SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  APPLY_START INT NOT NULL DEFAULT 0,
+  APPLY_END INT NOT NULL DEFAULT 0,
+  REQUIRE_TYPE TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  START INT NOT NULL DEFAULT 0,
+  END INT NOT NULL DEFAULT 0
 );
 CREATE TABLE `FORM9` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
