@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using ValtaRia.Controllers;
@@ -14,8 +13,7 @@ namespace ValtaRia.Tests
         static async Task SaveResOpened(byte logType)
         {
             var controller = new AdminController { Request = StartFixture.Post("saveresopened", "{\"Sub\":9001,\"Resource\":3,\"Period\":1,\"LogType\":" + logType + "}") };
-            var response = await (await controller.SaveResOpened()).ExecuteAsync(CancellationToken.None);
-            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            await StartFixture.Body(await controller.SaveResOpened());
         }
 
         [Fact]
@@ -39,10 +37,7 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM login");
             var controller = new AdminController { Request = StartFixture.Post("accountsinout", "{\"Sub\":0,\"Gate\":0,\"Start\":20261201,\"End\":20261231}") };
-            var response = await (await controller.AccountsInOut()).ExecuteAsync(CancellationToken.None);
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body);
-            Assert.Empty((JArray)JObject.Parse(body)["R"]);
+            Assert.Empty((JArray)JObject.Parse(await StartFixture.Body(await controller.AccountsInOut()))["R"]);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
@@ -19,13 +18,7 @@ namespace ValtaRia.Tests
             StartFixture.Sql("INSERT INTO ENT_EXAM_TIME (ID, SCHED, SLOTS, TIME) VALUES (1, 1, 30, '8:00 AM'), (2, 2, 20, '1:00 PM'), (3, 3, 40, '9:00 AM')");
         }
 
-        static async Task<JArray> Rows(IHttpActionResult result)
-        {
-            var response = await result.ExecuteAsync(CancellationToken.None);
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body);
-            return JArray.Parse(body);
-        }
+        static async Task<JArray> Rows(IHttpActionResult result) => JArray.Parse(await StartFixture.Body(result));
 
         [Fact]
         public async Task EntExamSchedListsALevelsSchedulesThatMeetTheDates()

@@ -1,6 +1,4 @@
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Http;
 using Newtonsoft.Json.Linq;
 using ValtaRia.Controllers;
 using Xunit;
@@ -10,20 +8,12 @@ namespace ValtaRia.Tests
     [Collection("start")]
     public class LmsControllerTests
     {
-        static async Task<string> Body(IHttpActionResult result)
-        {
-            var response = await result.ExecuteAsync(CancellationToken.None);
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body);
-            return body;
-        }
-
         [Fact]
         public async Task AnsDocFileGivesTheAttachmentOfAnAnswer()
         {
             StartFixture.Sql("DELETE FROM lmsansresult; INSERT INTO lmsansresult (Id, Attach) VALUES (7, 'ans7.pdf')");
-            Assert.Equal("\"ans7.pdf\"", await Body(await new LmsController { Request = StartFixture.Post("ansdocfile", "7") }.AnsDocFile()));
-            Assert.Equal("\"\"", await Body(await new LmsController { Request = StartFixture.Post("ansdocfile", "8") }.AnsDocFile()));
+            Assert.Equal("\"ans7.pdf\"", await StartFixture.Body(await new LmsController { Request = StartFixture.Post("ansdocfile", "7") }.AnsDocFile()));
+            Assert.Equal("\"\"", await StartFixture.Body(await new LmsController { Request = StartFixture.Post("ansdocfile", "8") }.AnsDocFile()));
         }
 
         static async Task<JObject> SaveTestAns(byte qType)
@@ -31,7 +21,7 @@ namespace ValtaRia.Tests
             StartFixture.Sql("DELETE FROM lmstestansresult; DELETE FROM lmstestansresultdetail");
             var data = Base64Encoder.Default.ToBase(TSecurity.EncryptXar("{\"Class\":1,\"Test\":2,\"Total\":10,\"Sub\":9001,\"TestAns\":40,\"TestItem\":5,\"QType\":" + qType + ",\"Score\":3}", 64));
             var controller = new LmsController { Request = new System.Net.Http.HttpRequestMessage { Content = new System.Net.Http.StringContent("{\"Data\":\"" + data + "\",\"AnsDoc\":\"doc5\"}") } };
-            return JObject.Parse(await Body(await controller.SaveTestAns()));
+            return JObject.Parse(await StartFixture.Body(await controller.SaveTestAns()));
         }
 
         [Fact]

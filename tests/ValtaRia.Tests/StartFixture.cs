@@ -1,5 +1,8 @@
 using System;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
 using System.Text;
 using TWebApi;
 using ValtaRia;
@@ -53,6 +56,15 @@ namespace ValtaRia.Tests
             };
 
         public static void Sql(string sql) => TApp.Conn.ExecNonQuery(sql);
+
+        /// <summary>Runs an action's result as Web API does and gives the body of a success.</summary>
+        public static async Task<string> Body(IHttpActionResult result)
+        {
+            var response = await result.ExecuteAsync(CancellationToken.None);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            return body;
+        }
     }
 
     [CollectionDefinition("start")]
