@@ -2,6 +2,7 @@
 # Starts the project's MariaDB on 127.0.0.1:3306 with its data folder inside the checkout (.db/,
 # git-ignored), never as a system service. On the first start it creates the database `sias`, the
 # user that the program connects as, and loads the schema and rows in src/ValtaRia/App_Data/sql.
+# The first commit's SQL quotes identifiers with double quotes, so the server runs with ANSI_QUOTES.
 #   scripts/db.sh start | stop
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -21,6 +22,7 @@ fi
 if ! mariadb-admin --no-defaults --socket="$sock" -uroot ping >/dev/null 2>&1; then
   mariadbd --no-defaults --user=root --datadir="$data" --socket="$sock" --pid-file="$root/.db/mysqld.pid" \
     --bind-address=127.0.0.1 --port=3306 --skip-name-resolve --lower-case-table-names=1 \
+    --sql-mode=ANSI_QUOTES,STRICT_TRANS_TABLES,ERROR_FOR_DIVISION_BY_ZERO,NO_AUTO_CREATE_USER,NO_ENGINE_SUBSTITUTION \
     --log-error="$root/.db/error.log" &
   for i in $(seq 1 60); do
     mariadb-admin --no-defaults --socket="$sock" -uroot ping >/dev/null 2>&1 && break
@@ -32,8 +34,11 @@ if [ $fresh = 1 ]; then
 CREATE DATABASE sias CHARACTER SET utf8mb4;
 CREATE USER 'sias_db'@'127.0.0.1' IDENTIFIED BY '';
 CREATE USER 'sias_db'@'localhost' IDENTIFIED BY '';
-GRANT ALL PRIVILEGES ON sias.* TO 'sias_db'@'127.0.0.1';
-GRANT ALL PRIVILEGES ON sias.* TO 'sias_db'@'localhost';
+CREATE DATABASE main CHARACTER SET utf8mb4;
+GRANT ALL PRIVILEGES ON \`sias%\`.* TO 'sias_db'@'127.0.0.1';
+GRANT ALL PRIVILEGES ON \`sias%\`.* TO 'sias_db'@'localhost';
+GRANT ALL PRIVILEGES ON main.* TO 'sias_db'@'127.0.0.1';
+GRANT ALL PRIVILEGES ON main.* TO 'sias_db'@'localhost';
 SQL
   shopt -s nullglob
   for f in "$root"/src/ValtaRia/App_Data/sql/*.sql; do
