@@ -418,7 +418,7 @@ namespace ValtaRia.Controllers
                 var existingStudents = new HashSet<uint>();
                 using(new PooledReader(connection, out var existingReader,
                             "select i.enroll_no from enroll_info i where i.course_id=(?discount div 10000) and i.period=?period;",
-                            discountParam
+                            discountParam, periodParam
                         )
                 ) {
                     while(existingReader.Read()) {
@@ -441,7 +441,7 @@ namespace ValtaRia.Controllers
                         out var command,
                         "select c.enroll_no, c.validated, c.forloc, c.year from current_ob c where c.period=?period and " +
                             "c.levelid=?level and c.side_discount_ratio=?discount" + whereYear,
-                    periodParam, levelParam, yearParam
+                    periodParam, levelParam, yearParam, discountParam
                 )
                 ) {
                     while(reader.Read()) {
@@ -466,7 +466,7 @@ namespace ValtaRia.Controllers
                                         "INSERT INTO enroll_info (enroll_no, period, course_id, level_id, regular, scholarship, section, `rowOrder`, `user`) VALUES " +
                                             "(?enrollNo, ?period, (?discount div 10000), ?level, 1, 1, 'RD', ?rowOrder, ?user) " +
                                             "ON DUPLICATE KEY UPDATE period=?period, course_id=(?discount div 10000), level_id=?level, `rowOrder`=?rowOrder, `user`=?user;",
-                                        enrollNoParam, periodParam, discountParam, dateTodayParam, rowOrderParam, userParam
+                                        enrollNoParam, periodParam, discountParam, dateTodayParam, rowOrderParam, userParam, levelParam
                                     );
 
                                     rowChanged++;
