@@ -101,7 +101,7 @@ namespace ValtaRia
                         //tbSch_Sub_TIMESTAMP_Update
                         uint SubjectId = ToUInt(pars[1]);
                         var _subMaxTs = TConnection.Parameter("@_V2", MySqlDbType.UInt32, SubjectId);
-                        uint maxts = ToUInt(_con.ExecScalar("SELECT Max(UNIX_TIMESTAMP(Cast(MAX(TimeStamp) as DateTime))) From tbSch_Sub Where StudentId=@_V2;",
+                        uint maxts = ToUInt(_con.ExecScalar("SELECT UNIX_TIMESTAMP(Cast(MAX(TimeStamp) as DateTime)) From tbSch_Sub Where StudentId=@_V2;",
                            _subMaxTs));
                         TFile.RebuildCache(_con, ValtaRia.TApp.Database + ".TbSch_Sub", "TimeStamp", Path.Combine(ValtaRia.TApp.AppDir, "Cache.dic"), maxts);
                         break;
@@ -130,7 +130,7 @@ namespace ValtaRia
             return TUtil.LockStr.UpgradeableReadLock("br" + docType.ToString().PadLeft(2, '0') + campusId.ToString().PadLeft(5, '0'), 
                 _lock => {
                     //ilgili kontrol
-                    string fld = campusId==0 ? string.Empty : ", CAMPUSID"; 
+                    string fld = campusId==0 ? string.Empty : " AND CAMPUSID=@_V2"; 
                     object _couNo = _con.ExecScalar(string.Format("SELECT COUNTER FROM tbSch_RECEIPTCOUNTERS WHERE DOCTYPE=@_V1 {0}", fld),
                                                        DocTypeParam, CampusParam, UserParam);
                 //ilgili kontrol olmadı ise
@@ -139,7 +139,7 @@ namespace ValtaRia
                         int _noc = TConvert.ToInt(_couNo);
                         ReceiptNoParam.Value = _noc;
                         object _couExist = _con.ExecScalar(
-                            "SELECT RECEIPTNO FROM tbSch_RECEIPTS WHERE DOCTYPE=@_V1 " + fld, ReceiptNoParam, CampusParam);
+                            "SELECT RECEIPTNO FROM tbSch_RECEIPTS WHERE DOCTYPE=@_V1 AND RECEIPTNO=@_V4" + fld, DocTypeParam, ReceiptNoParam, CampusParam);
                         if (_couExist == null)
                         {
                             return _noc;
@@ -155,7 +155,7 @@ namespace ValtaRia
                         string fld2 = campusId == 0 ? string.Empty : ",@_V2";
 
                         ReceiptNoParam.Value = _no;
-                        _con.ExecNonQuery(string.Format("INSERT INTO tbSch_RECEIPTCOUNTERS(DOCTYPE{0},COUNTER,USERID) VALUES (@_V1{1},@_V3,@_V4)", fld1, fld2),
+                        _con.ExecNonQuery(string.Format("INSERT INTO tbSch_RECEIPTCOUNTERS(DOCTYPE{0},COUNTER,USERID) VALUES (@_V1{1},@_V4,@_V3)", fld1, fld2),
                                                  DocTypeParam, CampusParam, UserParam, ReceiptNoParam);
                         return _no;
                     }
@@ -368,7 +368,7 @@ namespace ValtaRia
 
                 var pars = GenParams(req.Pars, req.Values);
 
-                _con.ExecNonQuery(sql, out long _rowsAff, out int _lastId, pars);
+                _con.ExecNonQuery(sql, out long _lastId, out int _rowsAff, pars);
 
                 return _rowsAff.ToString();
             }
