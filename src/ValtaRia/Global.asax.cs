@@ -44,6 +44,7 @@ namespace ValtaRia {
 
 			Program.SmsSenderUrl = TWebApi.TWebUtil.AppSettings($"SmsSenderUrl", "");
 			Program.EmsUrl = TWebApi.TWebUtil.AppSettings($"EmsUrl", "");
+			AppInfo.ProgramPort = TWebApi.TWebUtil.AppSettings($"ProgramPort", "");
 
 			// The boolean licence check is stored as 1 or 0.
 			Program.LicLms = (byte)(ValtaRia.TSecurity.LicenseKey(Setup.GetString(Lookup.Field_LicLms), string.Empty, $"LICENSE-KEY-PLACEHOLDER", ValtaRia.TApp.CpuInfo, false, out _) ? 1 : 0);

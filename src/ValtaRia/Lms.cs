@@ -192,7 +192,7 @@ namespace ValtaRia {
                return ansId;
             }
             using (_lock.WriteLock()) {
-               conn.ExecNonQuery(@"insert into main.LmsTestAns(Date,Class,TestId,Subject,Total) values(@Date,@Class,@TestId,@Subject,@Total)",
+               conn.ExecNonQuery(@"insert into main.LmsTestAns(Date,Class,TestId,Subject,Total) values(@Date,@Class,@TestId,@SubjectId,@Total)",
                   out var lastInsertedId, out var afrows,
                   prClass, prTestId, prSubjectId, prTotal, prDate);
                // The new AnsId is the auto-increment id of the inserted row, cast to uint.

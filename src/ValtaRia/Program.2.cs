@@ -288,7 +288,7 @@ public static void SendSms(string cpNo, string message) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "application/json");
    AsyncHelper.RunSync(() => {
-      return new SmsSendRequest { Body=httpContent }.SendSms2();
+      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/api/AppLoader.do", httpContent);
       });
 }
 
@@ -297,7 +297,7 @@ public static void SendMany(string cpNos, string message) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/html");
    AsyncHelper.RunSync(() => {
-      return new SmsBalanceRequest { Body=httpContent }.CheckSmsBalance();
+      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SendMany", httpContent);
       });
 }
 
@@ -306,7 +306,7 @@ public static void UpdateCpNo(uint sub, string name, string cpNo) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
    AsyncHelper.RunSync(() => {
-      return new SmsStatusRequest { Body=httpContent }.GetSmsStatus();
+      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/UpdateCpNo", httpContent);
    });
 }
 
@@ -321,7 +321,7 @@ public static void EmsRemoveSerial(TConnection conn, uint id, byte type) {
       string jsonString=Jil.JSON.Serialize(from);
       var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
       AsyncHelper.RunSync(() => {
-         return new EmsPostRequest { Body=httpContent }.SendEms();
+         return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/EmsRemoveSerial", httpContent);
          });
    }
 }
@@ -330,7 +330,7 @@ public static void SmsGates() {
    string jsonString=Jil.JSON.Serialize(new EmptyRecord());
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/x-json");
    AsyncHelper.RunSync(() => {
-      return new SmsCancelRequest { Body=httpContent }.CancelSms();
+      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SmsGates", httpContent);
    });
 }
 

@@ -15,6 +15,8 @@ namespace ValtaRia {
 		public static string DpMerchantId = string.Empty, DpPassword = string.Empty, DpSubDomain = string.Empty, DpBaseUrl = string.Empty;
 		public static ushort DpFeeComp, DpFeeDstc;
 		public static string PosDb = string.Empty, SmsSenderUrl = string.Empty, EmsUrl = string.Empty;
+		// the SMS and EMS calls post through the one HttpClient the program holds
+		static readonly System.Net.Http.HttpClient client = THttpClient.Instance;
 		public static double PromoteYearPercent;
 		public static byte LicLms;
 		public static bool ZeroFailedUnits, DecimalUnits;
@@ -144,5 +146,10 @@ namespace ValtaRia {
 	// the one HttpClient the SMS and EMS requests share
 	public static class THttpClient {
 		public static readonly System.Net.Http.HttpClient Instance = new System.Net.Http.HttpClient();
+	}
+
+	// the program's own port on this machine (Web.config ProgramPort), assigned by Global.asax.cs
+	public static class AppInfo {
+		public static string ProgramPort = string.Empty;
 	}
 }

@@ -1,4 +1,8 @@
+using System.IO;
+using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using Newtonsoft.Json.Linq;
 using ValtaRia.Controllers;
 using Xunit;
@@ -38,6 +42,41 @@ namespace ValtaRia.Tests
             StartFixture.Sql("DELETE FROM login");
             var controller = new AdminController { Request = StartFixture.Post("accountsinout", "{\"Sub\":0,\"Gate\":0,\"Start\":20261201,\"End\":20261231}") };
             Assert.Empty((JArray)JObject.Parse(await StartFixture.Body(await controller.AccountsInOut()))["R"]);
+        }
+
+        [Fact]
+        public async Task UsageSummaryReadsTheSchoolAndYearsOfEachYearDatabaseOrAnswersItsError()
+        {
+            var year = TApp.Database + "_2025";
+            StartFixture.Sql("DROP DATABASE IF EXISTS " + year + "; CREATE DATABASE " + year + "; CREATE TABLE " + year + ".school_setup LIKE school_setup; CREATE TABLE " + year + ".school_years LIKE school_years;" +
+                " INSERT INTO " + year + ".school_setup VALUES ('R1', 'ABC'); INSERT INTO " + year + ".school_years VALUES (45000), (45100), (46000)");
+            try
+            {
+                var request = "{\"Start\":44000,\"End\":45500}";
+                Assert.Equal("[[\"R1 ABC\",\"45000\",\"45100\",null,null]]", await StartFixture.Body(await new AdminController { Request = StartFixture.Post("usagesummary", request) }.UsageSummary()));
+                StartFixture.Sql("DROP TABLE " + year + ".school_years");
+                // ErrorResult reads HttpContext.Current.IsDebuggingEnabled, which needs the application paths a web host sets.
+                System.AppDomain.CurrentDomain.SetData(".appVPath", "/");
+                System.AppDomain.CurrentDomain.SetData(".appPath", System.AppDomain.CurrentDomain.BaseDirectory);
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
+                var response = await (await new AdminController { Request = StartFixture.Post("usagesummary", request) }.UsageSummary()).ExecuteAsync(CancellationToken.None);
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                Assert.Contains("school_years", await response.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                HttpContext.Current = null;
+                StartFixture.Sql("DROP DATABASE " + year);
+            }
+        }
+
+        [Fact]
+        public async Task EnrollCleanupDeletesThePeriodsEnrollNosWithNoSubject()
+        {
+            StartFixture.Sql("DELETE FROM EnrollNo; DELETE FROM EnrolledSubject; INSERT INTO EnrollNo VALUES (1, 9001, 31), (2, 9002, 31), (3, 9003, 32); INSERT INTO EnrolledSubject VALUES (1, 70)");
+            var controller = new AdminController { Request = StartFixture.Post("enrollcleanup", "{\"Period\":31}") };
+            Assert.Equal("{\"Del\":1}", await StartFixture.Body(await controller.EnrollCleanup()));
+            Assert.Equal("1,3", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(EnrollNo ORDER BY EnrollNo) FROM EnrollNo"));
         }
     }
 }

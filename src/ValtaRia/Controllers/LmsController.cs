@@ -1468,7 +1468,7 @@ public class LmsController:ApiController {
           TConnection.NewNonQuery(Cmd,"insert into `lmsmeetsch`" + "  (ClassId, InstId, Date, StartTime, EndTime, InstNo, Status, Test)" + "  values(?ClassId, ?InstId, ?Date, ?StartTime, ?EndTime, 0, ?Status, ?Test)",PClass,PInst,PDate,PStart,PEnd,PStatus,PTest);
         }
         PClass.Value=R.ClassAtt;
-        TConnection.NewNonQuery(Cmd,"replace into `lmsschatt`(ClassId, `Date`, Start, Stop, Total)" + "  values (?ClassId, ?Date, " + R.Day.ToString() + ", ?Status, ?Total)",PClass,PStatus,PTotal);
+        TConnection.NewNonQuery(Cmd,"replace into `lmsschatt`(ClassId, `Date`, Start, Stop, Total)" + "  values (?ClassId, ?Date, " + R.Day.ToString() + ", ?Status, ?Total)",PClass,PDate,PStatus,PTotal);
       }finally {
         if (XcCmd != null)XcCmd.Dispose();
       }

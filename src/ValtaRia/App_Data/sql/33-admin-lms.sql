@@ -1,0 +1,95 @@
+-- Tables of the Admin, Admission and LMS jobs, as their SQL names them.
+-- A school's name and its school years (AdminController.UsageSummary reads them in each
+-- database named <Database>_<suffix>).
+CREATE TABLE school_setup (
+  Region VARCHAR(255) NOT NULL DEFAULT '',
+  Acronym VARCHAR(255) NOT NULL DEFAULT ''
+);
+CREATE TABLE school_years (
+  DtNum INT NOT NULL
+);
+-- A student's enrolment number in a period, and the subjects enrolled under it.
+CREATE TABLE EnrollNo (
+  EnrollNo INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Sub INT UNSIGNED NOT NULL,
+  Period SMALLINT UNSIGNED NOT NULL
+);
+CREATE TABLE EnrolledSubject (
+  EnrollNo INT UNSIGNED NOT NULL,
+  Subject INT UNSIGNED NOT NULL
+);
+-- AdminController.EnrollCleanup: deletes a period's enrolment numbers that have no enrolled
+-- subject, of one student (pSub) or of all (0); the caller answers the rows deleted.
+DELIMITER //
+CREATE PROCEDURE proc_enrollno_cleanup(IN pPeriod SMALLINT UNSIGNED, IN pSub INT UNSIGNED)
+BEGIN
+  DELETE FROM EnrollNo WHERE Period=pPeriod AND (pSub=0 OR Sub=pSub)
+    AND NOT EXISTS (SELECT 1 FROM EnrolledSubject WHERE EnrolledSubject.EnrollNo=EnrollNo.EnrollNo);
+END //
+DELIMITER ;
+-- Id number formats of a campus and level, and the curriculum of a period, each open between
+-- two day numbers (AdmissionController.IdNoFormatCurr2).
+CREATE TABLE ID_NO_PREFIX (
+  CAMPUS TINYINT UNSIGNED NOT NULL,
+  LEVEL TINYINT UNSIGNED NOT NULL,
+  FORMAT VARCHAR(40) NOT NULL DEFAULT '',
+  PERIOD SMALLINT UNSIGNED NOT NULL,
+  START INT NOT NULL,
+  END INT NOT NULL
+);
+CREATE TABLE ADM_PERIOD_CURR (
+  PERIOD SMALLINT UNSIGNED NOT NULL,
+  CURR SMALLINT UNSIGNED NOT NULL,
+  START INT NOT NULL,
+  END INT NOT NULL
+);
+-- LMS tests (LmsController): a test, a student's answer sheet of it, a checked canvas answer,
+-- a class meeting and the attendance of a class day.
+CREATE TABLE lmstest (
+  Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Url VARCHAR(255) NOT NULL DEFAULT '',
+  Name VARCHAR(255) NOT NULL DEFAULT '',
+  SchedId INT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE lmstestans (
+  Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ClassId INT UNSIGNED NOT NULL,
+  TestId INT UNSIGNED NOT NULL,
+  SubId INT UNSIGNED NOT NULL,
+  MemberIds VARCHAR(255) NOT NULL DEFAULT '',
+  EndDate INT NOT NULL DEFAULT 0
+);
+CREATE TABLE lmstestanswer (
+  Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Score TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  AnsDoc VARCHAR(255) NOT NULL DEFAULT '',
+  DetailsSaved TINYINT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE lmsmeetsch (
+  Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ClassId INT UNSIGNED NOT NULL,
+  InstId SMALLINT UNSIGNED NOT NULL,
+  Date INT NOT NULL,
+  StartTime TINYINT UNSIGNED NOT NULL,
+  EndTime TINYINT UNSIGNED NOT NULL,
+  InstNo TINYINT UNSIGNED NOT NULL,
+  Status TINYINT UNSIGNED NOT NULL,
+  Test MEDIUMINT UNSIGNED NOT NULL
+);
+CREATE TABLE lmsschatt (
+  ClassId INT UNSIGNED NOT NULL,
+  Date INT NOT NULL,
+  Start TINYINT UNSIGNED NOT NULL,
+  Stop TINYINT UNSIGNED NOT NULL,
+  Total TINYINT UNSIGNED NOT NULL,
+  PRIMARY KEY (ClassId, Date)
+);
+-- A student's answer sheet number of a class test, kept in the database main (Lms.NewTestAnsId).
+CREATE TABLE main.LmsTestAns (
+  AnsId INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Date INT NOT NULL,
+  Class INT UNSIGNED NOT NULL,
+  TestId MEDIUMINT UNSIGNED NOT NULL,
+  Subject INT UNSIGNED NOT NULL,
+  Total TINYINT UNSIGNED NOT NULL
+);
