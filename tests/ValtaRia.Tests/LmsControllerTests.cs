@@ -16,11 +16,14 @@ namespace ValtaRia.Tests
             Assert.Equal("\"\"", await StartFixture.Body(await new LmsController { Request = StartFixture.Post("ansdocfile", "8") }.AnsDocFile()));
         }
 
-        static async Task<JObject> SaveTestAns(byte qType)
+        /// <summary>A body as TWebUtil.RequestPlainJson reads it, its Data encoded as TWebUtil.GetJsonXar decodes it.</summary>
+        static System.Net.Http.HttpRequestMessage PlainPost(string data, string ansDoc) =>
+            new System.Net.Http.HttpRequestMessage { Content = new System.Net.Http.StringContent("{\"Data\":\"" + Base64Encoder.Default.ToBase(TSecurity.EncryptXar(data, 64)) + "\",\"AnsDoc\":\"" + ansDoc + "\"}") };
+
+        static async Task<JObject> SaveTestAns(byte qType, uint testAns = 40)
         {
             StartFixture.Sql("DELETE FROM lmstestansresult; DELETE FROM lmstestansresultdetail");
-            var data = Base64Encoder.Default.ToBase(TSecurity.EncryptXar("{\"Class\":1,\"Test\":2,\"Total\":10,\"Sub\":9001,\"TestAns\":40,\"TestItem\":5,\"QType\":" + qType + ",\"Score\":3}", 64));
-            var controller = new LmsController { Request = new System.Net.Http.HttpRequestMessage { Content = new System.Net.Http.StringContent("{\"Data\":\"" + data + "\",\"AnsDoc\":\"doc5\"}") } };
+            var controller = new LmsController { Request = PlainPost("{\"Class\":1,\"Test\":2,\"Total\":10,\"Sub\":9001,\"TestAns\":" + testAns + ",\"TestItem\":5,\"QType\":" + qType + ",\"Score\":3}", "doc5") };
             return JObject.Parse(await StartFixture.Body(await controller.SaveTestAns()));
         }
 
@@ -37,6 +40,45 @@ namespace ValtaRia.Tests
         {
             var saved = await SaveTestAns(1);
             Assert.Equal("40|5|doc5|3|1", TApp.Conn.ExecScalar("SELECT CONCAT_WS('|', TestResultId, TestItemId, AnsDoc, Score, DetailsSaved) FROM lmstestansresultdetail WHERE Id=" + (uint)saved["anstestd"]));
+        }
+
+        [Fact]
+        public async Task SaveTestAnsWithNoAnswerSheetMakesOneInMain()
+        {
+            StartFixture.Sql("DELETE FROM main.LmsTestAns");
+            var saved = await SaveTestAns(1, 0);
+            Assert.Equal("1|2|9001|10", TApp.Conn.ExecScalar("SELECT CONCAT_WS('|', Class, TestId, Subject, Total) FROM main.LmsTestAns WHERE AnsId=" + (uint)saved["anstest"]));
+            Assert.Equal((uint)saved["anstest"], System.Convert.ToUInt32(TApp.Conn.ExecScalar("SELECT TestResultId FROM lmstestansresultdetail WHERE Id=" + (uint)saved["anstestd"])));
+        }
+
+        [Fact]
+        public async Task SaveTestDetScoresACheckedCanvasAnswer()
+        {
+            StartFixture.Sql("DELETE FROM lmstestanswer; INSERT INTO lmstestanswer (Id, DetailsSaved) VALUES (3, 1), (4, 0)");
+            await StartFixture.Body(await new LmsController { Request = PlainPost("{\"Id\":3,\"QType\":10,\"Score\":7}", "doc3") }.SaveTestDet());
+            await StartFixture.Body(await new LmsController { Request = PlainPost("{\"Id\":4,\"QType\":10,\"Score\":7}", "doc4") }.SaveTestDet());
+            Assert.Equal("3|7|doc3,4|0|", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(CONCAT_WS('|', Id, Score, AnsDoc) ORDER BY Id) FROM lmstestanswer"));
+        }
+
+        [Fact]
+        public async Task TestAnsListsAStudentsAnswerSheetsOfATest()
+        {
+            StartFixture.Sql("DELETE FROM lmstest; DELETE FROM lmstestans; INSERT INTO lmstest (Id, Url, Name, SchedId) VALUES (2, 'u2', 'Quiz 1', 1);" +
+                " INSERT INTO lmstestans (Id, ClassId, TestId, SubId) VALUES (40, 1, 2, 9001), (41, 1, 2, 9002)");
+            var controller = new LmsController { Request = StartFixture.Post("testans", "{\"ClassId\":1,\"TestId\":2,\"SubId\":9001}") };
+            // The bare "? as LevelType" of the first commit binds the first parameter, ClassId.
+            Assert.Equal("[[\"40\",\"1\",\"u2\",\"Quiz 1\"]]", await StartFixture.Body(await controller.TestAns()));
+        }
+
+        [Fact]
+        public async Task SaveMeetSchOfAnAssignmentAddsTheMeetingAndTheDaysAttendance()
+        {
+            StartFixture.Sql("DELETE FROM lmsmeetsch; DELETE FROM lmsschatt");
+            var controller = new LmsController { Request = StartFixture.Post("savemeetsch", "{\"ClassAtt\":5,\"ClassId\":4,\"SectionId\":1,\"InstId\":2,\"Date\":9000,\"Day\":3,\"Status\":7,\"Test\":0,\"Total\":30}") };
+            // The answer goes through content negotiation, which stops at a hidden media type.
+            Assert.IsType<System.Web.Http.Results.OkNegotiatedContentResult<object>>(await controller.SaveMeetSch());
+            Assert.Equal("4|2|9000|0|0|0|7|0", TApp.Conn.ExecScalar("SELECT CONCAT_WS('|', ClassId, InstId, Date, StartTime, EndTime, InstNo, Status, Test) FROM lmsmeetsch"));
+            Assert.Equal("5|9000|3|7|30", TApp.Conn.ExecScalar("SELECT CONCAT_WS('|', ClassId, Date, Start, Stop, Total) FROM lmsschatt"));
         }
     }
 }
