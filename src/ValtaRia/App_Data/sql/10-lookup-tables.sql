@@ -1,8 +1,8 @@
 -- The tables that Lookup.Initialize registers with TLookup, which reads a row as
 -- `select <fields> from <table> where id=?` and a code as `select id from <table> where code=?`.
 -- Column names are the names Lookup.cs registers for its fields; every value is read as text
--- (SETUP's many columns are TEXT, to fit a row). SUB and ENT_EXAM_SCHED also have the typed columns
--- that Lookup.SubCache and the entrance exam schedules read.
+-- (SETUP's many columns are TEXT, to fit a row). SUB, PERIOD, BANK and ENT_EXAM_SCHED also have the typed
+-- columns that Lookup.SubCache, the account code and the entrance exam schedules read.
 CREATE TABLE `SETUP` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
   `Code` TEXT NOT NULL DEFAULT '',
@@ -223,7 +223,16 @@ CREATE TABLE `PERIOD` (
   `Overlap1` VARCHAR(255) NOT NULL DEFAULT '',
   `Overlap2` VARCHAR(255) NOT NULL DEFAULT '',
   `StartDate` VARCHAR(255) NOT NULL DEFAULT '',
-  `EndDate` VARCHAR(255) NOT NULL DEFAULT ''
+  `EndDate` VARCHAR(255) NOT NULL DEFAULT '',
+  `No` SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  `Description` VARCHAR(255) NOT NULL DEFAULT '',
+  `BillPrefix` TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `Course` SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  `BillStart` INT NOT NULL DEFAULT 0,
+  `AssessStart` INT NOT NULL DEFAULT 0,
+  `AssessEnd` INT NOT NULL DEFAULT 0,
+  `AddtlAssessStart` INT NOT NULL DEFAULT 0,
+  `AddtlAssessEnd` INT NOT NULL DEFAULT 0
 );
 CREATE TABLE `DEPT` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -402,11 +411,14 @@ CREATE TABLE `BANK` (
   `Code` VARCHAR(255) NOT NULL DEFAULT '',
   `Name` VARCHAR(255) NOT NULL DEFAULT '',
   `Type` VARCHAR(255) NOT NULL DEFAULT '',
-  `Payment` VARCHAR(255) NOT NULL DEFAULT '',
-  `PayTo` VARCHAR(255) NOT NULL DEFAULT '',
+  `Payment` TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `PayTo` TINYINT UNSIGNED NOT NULL DEFAULT 0,
   `Prefix` VARCHAR(255) NOT NULL DEFAULT '',
   `AcctNo` VARCHAR(255) NOT NULL DEFAULT '',
-  `COA` VARCHAR(255) NOT NULL DEFAULT ''
+  `COA` VARCHAR(255) NOT NULL DEFAULT '',
+  `No` TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `EWalletPrefix` VARCHAR(255) NOT NULL DEFAULT '',
+  `EWalletAcctNo` VARCHAR(255) NOT NULL DEFAULT ''
 );
 CREATE TABLE `DOC_TYPE` (
   Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
