@@ -123,6 +123,7 @@ CREATE TABLE `SETUP` (
   `GradeCodeUnit` TEXT NOT NULL DEFAULT '',
   `TorLastLine` TEXT NOT NULL DEFAULT '',
   `LetterVersion` TEXT NOT NULL DEFAULT '',
+  `Remark` TEXT NOT NULL DEFAULT '',
   `EnrollHideNoSched` TEXT NOT NULL DEFAULT '',
   `EnableEnrollData` TEXT NOT NULL DEFAULT '',
   `AssessLock` TEXT NOT NULL DEFAULT '',
