@@ -395,7 +395,7 @@ namespace ValtaRia {
 
     public static List<string> GetTables(TConnection conn, string database) {
       var list = new List<string>();
-      using (new PooledReader(conn, out var dr, "SHOW TABLE STATUS FROM ?database WHERE Engine = ?engine", TConnection.Parameter("database", MySqlDbType.VarChar, database), TConnection.Parameter("engine", MySqlDbType.VarChar, "InnoDB"))) {
+      using (new PooledReader(conn, out var dr, "SHOW TABLE STATUS FROM `" + database.Replace("`", "``") + "` WHERE Engine = ?engine", TConnection.Parameter("engine", MySqlDbType.VarChar, "InnoDB"))) {
         while (dr.Read()) {
           list.Add(dr.GetString(0).ToLower());
         }

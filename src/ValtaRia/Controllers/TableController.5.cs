@@ -28,7 +28,7 @@ namespace ValtaRia.Controllers
                     string Wh = noStation ? string.Empty : string.Format(" AND {0}=@Id", R.StationField);
                     object v = Connection.ExecScalar(string.Format("SELECT MAX(DocNo) FROM DocTran WHERE DocType=@Date AND User=@User{0}", Wh), new MySqlParameter[] { Date, Id, User });
                     uint n;
-                    if (v != null) {
+                    if (v != null && v != DBNull.Value) {
                         n = v.ToUInt();
                         Seq.Value = n;
                         if (Connection.ExecScalar("SELECT 1 FROM " + R.TranTable + " WHERE TranNo=@Seq" + Wh, new MySqlParameter[] { Seq, Id }) == null) return n;

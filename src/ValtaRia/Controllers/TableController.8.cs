@@ -98,7 +98,7 @@ namespace ValtaRia.Controllers
 				var p_form_ = TConnection.Parameter("@form_", MySqlDbType.UByte, data_.ActForm);
 				var p_lvl_ = TConnection.Parameter("@lvl_", MySqlDbType.UByte, data_.Level);
 				Connection.ExecNonQuery(
-					"delete from `.miscs.user-signatories` where `act_type`=@type_ and `level`=@lvl_ and (`user`=@user_ or `user` is null and @user_=0)",
+					"delete from `.miscs.user-signatories` where `act_type`=@type_ and `act_form`=@form_ and `level`=@lvl_ and (`user`=@user_ or `user` is null and @user_=0)",
 					new MySqlParameter[] { p_user_, p_type_, p_form_, p_lvl_ });
 				MySqlParameter p_no_, p_name_, p_pos_, p_width_, p_head_;
 				p_no_ = TConnection.Parameter("@no_", MySqlDbType.UByte, 0);	// 0, 1, 2, ...
