@@ -1,10 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
 using ValtaRia.Controllers;
@@ -127,19 +123,9 @@ namespace ValtaRia.Tests
         [Fact]
         public async Task ExpPayWithoutAControlNoAnswersTheErrorAndRecordsNothing()
         {
-            // As the web host does: Mono's HttpContext.IsDebuggingEnabled reads Web.config under the application's virtual path.
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
-            try
-            {
-                var result = await new AccountController { Request = StartFixture.Post("exppay", "{\"Sub\":9101,\"Payment\":2,\"Sender\":\"Ana\",\"Bank\":7,\"PayTo\":1,\"Amount\":1500}") }.ExpPay();
-                var response = await result.ExecuteAsync(CancellationToken.None);
-                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-                var body = await response.Content.ReadAsStringAsync();
-                Assert.StartsWith("<bad_onlog>", body);
-                Assert.Contains("ControlNo", body);
-            }
-            finally { HttpContext.Current = null; }
+            var body = await StartFixture.Error(() => new AccountController { Request = StartFixture.Post("exppay", "{\"Sub\":9101,\"Payment\":2,\"Sender\":\"Ana\",\"Bank\":7,\"PayTo\":1,\"Amount\":1500}") }.ExpPay());
+            Assert.StartsWith("<bad_onlog>", body);
+            Assert.Contains("ControlNo", body);
             Assert.Equal("0 0", $"{Scalar("SELECT COUNT(*) FROM ExpPay")} {Scalar("SELECT COUNT(*) FROM EWallet")}");
         }
     }

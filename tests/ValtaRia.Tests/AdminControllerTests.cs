@@ -1,8 +1,4 @@
-using System.IO;
-using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json.Linq;
 using ValtaRia.Controllers;
 using Xunit;
@@ -55,17 +51,10 @@ namespace ValtaRia.Tests
                 var request = "{\"Start\":44000,\"End\":45500}";
                 Assert.Equal("[[\"R1 ABC\",\"45000\",\"45100\",null,null]]", await StartFixture.Body(await new AdminController { Request = StartFixture.Post("usagesummary", request) }.UsageSummary()));
                 StartFixture.Sql("DROP TABLE " + year + ".school_years");
-                // ErrorResult reads HttpContext.Current.IsDebuggingEnabled, which needs the application paths a web host sets.
-                System.AppDomain.CurrentDomain.SetData(".appVPath", "/");
-                System.AppDomain.CurrentDomain.SetData(".appPath", System.AppDomain.CurrentDomain.BaseDirectory);
-                HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
-                var response = await (await new AdminController { Request = StartFixture.Post("usagesummary", request) }.UsageSummary()).ExecuteAsync(CancellationToken.None);
-                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-                Assert.Contains("school_years", await response.Content.ReadAsStringAsync());
+                Assert.Contains("school_years", await StartFixture.Error(() => new AdminController { Request = StartFixture.Post("usagesummary", request) }.UsageSummary()));
             }
             finally
             {
-                HttpContext.Current = null;
                 StartFixture.Sql("DROP DATABASE " + year);
             }
         }

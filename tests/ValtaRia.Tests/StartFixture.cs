@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Http;
 using System.Text;
 using TWebApi;
@@ -61,9 +62,31 @@ namespace ValtaRia.Tests
         public static async Task<string> Body(IHttpActionResult result)
         {
             var response = await result.ExecuteAsync(CancellationToken.None);
-            var body = await response.Content.ReadAsStringAsync();
+            var body = response.Content == null ? string.Empty : await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, body);
             return body;
+        }
+
+        /// <summary>
+        /// Calls an action inside a request, as the web host does (ErrorResult reads
+        /// HttpContext.Current.IsDebuggingEnabled, which Mono reads from the application's paths),
+        /// and gives the body of its error answer.
+        /// </summary>
+        public static async Task<string> Error(Func<Task<IHttpActionResult>> action)
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(System.IO.TextWriter.Null));
+            try
+            {
+                var response = await (await action()).ExecuteAsync(CancellationToken.None);
+                Assert.Equal(System.Net.HttpStatusCode.BadRequest, response.StatusCode);
+                return await response.Content.ReadAsStringAsync();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
         }
     }
 

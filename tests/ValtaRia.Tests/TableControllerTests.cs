@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
@@ -126,7 +124,7 @@ namespace ValtaRia.Tests
         public async Task SetLetterVersionTakesTheDaybookManagersNumberAndCountsItOn()
         {
             StartFixture.Sql("DELETE FROM DAYBOOK_MANAGER; INSERT INTO DAYBOOK_MANAGER (Id, Remark) VALUES (1, '41')");
-            Assert.Equal(HttpStatusCode.OK, (await (await Table("setletterversion", "").SetLetterVersion()).ExecuteAsync(CancellationToken.None)).StatusCode);
+            await StartFixture.Body(await Table("setletterversion", "").SetLetterVersion());
             Assert.Equal("41 41", Scalar("SELECT CONCAT_WS(' ', Remark, LetterVersion) FROM SETUP WHERE Id=1"));
             Assert.Equal("42", Scalar("SELECT Remark FROM DAYBOOK_MANAGER"));
         }
