@@ -11,7 +11,6 @@ namespace ValtaRia.Tests
     public class AccountControllerTests
     {
         static AccountController Ctl(string route, string json) => new AccountController { Request = StartFixture.Post(route, json) };
-        static string Row(string sql) => TApp.Conn.ExecScalar(sql)?.ToString();
 
         [Fact]
         public async Task CoaMaxNoGivesTheNextDetailNumberOfAnAccount()
@@ -25,8 +24,8 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM AssDet; INSERT INTO AssDet (Period, Fee, Amount) VALUES (1, 10, 100), (1, 11, 50), (2, 99, 1)");
             await StartFixture.Body(await Ctl("copyassdet", "{\"fromPeriod\":1,\"toPeriod\":2}").CopyAssDet());
-            Assert.Equal("10:100.00,11:50.00", Row("SELECT GROUP_CONCAT(Fee, ':', Amount ORDER BY Fee) FROM AssDet WHERE Period=2"));
-            Assert.Equal("2", Row("SELECT COUNT(*) FROM AssDet WHERE Period=1"));
+            Assert.Equal("10:100.00,11:50.00", StartFixture.Scalar("SELECT GROUP_CONCAT(Fee, ':', Amount ORDER BY Fee) FROM AssDet WHERE Period=2"));
+            Assert.Equal("2", StartFixture.Scalar("SELECT COUNT(*) FROM AssDet WHERE Period=1"));
         }
 
         [Fact]
@@ -34,7 +33,7 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM EPay; INSERT INTO EPay (ReceiptNo) VALUES (71), (72)");
             await StartFixture.Body(await Ctl("epayverify", "{\"Id\":71,\"Verifier\":4}").EPayVerify());
-            Assert.Equal("71:4:1:1,72:0:0:0", Row("SELECT GROUP_CONCAT(ReceiptNo, ':', Verifier, ':', Status, ':', VerifiedTo IS NOT NULL ORDER BY ReceiptNo) FROM EPay"));
+            Assert.Equal("71:4:1:1,72:0:0:0", StartFixture.Scalar("SELECT GROUP_CONCAT(ReceiptNo, ':', Verifier, ':', Status, ':', VerifiedTo IS NOT NULL ORDER BY ReceiptNo) FROM EPay"));
         }
 
         [Fact]
@@ -43,8 +42,8 @@ namespace ValtaRia.Tests
             StartFixture.Sql("DELETE FROM FailedSubjPay; DELETE FROM Track; INSERT INTO Track (Seq, Name) VALUES (6, 'old')");
             var body = await StartFixture.Body(await Ctl("failedsubjpayment", "{\"Sub\":9001,\"Period\":3,\"ReceiptNo\":555,\"Amount\":120.5,\"ReceiptPic\":0}").FailedSubjPayment());
             Assert.Equal("7", body);
-            Assert.Equal("9001:3:555:120.50:0", Row("SELECT CONCAT_WS(':', Sub, Period, ReceiptNo, Amount, ReceiptPic) FROM FailedSubjPay"));
-            Assert.Equal("E-Learning Failed Subj Payment", Row("SELECT Name FROM Track WHERE Seq=7"));
+            Assert.Equal("9001:3:555:120.50:0", StartFixture.Scalar("SELECT CONCAT_WS(':', Sub, Period, ReceiptNo, Amount, ReceiptPic) FROM FailedSubjPay"));
+            Assert.Equal("E-Learning Failed Subj Payment", StartFixture.Scalar("SELECT Name FROM Track WHERE Seq=7"));
         }
 
         [Fact]
@@ -52,7 +51,7 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM FailedSubjPay; DELETE FROM Track");
             Assert.Equal("0", await StartFixture.Body(await Ctl("failedsubjpayment", "{\"Sub\":9001,\"Period\":3,\"Amount\":120.5}").FailedSubjPayment()));
-            Assert.Equal("0", Row("SELECT (SELECT COUNT(*) FROM FailedSubjPay) + (SELECT COUNT(*) FROM Track)"));
+            Assert.Equal("0", StartFixture.Scalar("SELECT (SELECT COUNT(*) FROM FailedSubjPay) + (SELECT COUNT(*) FROM Track)"));
         }
 
         [Fact]
@@ -60,7 +59,7 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM FailedSubjPay; INSERT INTO FailedSubjPay (Id, Sub, Period, ReceiptNo, UploadedOn) VALUES (31, 9001, 3, 555, NOW()), (32, 9002, 3, 556, NOW())");
             await StartFixture.Body(await Ctl("failedsubjpaymentverify", "{\"Id\":31,\"Verifier\":8}").FailedSubjPaymentVerify());
-            Assert.Equal("31:8:1,32:0:0", Row("SELECT GROUP_CONCAT(Id, ':', Verifier, ':', VerifiedOn IS NOT NULL ORDER BY Id) FROM FailedSubjPay"));
+            Assert.Equal("31:8:1,32:0:0", StartFixture.Scalar("SELECT GROUP_CONCAT(Id, ':', Verifier, ':', VerifiedOn IS NOT NULL ORDER BY Id) FROM FailedSubjPay"));
         }
 
         static void Fees() => StartFixture.Sql("DELETE FROM Ass; DELETE FROM SUB WHERE No IN (9001, 9002, 9003); " +
@@ -88,7 +87,7 @@ namespace ValtaRia.Tests
         {
             Fees();
             await StartFixture.Body(await Ctl("mergeassessno", "{\"Subs\":[9001,9002],\"Period\":3,\"AssessNo\":5}").MergeAssessNo());
-            Assert.Equal("9001:2:0,9001:3:5,9002:3:5,9003:3:0", Row("SELECT GROUP_CONCAT(Sub, ':', Period, ':', AdjNo ORDER BY Sub, Period) FROM Ass"));
+            Assert.Equal("9001:2:0,9001:3:5,9002:3:5,9003:3:0", StartFixture.Scalar("SELECT GROUP_CONCAT(Sub, ':', Period, ':', AdjNo ORDER BY Sub, Period) FROM Ass"));
         }
 
         [Fact]
@@ -109,7 +108,7 @@ namespace ValtaRia.Tests
                 "VALUES (501, 3, 2, 1, 30001, 1), (502, 3, 2, 1, 40001, 1), (503, 3, 2, 0, 30001, 0)");
             var res = JObject.Parse(await StartFixture.Body(await Ctl("api/account/increment-grant", "{\"Period\":3,\"Discount\":30001,\"Level\":2,\"RowOrder\":1,\"User\":6}").PostRequestGrantEnrolled()));
             Assert.Equal("1 0", res["Added"] + " " + res["Deleted"]);
-            Assert.Equal("501:3:3:2:RD:1:6", Row("SELECT GROUP_CONCAT(CONCAT_WS(':', enroll_no, period, course_id, level_id, section, rowOrder, user)) FROM enroll_info"));
+            Assert.Equal("501:3:3:2:RD:1:6", StartFixture.Scalar("SELECT GROUP_CONCAT(CONCAT_WS(':', enroll_no, period, course_id, level_id, section, rowOrder, user)) FROM enroll_info"));
         }
     }
 }

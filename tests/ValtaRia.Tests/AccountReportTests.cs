@@ -26,8 +26,6 @@ namespace ValtaRia.Tests
         static async Task<string> Call(string route, string json, Func<AccountController, Task<IHttpActionResult>> action) =>
             await StartFixture.Body(await action(new AccountController { Request = StartFixture.Post(route, json) }));
 
-        static object Scalar(string sql) => TApp.Conn.ExecScalar(sql);
-
         [Fact]
         public async Task SummaryColSumsTheUncancelledLinesOfADepartmentByCourseLevelAndFee()
         {
@@ -47,7 +45,7 @@ namespace ValtaRia.Tests
         {
             var res = JObject.Parse(await Call("journalsum", "{\"Start\":739000,\"End\":739010,\"Period\":7,\"DoVoid\":0}", c => c.JournalSum()));
             Assert.Equal(new[] { "10 1 1800", "11 1 250" }, res["Sum"].Select(r => $"{r[0]} {r[1]} {(decimal)r[2]:0}").OrderBy(s => s).ToArray());
-            Assert.Equal("JournalEntry", Scalar($"SELECT Name FROM Track WHERE Seq = {res["TrackSeq"]["AsInt"]}"));
+            Assert.Equal("JournalEntry", StartFixture.Scalar($"SELECT Name FROM Track WHERE Seq = {res["TrackSeq"]["AsInt"]}"));
         }
 
         [Fact]
@@ -113,11 +111,11 @@ namespace ValtaRia.Tests
         public async Task ExpPayRecordsThePaymentAndOnlyAPaymentIntoABanksEWalletGoesToTheLedger()
         {
             var res = JObject.Parse(await Call("exppay", "{\"Sub\":9101,\"Payment\":2,\"ControlNo\":\"GC-1\",\"Sender\":\"Ana\",\"Bank\":7,\"PayTo\":1,\"Amount\":1500,\"EPayPic\":0}", c => c.ExpPay()));
-            Assert.Equal("9101 GC-1 Ana 7 1500", Scalar($"SELECT CONCAT_WS(' ', Sub, ControlNo, Sender, Bank, FLOOR(Amount)) FROM ExpPay WHERE Id = {res["Id"]} AND Date = {TDateTime.NowInt()}"));
-            Assert.Equal($"{res["Id"]} 9101 1500", Scalar($"SELECT CONCAT_WS(' ', Trans, Sub, FLOOR(Amount)) FROM EWallet WHERE Id = {res["EWalletId"]}"));
+            Assert.Equal("9101 GC-1 Ana 7 1500", StartFixture.Scalar($"SELECT CONCAT_WS(' ', Sub, ControlNo, Sender, Bank, FLOOR(Amount)) FROM ExpPay WHERE Id = {res["Id"]} AND Date = {TDateTime.NowInt()}"));
+            Assert.Equal($"{res["Id"]} 9101 1500", StartFixture.Scalar($"SELECT CONCAT_WS(' ', Trans, Sub, FLOOR(Amount)) FROM EWallet WHERE Id = {res["EWalletId"]}"));
             res = JObject.Parse(await Call("exppay", "{\"Sub\":9101,\"Payment\":1,\"ControlNo\":\"CB-2\",\"Sender\":\"Ana\",\"Bank\":8,\"PayTo\":1,\"Amount\":200,\"EPayPic\":0}", c => c.ExpPay()));
             Assert.Equal(0, (int)res["EWalletId"]);
-            Assert.Equal("2 1", $"{Scalar("SELECT COUNT(*) FROM ExpPay")} {Scalar("SELECT COUNT(*) FROM EWallet")}");
+            Assert.Equal("2 1", $"{StartFixture.Scalar("SELECT COUNT(*) FROM ExpPay")} {StartFixture.Scalar("SELECT COUNT(*) FROM EWallet")}");
         }
 
         [Fact]
@@ -126,7 +124,7 @@ namespace ValtaRia.Tests
             var body = await StartFixture.Error(() => new AccountController { Request = StartFixture.Post("exppay", "{\"Sub\":9101,\"Payment\":2,\"Sender\":\"Ana\",\"Bank\":7,\"PayTo\":1,\"Amount\":1500}") }.ExpPay());
             Assert.StartsWith("<bad_onlog>", body);
             Assert.Contains("ControlNo", body);
-            Assert.Equal("0 0", $"{Scalar("SELECT COUNT(*) FROM ExpPay")} {Scalar("SELECT COUNT(*) FROM EWallet")}");
+            Assert.Equal("0 0", $"{StartFixture.Scalar("SELECT COUNT(*) FROM ExpPay")} {StartFixture.Scalar("SELECT COUNT(*) FROM EWallet")}");
         }
     }
 }

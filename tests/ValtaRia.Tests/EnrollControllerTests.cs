@@ -13,9 +13,9 @@ namespace ValtaRia.Tests
             StartFixture.Sql("DELETE FROM enlistment_subject; DELETE FROM enlistment_detail");
             var controller = new EnrollController { Request = StartFixture.Post("enlist", "{\"Enlist\":0,\"Sub\":501,\"Period\":20261,\"Subjects\":[11,12,11],\"Year\":2}") };
             await StartFixture.Body(await controller.Enlist());
-            Assert.Equal("501 20261 2", System.Convert.ToString(TApp.Conn.ExecScalar("SELECT CONCAT_WS(' ', Student, Term, Year) FROM enlistment_detail")));
-            Assert.Equal("11 12", System.Convert.ToString(TApp.Conn.ExecScalar(
-                "SELECT GROUP_CONCAT(s.Subject ORDER BY s.Subject SEPARATOR ' ') FROM enlistment_subject s JOIN enlistment_detail d ON d.Id=s.Enlistment")));
+            Assert.Equal("501 20261 2", StartFixture.Scalar("SELECT CONCAT_WS(' ', Student, Term, Year) FROM enlistment_detail"));
+            Assert.Equal("11 12", StartFixture.Scalar(
+                "SELECT GROUP_CONCAT(s.Subject ORDER BY s.Subject SEPARATOR ' ') FROM enlistment_subject s JOIN enlistment_detail d ON d.Id=s.Enlistment"));
         }
     }
 }

@@ -58,6 +58,8 @@ namespace ValtaRia.Tests
 
         public static void Sql(string sql) => TApp.Conn.ExecNonQuery(sql);
 
+        public static string Scalar(string sql) => Convert.ToString(TApp.Conn.ExecScalar(sql));
+
         /// <summary>Runs an action's result as Web API does and gives the body of a success.</summary>
         public static async Task<string> Body(IHttpActionResult result)
         {

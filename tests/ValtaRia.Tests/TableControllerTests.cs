@@ -29,7 +29,6 @@ namespace ValtaRia.Tests
         static async Task<string> Rows(IHttpActionResult result) =>
             string.Join("|", JArray.Parse(await StartFixture.Body(result)).Select(r => string.Join(" ", r)));
 
-        static string Scalar(string sql) => Convert.ToString(TApp.Conn.ExecScalar(sql));
 
         const string ById = "\"Pars\":[{\"Name\":\"@id\",\"Type\":4,\"Value\":\"2\"}]";
 
@@ -66,8 +65,8 @@ namespace ValtaRia.Tests
             StartFixture.Sql("INSERT INTO tt_use VALUES (1), (3)");
             var json = "{\"TableName\":\"tt_item\",\"MergeUnique\":0,\"OldId\":1,\"NewId\":2,\"Tables\":\"tt_use\",\"UserId\":9,\"UserType\":1,\"ActForm\":5,\"ActInfo\":\"\"}";
             Assert.Equal("\"\"", await StartFixture.Body(await Table("mergetoid", json).MergeToId()));
-            Assert.Equal("2 3", Scalar("SELECT GROUP_CONCAT(tt_item ORDER BY tt_item SEPARATOR ' ') FROM tt_use"));
-            Assert.Equal("9 5 2 id:2", Scalar("SELECT CONCAT_WS(' ', recoTranType, recoFormType, recoFormAct, recoInformation) FROM _tranlog"));
+            Assert.Equal("2 3", StartFixture.Scalar("SELECT GROUP_CONCAT(tt_item ORDER BY tt_item SEPARATOR ' ') FROM tt_use"));
+            Assert.Equal("9 5 2 id:2", StartFixture.Scalar("SELECT CONCAT_WS(' ', recoTranType, recoFormType, recoFormAct, recoInformation) FROM _tranlog"));
         }
 
         [Fact]
@@ -76,7 +75,7 @@ namespace ValtaRia.Tests
             StartFixture.Sql("INSERT INTO tt_use VALUES (2)");
             var json = "{\"TableName\":\"tt_item\",\"MergeUnique\":0,\"OldId\":2,\"NewId\":1,\"Tables\":\"tt_use\",\"UserId\":9,\"UserType\":1,\"ActForm\":0,\"ActInfo\":\"\"}";
             Assert.Equal("\"The document has already been linked and cannot be linked.\"", await StartFixture.Body(await Table("mergetoid", json).MergeToId()));
-            Assert.Equal("2", Scalar("SELECT GROUP_CONCAT(tt_item) FROM tt_use"));
+            Assert.Equal("2", StartFixture.Scalar("SELECT GROUP_CONCAT(tt_item) FROM tt_use"));
         }
 
         [Fact]
@@ -85,16 +84,16 @@ namespace ValtaRia.Tests
             StartFixture.Sql("INSERT INTO tt_tran VALUES (4, 1, 11); INSERT INTO tt_tran_det VALUES (4, 1), (4, 2), (5, 3)");
             var json = "{\"TranTable\":\"tt_tran\",\"TranDet\":\"tt_tran_det\",\"Id\":4,\"TranNo\":11,\"DocType\":3,\"UserId\":9,\"UserType\":1,\"ActForm\":6}";
             Assert.Equal("null", await StartFixture.Body(await Table("trandeleteitems", json).TranDeleteItems()));
-            Assert.Equal("5", Scalar("SELECT GROUP_CONCAT(tt_tran) FROM tt_tran_det"));
-            Assert.Equal("0", Scalar("SELECT recrSaved FROM tt_tran"));
-            Assert.Equal("6 3 Deleted4/DocNo:11/3", Scalar("SELECT CONCAT_WS(' ', recoFormType, recoFormAct, recoInformation) FROM _tranlog"));
+            Assert.Equal("5", StartFixture.Scalar("SELECT GROUP_CONCAT(tt_tran) FROM tt_tran_det"));
+            Assert.Equal("0", StartFixture.Scalar("SELECT recrSaved FROM tt_tran"));
+            Assert.Equal("6 3 Deleted4/DocNo:11/3", StartFixture.Scalar("SELECT CONCAT_WS(' ', recoFormType, recoFormAct, recoInformation) FROM _tranlog"));
         }
 
         [Fact]
         public async Task NewTranNoReservesAUsersFirstNumber()
         {
             Assert.Equal("1", await StartFixture.Body(await Table("newtranno", "{\"TranTable\":\"tt_tran\",\"DocType\":14,\"StationField\":\"\",\"StationId\":0,\"User\":9}").NewTranNo()));
-            Assert.Equal("14 9 1", Scalar("SELECT CONCAT_WS(' ', DocType, User, DocNo) FROM DocTran"));
+            Assert.Equal("14 9 1", StartFixture.Scalar("SELECT CONCAT_WS(' ', DocType, User, DocNo) FROM DocTran"));
         }
 
         [Fact]
@@ -111,7 +110,7 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM `.miscs.user-signatories`; INSERT INTO `.miscs.user-signatories` (user, act_type, act_form, level, no, name) VALUES (9, 1, 3, 0, 0, 'Ana'), (9, 1, 4, 0, 0, 'Cy')");
             Assert.Equal("null", await StartFixture.Body(await Table("savesignatories", "{\"UserId\":9,\"UserType\":1,\"ActForm\":3,\"Level\":0,\"Data\":[[\"Ben\",\"Registrar\",\"Approved by\",\"100\"]]}").SaveSignatories()));
-            Assert.Equal("3 0 Ben Registrar Approved by 100,4 0 Cy   0", Scalar("SELECT GROUP_CONCAT(CONCAT_WS(' ', act_form, no, name, position, heading, width) ORDER BY act_form) FROM `.miscs.user-signatories`"));
+            Assert.Equal("3 0 Ben Registrar Approved by 100,4 0 Cy   0", StartFixture.Scalar("SELECT GROUP_CONCAT(CONCAT_WS(' ', act_form, no, name, position, heading, width) ORDER BY act_form) FROM `.miscs.user-signatories`"));
         }
 
         [Fact]
@@ -125,8 +124,8 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM DAYBOOK_MANAGER; INSERT INTO DAYBOOK_MANAGER (Id, Remark) VALUES (1, '41')");
             await StartFixture.Body(await Table("setletterversion", "").SetLetterVersion());
-            Assert.Equal("41 41", Scalar("SELECT CONCAT_WS(' ', Remark, LetterVersion) FROM SETUP WHERE Id=1"));
-            Assert.Equal("42", Scalar("SELECT Remark FROM DAYBOOK_MANAGER"));
+            Assert.Equal("41 41", StartFixture.Scalar("SELECT CONCAT_WS(' ', Remark, LetterVersion) FROM SETUP WHERE Id=1"));
+            Assert.Equal("42", StartFixture.Scalar("SELECT Remark FROM DAYBOOK_MANAGER"));
         }
     }
 }
