@@ -16,8 +16,9 @@ namespace ValtaRia.Tests
             StartFixture.Sql("CREATE TABLE IF NOT EXISTS tt_item (foreId INT UNSIGNED PRIMARY KEY, foreCode VARCHAR(20), foreName VARCHAR(60));" +
                 "CREATE TABLE IF NOT EXISTS tt_use (tt_item INT UNSIGNED);" +
                 "CREATE TABLE IF NOT EXISTS tt_tran (recrId INT UNSIGNED, recrSaved TINYINT, TranNo INT UNSIGNED);" +
-                "CREATE TABLE IF NOT EXISTS tt_tran_det (tt_tran INT UNSIGNED, Item INT)");
-            StartFixture.Sql("DELETE FROM tt_item; DELETE FROM tt_use; DELETE FROM tt_tran; DELETE FROM tt_tran_det; DELETE FROM _tranlog; DELETE FROM DocTran");
+                "CREATE TABLE IF NOT EXISTS tt_tran_det (tt_tran INT UNSIGNED, Item INT);" +
+                "CREATE TABLE IF NOT EXISTS tt_tran_id (id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, account_no SMALLINT UNSIGNED, tran_no INT UNSIGNED)");
+            StartFixture.Sql("DELETE FROM tt_item; DELETE FROM tt_use; DELETE FROM tt_tran; DELETE FROM tt_tran_det; DELETE FROM tt_tran_id; DELETE FROM _tranlog; DELETE FROM DocTran");
             StartFixture.Sql("INSERT INTO tt_item VALUES (1, 'temp1', 'Ana Cruz'), (2, 'C2', 'Ana Cruz'), (3, 'C3', 'Ben Reyes')");
         }
 
@@ -94,6 +95,16 @@ namespace ValtaRia.Tests
         {
             Assert.Equal("1", await StartFixture.Body(await Table("newtranno", "{\"TranTable\":\"tt_tran\",\"DocType\":14,\"StationField\":\"\",\"StationId\":0,\"User\":9}").NewTranNo()));
             Assert.Equal("14 9 1", StartFixture.Scalar("SELECT CONCAT_WS(' ', DocType, User, DocNo) FROM DocTran"));
+        }
+
+        [Fact]
+        public async Task NewTranIdWritesTheUsersTranNoOnceAndRefusesItAgain()
+        {
+            const string json = "{\"TranTable\":\"tt_tran_id\",\"DocType\":3,\"TranNo\":12345678,\"StationField\":\"\",\"StationId\":0,\"User\":9}";
+            var id = await StartFixture.Body(await Table("newtranid", json).NewTranId());
+            Assert.Equal(id + " 9 12345678", StartFixture.Scalar("SELECT CONCAT_WS(' ', id, account_no, tran_no) FROM tt_tran_id"));
+            Assert.Equal("<bad_ok>Tran No is duplicated 1234 5678", await StartFixture.Error(() => Table("newtranid", json).NewTranId()));
+            Assert.Equal("1", StartFixture.Scalar("SELECT COUNT(*) FROM tt_tran_id"));
         }
 
         [Fact]

@@ -272,7 +272,7 @@ namespace ValtaRia.Controllers
           MySqlParameter
             tranNo=TConnection.Parameter("@tran_no",  MySqlDbType.UInt32,  request.TranNo),
             stationId=TConnection.Parameter("@station_id",  MySqlDbType.UInt16,  request.StationId),
-            user=TConnection.Parameter("@user",  MySqlDbType.UInt16,  request.User);
+            user=TConnection.Parameter("@account_no",  MySqlDbType.UInt16,  request.User);
             
           uint lastId=TUtil.LockStr.UpgradeableReadLock<uint>(
             "TRAN_OPENING_AR"+request.DocType.ToString().PadLeft(2, '0')+request.StationId.ToString().PadLeft(5, '0'),
@@ -280,7 +280,7 @@ namespace ValtaRia.Controllers
               {
               bool stFldEmpty=request.StationField.Length==0;
               string stFld=stFldEmpty ? string.Empty : $" and {request.StationField}=@station_id";
-              if(Connection.ExecScalar($"select 1 from {request.TranTable} where account_no=@account_no and tran_no=@tran_no{stFld}", stationId, tranNo)!=null)
+              if(Connection.ExecScalar($"select 1 from {request.TranTable} where account_no=@account_no and tran_no=@tran_no{stFld}", stationId, tranNo, user)!=null)
                 return 0;
 
               using(lck.WriteLock())
