@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq.Expressions;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
@@ -61,5 +62,10 @@ internal static class Deserializer {
 	private static readonly ConcurrentDictionary<Type, Func<TextReader, Jil.Options, object>> _cache = new ConcurrentDictionary<Type, Func<TextReader, Jil.Options, object>>();
 	private static readonly MethodInfo _methodInfo = typeof( Jil.JSON ).GetMethod( "Deserialize", new Type[] { typeof(TextReader), typeof(Jil.Options) } );
 	public static Func<TextReader, Jil.Options, object> GetReader( Type type ) { return _cache.GetOrAdd( type, _Create ); }
-	private static Func<TextReader, Jil.Options, object> _Create( Type type ) { return (Func<TextReader, Jil.Options, object>)_methodInfo.MakeGenericMethod( type ).CreateDelegate( typeof( Func<TextReader, Jil.Options, object> ) ); }
+	private static Func<TextReader, Jil.Options, object> _Create( Type type ) {
+		ParameterExpression reader = Expression.Parameter( typeof( TextReader ), "reader" );
+		ParameterExpression options = Expression.Parameter( typeof( Jil.Options ), "options" );
+		Expression call = Expression.Convert( Expression.Call( _methodInfo.MakeGenericMethod( type ), reader, options ), typeof( object ) );
+		return Expression.Lambda<Func<TextReader, Jil.Options, object>>( call, reader, options ).Compile();
+	}
 }
