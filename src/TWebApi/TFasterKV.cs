@@ -20,6 +20,7 @@ namespace TWebApi {
     private LogSettings log;
     private FasterKV<Memory<byte>, Memory<byte>> fasterKV;
     private int _dirtyCount, _lastCheckpointTicks;
+    private readonly object _sessionLock = new();
     private TFasterKV() {
       // One store directory per database and branch, so branches never share logs or checkpoints.
       var path = Path.Combine(TApp.AppDir, ResourceStrings.LookupString(131560), $"{TApp.Database}{TLookup.BranchId}");
@@ -67,12 +68,12 @@ namespace TWebApi {
     public void Put(byte[] key, byte[] value) {
       var k = new Memory<byte>(key);
       var v = new Memory<byte>(value);
-      session.Upsert(ref k, ref v);
+      lock (_sessionLock) session.Upsert(ref k, ref v);
       Interlocked.Increment(ref _dirtyCount);
     }
     public void Delete(byte[] key) {
       var k = new Memory<byte>(key);
-      session.Delete(ref k);
+      lock (_sessionLock) session.Delete(ref k);
       Interlocked.Increment(ref _dirtyCount);
     }
     /// <summary>
@@ -81,7 +82,7 @@ namespace TWebApi {
     public byte[] Get(byte[] key) {
       var k = new Memory<byte>(key);
       (IMemoryOwner<byte> a, int b) v = (default, 0);
-      var s = session.Read(ref k, ref v);
+      var s = read(ref k, ref v);
       if (s.Found) {
         // The pooled buffer can be longer than the value, so only the first v.b bytes belong to
         // it.
@@ -97,7 +98,7 @@ namespace TWebApi {
     public bool TryGetValue(byte[] key, out byte[] value) {
       var k = new Memory<byte>(key);
       (IMemoryOwner<byte> a, int b) v = (default, 0);
-      var s = session.Read(ref k, ref v);
+      var s = read(ref k, ref v);
       if (s.Found) {
         var m = v.a.Memory;
         m = m.Slice(0, v.b);
@@ -109,6 +110,21 @@ namespace TWebApi {
       else {
         value = default;
         return false;
+      }
+    }
+    private Status read(ref Memory<byte> k, ref (IMemoryOwner<byte>, int) v) {
+      lock (_sessionLock) {
+        var s = session.Read(ref k, ref v);
+        if (s.IsPending) {
+          session.CompletePendingWithOutputs(out var outputs, wait: true);
+          using (outputs) {
+            if (outputs.Next()) {
+              s = outputs.Current.Status;
+              v = outputs.Current.Output;
+            }
+          }
+        }
+        return s;
       }
     }
     public void Iterate(Action<byte[], byte[]> action) {
@@ -126,7 +142,7 @@ namespace TWebApi {
         while (iter.GetNext(out _)) {
           var key = iter.GetKey();
           if (key.Span[0] == cacheKey) {
-            session.Delete(ref key);
+            lock (_sessionLock) session.Delete(ref key);
             Interlocked.Increment(ref _dirtyCount);
           }
         }
@@ -163,7 +179,7 @@ namespace TWebApi {
       // Reset before writing, so changes made during the checkpoint count toward the next one.
       Interlocked.Exchange(ref _dirtyCount, 0);
       try {
-        await session.CompletePendingAsync();
+        lock (_sessionLock) session.CompletePending(true);
         await fasterKV.TakeHybridLogCheckpointAsync(CheckpointType.FoldOver);
         Interlocked.Exchange(ref _lastCheckpointTicks, Environment.TickCount);
       }
