@@ -64,14 +64,11 @@ internal sealed class UploadStreamContent : HttpContent
 
 			download_.ChangeState(DownloadState.PendingUpload);
 
-			using (this._content)
+			while ((size = this._content.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				while ((size = this._content.Read(buffer, 0, buffer.Length)) > 0)
-				{
-					download_.Uploaded = total_ += size;
-					stream.Write(buffer, 0, size);
-					download_.ChangeState(DownloadState.Uploading);
-				}
+				download_.Uploaded = total_ += size;
+				stream.Write(buffer, 0, size);
+				download_.ChangeState(DownloadState.Uploading);
 			}
 			download_.ChangeState(DownloadState.PendingResponse);
 		});
@@ -86,8 +83,13 @@ internal sealed class UploadStreamContent : HttpContent
 	/// </returns>
 	protected override bool TryComputeLength(out long length)
 	{
-		length = this._content.Length;
-		return true;
+		if (this._content.CanSeek)
+		{
+			length = this._content.Length;
+			return true;
+		}
+		length = 0;
+		return false;
 	}
 
 	/// <summary>
