@@ -308,6 +308,7 @@ namespace ValtaRia
 
                 Lookup.PrevBalCache.Delete(new SubStartRec {Sub = sub, Start = start}, true);
                 var parStart = ValtaRia.TConnection.Parameter(ResourceStrings.LookupString(19666), MySqlDbType.Int32, start);
+                parSub.Value = sub;
                 var nextPeriod = ValtaRia.TConvert.ToUShort(ValtaRia.TConnection.NewScalar(comm, ResourceStrings.LookupString(19660), parSub, parStart));
                 // The next period's assessment depends on this balance, so it is recomputed.
                 if (nextPeriod != 0 && period != nextPeriod)
@@ -1370,7 +1371,9 @@ namespace ValtaRia
                 iAmount = aPayment[0].Amount;
                 aPayment[0].Amount = firstPayment;
                 var diff = iAmount - firstPayment;
-                if (diff > 0)
+                if (lastIndex == 1)
+                    accAmount -= diff; // the last payment takes up the difference
+                else if (diff > 0)
                 {
                     aPayment[1].Amount += diff; // add difference to next payment
                 }
@@ -1737,6 +1740,7 @@ namespace ValtaRia
                 for (var i = 0; i < disc.Count; i++)
                 {
                     parDocNo.Value = disc[i].DiscountNo;
+                    parDate.Value = disc[i].Date;
                     // NoPostSL discounts are saved but not posted to the student ledger.
                     var paidByStud = !disc[i].DiscountRec.NoPostSL;
                     decimal discTotal = 0;
@@ -1754,7 +1758,7 @@ namespace ValtaRia
                         {
                             parAmount.Value = -amount;
                             ValtaRia.TConnection.NewNonQuery(comm, "INSERT INTO statement_account(sub, period, doc_type, level, doc_no, fee, dept, campus, date, amount) " +
-                                "VALUES(@DocNo, @Period, @DocType, @Level, @DocNo, @Fee, @Dept, @Campus, @Date, @Amount)", parDocNo, parDocType, parFee, parDept, parAmount);
+                                "VALUES(@Sub, @Period, @DocType, @Level, @DocNo, @Fee, @Dept, @Campus, @Date, @Amount)", parSub, parPeriod, parDocType, parLevel, parDocNo, parFee, parDept, parCampus, parDate, parAmount);
                         }
                     }
                     parDiscount.Value = disc[i].DiscountRec.Id;
@@ -1768,8 +1772,9 @@ namespace ValtaRia
                     if (paidByStud)
                     {
                         parAmount.Value = -discTotal;
+                        parFee.Value = 0;
                         ValtaRia.TConnection.NewNonQuery(comm, "INSERT INTO statement_account(sub, period, doc_type, level, doc_no, fee, dept, campus, date, amount) " +
-                            "VALUES(@DocNo, @Period, @DocType, @Level, @DocNo, @Fee, @Dept, @Campus, @Date, @Amount)", parDocNo, parDocType, parSub, parLevel, parDept, parCampus, parPeriod, parDate, parAmount);
+                            "VALUES(@Sub, @Period, @DocType, @Level, @DocNo, @Fee, @Dept, @Campus, @Date, @Amount)", parDocNo, parDocType, parSub, parLevel, parDept, parCampus, parPeriod, parDate, parFee, parAmount);
                     }
                 }
                 // Validation happens after all discounts are saved.
