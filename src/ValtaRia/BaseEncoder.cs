@@ -136,13 +136,17 @@ namespace ValtaRia
 					b1 = this.byteIndexMap[(int)*tPivoted++];
 					*tTraverse++ = (byte)((b0 << 2) | ((b1 & 0x30) >> 4));
 
-					b0 = this.byteIndexMap[(int)*tPivoted++];
 					if (tPaddingChars != 2)
+					{
+						b0 = this.byteIndexMap[(int)*tPivoted++];
 						*tTraverse++ = (byte)(((b0 & 0x3c) >> 2) | ((b1 & 0x0f) << 4));
+					}
 
-					b1 = this.byteIndexMap[(int)*tPivoted++];
 					if (tPaddingChars == 0)
+					{
+						b1 = this.byteIndexMap[(int)*tPivoted++];
 						*tTraverse++ = (byte)(((b0 & 0x03) << 6) | (b1));
+					}
 				}
 
 				return tResult;
