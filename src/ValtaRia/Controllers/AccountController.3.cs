@@ -168,11 +168,11 @@ public partial class AccountController : ApiController
                 {
                     uint a0 = mdr.GetUInt32(0);
                     uint a1 = mdr.GetUInt32(1);
-                    ushort a2 = mdr.GetUInt16(2);
-                    int a3 = mdr.GetInt32(3);
-                    byte a4 = mdr.GetByte(4);
-                    ushort a5 = mdr.GetUInt16(5);
-                    decimal a6 = mdr.GetDecimal(6);
+                    ushort a2 = mdr.GetUInt16(3);
+                    int a3 = mdr.GetInt32(4);
+                    byte a4 = mdr.GetByte(5);
+                    ushort a5 = mdr.GetUInt16(6);
+                    decimal a6 = mdr.GetDecimal(7);
                     if (!p.ContainsKey(a2))
                         p.Add(a2, TWebApi.TLookup.GetString(c0, Lookup.Table_Period, Lookup.Field_Code, a2));
                     if (!d.ContainsKey(a4))
@@ -279,10 +279,12 @@ public partial class AccountController : ApiController
             Dictionary<byte, string> c3 = new();
             List<string[]> c4 = new();
 
-            string sCond = ValtaRia.TString.AddCond($"{Constants.Field_Coa}={Constants.DefPx}e1", r.Fund != 0);
+            string sCond = ValtaRia.TString.AddCond($"{Constants.Field_Coa}={Constants.DefPx}e1", r.Coa != 0);
+            ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Fund}={Constants.DefPx}e2", r.Fund != 0);
             ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Service}={Constants.DefPx}e3", r.Service != 0);
             ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Dept}={Constants.DefPx}e4", r.Dept != 0);
             ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Date}>={Constants.DefPx}e5", true);
+            ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Date}<={Constants.DefPx}e6", r.End != 0);
             using (ValtaRia.PooledReaderCommand pc = new(connection, out MySqlDataReader mdr, out MySqlCommand c5,
                 $"SELECT {Constants.Field_EnrollDate}, {Constants.Field_ReceiptNo}, {Constants.Field_AccountItem}, {Constants.Field_Particular}," +
                 $" {Constants.Field_Fund}, {Constants.Field_Service}, {Constants.Field_Dept}, {Constants.Field_BudgetAmount}" +
