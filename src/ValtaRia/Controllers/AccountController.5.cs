@@ -34,7 +34,7 @@ namespace ValtaRia.Controllers {
 						uint Sub = Reader.GetUInt32(1);
 						if (Sub != PrevSub) {
 							SubCacheRec SubRec = SubCache.GetOrAdd(Command1, Sub);
-							SubNames.Add(Sub, SubRec.Name);
+							SubNames[Sub] = SubRec.Name;
 							PrevSub = Sub;
 						}
 
@@ -74,7 +74,7 @@ namespace ValtaRia.Controllers {
 				PeriodNames[0] = string.Empty;
 				DeptNames[0] = string.Empty;
 
-				using (PooledReaderCommand Command = new PooledReaderCommand(connection, out MySqlDataReader Reader, out MySqlCommand Command1, "SELECT SubBalance.Sub, SubBalance.Date, SubBalance.Period, SubBalance.Dept, RAND(SubBalance.Sub)*SubBalance.Balance AS Balance FROM SubBalance WHERE " + Request.Cond)) {
+				using (PooledReaderCommand Command = new PooledReaderCommand(connection, out MySqlDataReader Reader, out MySqlCommand Command1, "SELECT SubBalance.Sub, SubBalance.Date, SubBalance.Period, SubBalance.Dept, SubBalance.Balance AS Balance FROM SubBalance WHERE " + Request.Cond)) {
 					while (Reader.Read()) {
 						uint Sub = Reader.GetUInt32(0);
 						int Date = Reader.GetInt32(1);
@@ -104,13 +104,13 @@ namespace ValtaRia.Controllers {
 
 				switch (Request.Type) {
 					case 0:
-						AgingType = "SELECT SubBalance.Sub, RAND(SubBalance.Sub)*SubBalance.Balance FROM SubBalance WHERE " + " SELECT SUM(SubBalance.Balance) FROM SubBalance GROUP BY SubBalance.Sub"; break;
+						AgingType = "SELECT SubBalance.Sub, SubBalance.Balance FROM SubBalance WHERE " + " SELECT SUM(SubBalance.Balance) FROM SubBalance GROUP BY SubBalance.Sub"; break;
 					case 1:
-						AgingType = "SELECT SubBalance.Sub, RAND(SubBalance.Sub)*SubBalance.Balance FROM SubBalance WHERE " + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub"; break;
+						AgingType = "SELECT SubBalance.Sub, SubBalance.Balance FROM SubBalance WHERE " + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub"; break;
 					case 2:
 						AgingType = "SELECT SubNo.Sub, 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub"; break;
 					case 3:
-						AgingType = "SELECT SubNo.Sub, RAND(SubBalance.Sub)*SubBalance.Balance, SubBalance.Balance FROM SubBalance WHERE " + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub"; break;
+						AgingType = "SELECT SubNo.Sub, SubBalance.Balance, SubBalance.Balance FROM SubBalance WHERE " + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub"; break;
 					default:
 						AgingType = string.Empty;
 						break;
@@ -118,7 +118,7 @@ namespace ValtaRia.Controllers {
 
 				CacheUIntKey<SubCacheRec> SubCache = Lookup.SubCache;
 
-				using (PooledReaderCommand Command = new PooledReaderCommand(connection, out MySqlDataReader Reader, out MySqlCommand Command1, "SELECT SubNo.Sub, RAND(SubNo.Sub)*SubNo.Balance FROM SubNo WHERE " + (Request.Cond.Length == 0 ? string.Empty : " (" + Request.Cond) + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub" + AgingType)) {
+				using (PooledReaderCommand Command = new PooledReaderCommand(connection, out MySqlDataReader Reader, out MySqlCommand Command1, "SELECT SubNo.Sub, SubNo.Balance FROM SubNo WHERE " + (Request.Cond.Length == 0 ? string.Empty : " (" + Request.Cond) + " SELECT 0 AS SubBalance.Balance FROM SubBalance GROUP BY SubBalance.Sub" + AgingType)) {
 					while (Reader.Read()) {
 						uint Sub = Reader.GetUInt32(0);
 						decimal Amount = Reader.GetDecimal(1);
