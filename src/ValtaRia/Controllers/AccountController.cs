@@ -418,6 +418,9 @@ namespace ValtaRia.Controllers
                         $"({Ass.AssFee} = {AssFees[i]}) and ({Ass.OptFee} = {OptFees[i]}) and " +
                         $"({Ass.Code} = {Codes[i]}) and ({Ass.Adjust} > 0) and ({Ass.AdjNo} = {Count[i]}) order by {Ass.Sub}, {Ass.Period}");
 
+                    if (rec.Count == 0)
+                        continue;
+
                     for (uint j = 1; j < Count[i]; j++)
                     {
                         if ((counter >= rec.Count) || (rec[counter].AdjNo != j))
@@ -543,7 +546,7 @@ namespace ValtaRia.Controllers
 
                 if (req.Dept > 0)
                 {
-                    table += $" left join \"{TableName.SubBill}\" sb on sb.\"{SubBill.Sub}\" = a.\"{Rcp.Sub}\" and a.\"{Rcp.Period}\" = {Lookup.GetUShortX(Lookup.Table_SubBillControl, Lookup.Field_RegularPeriod)}";
+                    table += $" join \"{TableName.Sub}\" sd on sd.\"{Sub.No}\" = a.\"{Rcp.Sub}\" and sd.\"{Sub.Department}\" = @Dept";
                     list["@Dept"] = req.Dept.ToString();
                 }
 
@@ -680,19 +683,12 @@ namespace ValtaRia.Controllers
                         Type = req.Type
                     });
 
-                    // Check if period start and end are coinciding to optimize query.
-                    var op1 = (req.StartDate == Lookup.StartOfTime
-                        || req.StartDate.ToString("MM/dd/yyyy") == Lookup.GetString(Lookup.Table_Period, req.Year, Lookup.Field_StartDate))
-                        && (req.EndDate == Lookup.EndOfTime
-                        || req.EndDate.ToString("MM/dd/yyyy") == Lookup.GetString(Lookup.Table_Period, req.Year, Lookup.Field_EndDate))
-                        ? "=" : "between";
-
                     // Retrieve date related data.
                     string DateCond = $"(\"{StudentDiscLog.Sub}\" = @0) and " +
                         $"(\"{StudentDiscLog.Period}\" = @1) and " +
                         $"(\"{StudentDiscLog.DiscId}\" = @2) and " +
-                        $"((\"{StudentDiscLog.ActedDate}\" {op1} @3 and \"{StudentDiscLog.ActedDate}\" {op1} @4) or " +
-                        $"(\"{StudentDiscLog.ActDate}\" {op1} @3 and \"{StudentDiscLog.ActDate}\" {op1} @4))";
+                        $"((\"{StudentDiscLog.ActedDate}\" between @3 and @4) or " +
+                        $"(\"{StudentDiscLog.ActDate}\" between @3 and @4))";
 
                     TRecordList<StudentDiscLog.Data> rec2 = new TRecordList<StudentDiscLog.Data>
                     {
@@ -863,7 +859,7 @@ namespace ValtaRia.Controllers
                     table += $" join \"{TableName.SubBill}\" sb on sb.\"{SubBill.Sub}\" = a.\"{Rcp.Sub}\" and sb.\"{SubBill.Period}\" = @Period";
                 }
 
-                if (list.AllKeys.Contains("@Dept"))
+                else if (list.AllKeys.Contains("@Dept"))
                 {
                     table += $" left join \"{TableName.SubBill}\" sb on sb.\"{SubBill.Sub}\" = a.\"{Rcp.Sub}\" and a.\"{Rcp.Period}\" = {Lookup.GetUShortX(Lookup.Table_SubBillControl, Lookup.Field_RegularPeriod)}";
                 }
@@ -1305,10 +1301,7 @@ namespace ValtaRia.Controllers
                         list.Set(items[0], items[1]);
                     }
 
-                    if (list.AllKeys.Contains("@TagPeriod") || list.AllKeys.Contains("@TagDisc"))
-                    {
-                        QStudent += $"join \"{TableName.StdTag}\" on \"{TableName.StdTag}\".\"{StdTag.Sub}\" = \"{TableName.Sub}\".\"{Sub.No}\" ";
-                    }
+                    QStudent += $"join \"{TableName.StdTag}\" on \"{TableName.StdTag}\".\"{StdTag.Sub}\" = \"{TableName.Sub}\".\"{Sub.No}\" ";
 
                     if (list.AllKeys.Contains("@BillPeriod"))
                     {
@@ -1516,6 +1509,7 @@ namespace ValtaRia.Controllers
                             Balance = (balance = result.Reader.GetStringOrEmpty("Balance"))
                         };
                         rec.AddRow();
+                        rownum++;
 
                         foreach (var f in fields)
                         {
