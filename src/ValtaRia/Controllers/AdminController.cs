@@ -718,7 +718,7 @@ namespace ValtaRia.Controllers
 
 				using(PooledReaderCommand cmd= new PooledReaderCommand(db, out MySqlDataReader rd, out MySqlCommand xcmd,
 						"SELECT c.`id`, c.`Subject`, c.`code`, c.`Instructor`, c.`Room`, c.`No`, "+
-							"c.`MergeParentId`, mc.`Code`, ms.`Code`, mc.`subject`, c.`scheddept` "+
+							"c.`MergeParentId`, mc.`Code`, ms.`Code`, mc.`subject`, c.`scheddept`, c.`Dept`, mc.`Section` "+
 						"FROM `subj_class` AS c LEFT JOIN `subj_class` AS mc ON mc.`id`=c.`MergeParentId` LEFT JOIN `app_section` AS ms on ms.id=mc.`Section` "+
 						"WHERE c.`Period`=@Period AND c.`Section`=@Section;", parper, parsect))
 				{
@@ -749,9 +749,9 @@ namespace ValtaRia.Controllers
 
 						if(merge!=0)
 						{
-							rootsubj= TConvert.ToUShort(rd[7]);
-							rootcode= rd[8].ToString();
-							rootsect= TConvert.ToUShort(rd[9]);
+							rootsubj= TConvert.ToUShort(rd[9]);
+							rootcode= rd[7].ToString();
+							rootsect= TConvert.ToUShort(rd[12]);
 							rootsectcode= TLookup.GetString(xcmd, Lookup.Table_Section, Lookup.Field_Code, rootsect);
 							rootsubjcode= rootsubj==0 ? string.Empty : cache.GetOrAdd(xcmd, rootsubj).Code;
 						}
@@ -1082,7 +1082,7 @@ namespace ValtaRia.Controllers
 				MySqlParameter parstart= TConnection.Parameter("@Start", MySqlDbType.UByte, 0);
 
 				using(PooledReaderCommand cmd= new PooledReaderCommand(db, out MySqlDataReader rd, out MySqlCommand xcmd,
-					"SELECT `Instructor`, `SchedDept`, `Dept` FROM `subj_class` WHERE `id`=@Class AND `No`=@No LIMIT 1;", parclass, parno))
+					"SELECT `SchedDept`, `Day`, `Start` FROM `subj_sched` WHERE `subj_class`=@Class AND `No`=@No;", parclass, parno))
 				{
 					bool iscfl= !TLookup.GetBoolean(xcmd, Lookup.Table_Inst, Lookup.Field_IgnoreConflict, req.Inst);
 
@@ -1196,8 +1196,8 @@ namespace ValtaRia.Controllers
 				{
 					TConnection.NewNonQuery(cmd, "DELETE FROM `subj_sched` WHERE `subj_class` = @Id AND `No` = @No;", pars);
 					TConnection.NewNonQuery(cmd, "UPDATE `EnrolledSubject` SET `No` = '0' WHERE `subj_class` = @Id AND `No` = @No;", pars);
-					TConnection.NewNonQuery(cmd, "UPDATE `subj_class` SET `No` = `No` + 1 WHERE `id` = @Id AND `No`>@No;", pars);
 					TConnection.NewNonQuery(cmd, "DELETE FROM `subj_class` WHERE `id` = @Id AND `No` = @No;", pars);
+					TConnection.NewNonQuery(cmd, "UPDATE `subj_class` SET `No` = `No` - 1 WHERE `id` = @Id AND `No`>@No;", pars);
 
 					Lookup.ClassCache.Delete(req.Class, true);
 					Lookup.ClassCountCache.Delete(req.Class, true);
