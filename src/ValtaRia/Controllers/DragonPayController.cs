@@ -14,6 +14,7 @@ namespace ValtaRia.Controllers {
   public class DragonPayController : ApiController {
 
     private static readonly TConnection Conn = new TConnection();
+    private static readonly object PostBackLock = new object();
 
     public struct DpPayOptionRec {
       public string Code;
@@ -74,17 +75,19 @@ namespace ValtaRia.Controllers {
             Conn.ExecNonQuery(updateSql, pymntParam, subParam, refNoParam, statusParam);
             break;
           case 'S':
-            object processed = Conn.ExecScalar(ResourceStrings.LookupString(55939), pymntParam, subParam);
-            if(processed == null) {
-              TFile.WriteLog(ResourceStrings.LookupString(56015));
-              return new BadResult(ResourceStrings.LookupString(55860));
+            lock(PostBackLock) {
+              object processed = Conn.ExecScalar(ResourceStrings.LookupString(55939), pymntParam, subParam);
+              if(processed == null) {
+                TFile.WriteLog(ResourceStrings.LookupString(56015));
+                return new BadResult(ResourceStrings.LookupString(55860));
+              }
+              if(Convert.ToByte(processed) == 1) {
+                TFile.WriteLog(ResourceStrings.LookupString(55841));
+                return new BadResult(ResourceStrings.LookupString(55819));
+              }
+              statusParam.Value = (byte)1;
+              Conn.ExecNonQuery(updateSql, out long insertId, out int rowsAffected, pymntParam, subParam, refNoParam, statusParam);
             }
-            if(Convert.ToByte(processed) == 1) {
-              TFile.WriteLog(ResourceStrings.LookupString(55841));
-              return new BadResult(ResourceStrings.LookupString(55819));
-            }
-            statusParam.Value = (byte)1;
-            Conn.ExecNonQuery(updateSql, out long insertId, out int rowsAffected, pymntParam, subParam, refNoParam, statusParam);
             var distList = new List<DistAmountRec>();
             int periodStart = TLookup.GetIntX(Lookup.Table_Period, Lookup.Field_NStart, period);
             decimal prevBal = Account.StudPrevBal(Conn, sub, periodStart, false);
@@ -96,7 +99,7 @@ namespace ValtaRia.Controllers {
                 decimal balance = reader.GetDecimal(4);
                 uint rowSub = reader.GetUInt32(5);
                 ushort coa = reader.GetUInt16(6);
-                int index = distList.FindIndex(rec => rec.Fee == fee && rec.Dept == dept);
+                int index = distList.FindIndex(rec => rec.Fee == fee && rec.Dept == rowDept);
                 if(index == -1) {
                   distList.Add(new DistAmountRec() { Fee = fee, Dept = rowDept, Campus = rowCampus, Sub = rowSub, Coa = coa, Balance = balance, DistAmt = decimal.Zero });
                 } else {
@@ -287,6 +290,7 @@ namespace ValtaRia.Controllers {
       }
     }
 
+    [TWebApi.BasicAuthenticationFilter]
     [Route("dpretproc")]
     [HttpPost]
     public async Task<IHttpActionResult> DpRetrieveProc() {
