@@ -59,13 +59,13 @@ namespace ValtaRia.Controllers
 				using (var r = new PooledReader(Connection, out var dr,
 							"select 1 from tblClass where Period = @iPeriodTo", parPeriodTo)) {
 					if (dr.Read())
-						return new InfoResult("Existing classes found for the target period " + dr.GetString(0));
+						return new InfoResult("Existing classes found for the target period " + Convert.ToString(dr.GetValue(0)));
 				}
 				// delete existing classes
-				Connection.ExecNonQuery("delete from tblClassSched where Class in (select Class from tblClass where Period=@iPeriodFrom)", parPeriodFrom, parPeriodTo);
-				Connection.ExecNonQuery("delete from tblClassOffering where Class in (select Class from tblClass where Period=@iPeriodFrom)", parPeriodFrom, parPeriodTo);
-				Connection.ExecNonQuery("delete from tblClass where Period=@iPeriodFrom", parPeriodTo);
-				Connection.ExecNonQuery("delete from tblClassSchedLock where Period=@iPeriodFrom", parPeriodFrom, parPeriodTo);
+				Connection.ExecNonQuery("delete from tblClassSched where Class in (select Class from tblClass where Period=@iPeriodTo)", parPeriodFrom, parPeriodTo);
+				Connection.ExecNonQuery("delete from tblClassOffering where Class in (select Class from tblClass where Period=@iPeriodTo)", parPeriodFrom, parPeriodTo);
+				Connection.ExecNonQuery("delete from tblClass where Period=@iPeriodTo", parPeriodTo);
+				Connection.ExecNonQuery("delete from tblClassSchedLock where Period=@iPeriodTo", parPeriodFrom, parPeriodTo);
 				Connection.ExecNonQuery("insert into tblClassSchedLock(Period,Createdby,Created) values(@iPeriodTo,'sys',now())", parPeriodTo);
 				var pairs = new List<Tuple<uint,uint>>();
 				using (var r = new PooledReader(Connection, out var dr,
@@ -77,15 +77,15 @@ namespace ValtaRia.Controllers
 						pairs.Add(new Tuple<uint, uint>(dr.GetUInt32(0), dr.GetUInt32(1)));
 				}
 				var parClassM = TConnection.Parameter("iClass", MySqlDbType.UInt32, 0);
-				var parClassS = TConnection.Parameter("iClass", MySqlDbType.UInt32, 0);
+				var parClassS = TConnection.Parameter("iClassSub", MySqlDbType.UInt32, 0);
 				var parClassFrom = TConnection.Parameter("iClassFrom", MySqlDbType.UInt32, 0);
 				using (var c = new PooledCommand(Connection, out var cmd)) {
 					foreach (var t in pairs) {
 						parClassM.Value = t.Item1;
 						parClassFrom.Value = t.Item2;
-						var scalar = cmd.NewScalar("select Class from tblClass where Period=@iPeriodFrom and ClassFrom=@iClassFrom", parPeriodTo, parClassFrom);
+						var scalar = cmd.NewScalar("select Class from tblClass where Period=@iPeriodTo and ClassFrom=@iClassFrom", parPeriodTo, parClassFrom);
 						parClassS.Value = scalar == null ? 0u : Convert.ToUInt32(scalar);
-						cmd.NewNonQuery("insert into tblClassOffering(Class,ClassSub) values(@iClass,@iClass)", parClassS, parClassM);
+						cmd.NewNonQuery("insert into tblClassOffering(Class,ClassSub) values(@iClass,@iClassSub)", parClassS, parClassM);
 						Lookup.ClassCache.Delete(t.Item1, true);
 						Lookup.ClassCountCache.Delete(t.Item1, true);
 					}
@@ -127,7 +127,7 @@ namespace ValtaRia.Controllers
 				}
 				var added = Connection.ExecFunc((MySqlCommand cmd) => {
 					TConnection.NewNonQuery(cmd, "insert into tblEnrollClass(EnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3) SELECT @iEnrollNo,Class,Subject,Day1,Time1,Day2,Time2,Day3,Time3,Room1,Room2,Room3,Instructor1,Instructor2,Instructor3 FROM tblClass WHERE Class=@iClass", out long lastInsertedId, out int recordsAffected, parEnrollNo, parClassId);
-					cmd.NewNonQuery("update tblClassStudList set Added=now() where Class=@iClass and EnrollNo=@iEnrollNo", parEnrollNo);
+					cmd.NewNonQuery("update tblClassStudList set Added=now() where Class=@iClass and EnrollNo=@iEnrollNo", parEnrollNo, parClassId);
 					if (TLookup.GetBoolean(cmd, Lookup.Table_Setup, Lookup.Field_AutoRegular, 1)) {
 						var lstSubjectsEnrolled = Enroll.EnrolledSubjects(Connection, rq.Sub, rq.Period);
 						Enroll.SetEnrolledRegular(cmd, lstSubjectsEnrolled, enrollNo, rq.Period, rq.Curr, rq.Year);
@@ -251,7 +251,7 @@ namespace ValtaRia.Controllers
 					// update dept
 					if (dept != 0) {
 						cmdShare.NewNonQuery("update tblEnrollNo set Dept=@iDept where Period=@iPeriod and EnrollNo=@iEnrollNo",
-								TConnection.Parameter("iPeriod", MySqlDbType.UByte, campus),
+								TConnection.Parameter("iPeriod", MySqlDbType.UInt16, period),
 								TConnection.Parameter("iDept", MySqlDbType.UInt16, dept),
 								parEnrollNo);
 						Lookup.EnrollNoCache.Delete(enrollNo, true);
