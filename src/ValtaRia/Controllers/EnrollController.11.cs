@@ -60,7 +60,7 @@ namespace ValtaRia.Controllers {
 				// minimum and the request's EnrollMinBal is 0. For example, a balance of 1500
 				// against a minimum of 1000 qualifies.
 				if (prevBal > enrBal && data.EnrollMinBal == 0) {
-					MySqlParameter paramCleared = TConnection.Parameter(ResourceStrings.LookupString(103579),MySqlDbType.UByte,(byte)1);
+					MySqlParameter paramCleared = TConnection.Parameter(ResourceStrings.LookupString(103579),MySqlDbType.UByte,(byte)0);
 					object objNoEnrolling = Connection.ExecScalar(ResourceStrings.LookupString(103572),paramSub,paramPeriod,paramCleared);
 					// A non-null scalar is the row id that the update below marks with the cleared
 					// parameter. In that case the response reports Promisory = 1.
