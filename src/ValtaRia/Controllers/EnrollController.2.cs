@@ -21,7 +21,7 @@ namespace ValtaRia.Controllers
                 string cond = string.Empty;
                 List<MySqlParameter> pars = [];
                 TString.AddAnd(ref cond, @" WHERE (t0.Period=@Per)", true, pars, MySqlDbType.UInt16, N.Period);
-                TString.AddAnd(ref cond, @" AND (t0.Subject=@Sub)", N.Sub != 0, pars, MySqlDbType.UInt32, N.Sub);
+                TString.AddAnd(ref cond, @" AND (t0.Sub=@Sub)", N.Sub != 0, pars, MySqlDbType.UInt32, N.Sub);
                 TString.AddAnd(ref cond, @" AND (t0.SubjCode=@SubCode)", N.Subject != 0, pars, MySqlDbType.UInt32, N.Subject);
                 TString.AddAnd(ref cond, @" AND (t0.Year=@Year)", N.Year != 0, pars, MySqlDbType.UByte, N.Year);
                 TString.AddAnd(ref cond, @" AND (SUBSTRING(t0.SubjCode,1,1)=@Level)", N.Level != 0, pars, MySqlDbType.UByte, N.Level);
@@ -132,8 +132,8 @@ namespace ValtaRia.Controllers
                         uint k0 = dr.GetUInt32(1);
                         ushort k1 = dr.GetUInt16(2);
                         ushort k2 = dr.GetUInt16(3);
-                        ushort k3 = dr.GetUInt16(4);
-                        ushort k4 = dr.GetUInt16(5);
+                        ushort k3 = dr.GetUInt16(6);
+                        ushort k4 = dr.GetUInt16(7);
                         dr.GetByte(6);
                         string k6 = TLookup.GetString(cmd, Lookup.Table_Sched, Lookup.Field_Name, k3);
                         string k7 = TLookup.GetString(cmd, Lookup.Table_Room, Lookup.Field_Code, k4);
