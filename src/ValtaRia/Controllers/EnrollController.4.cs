@@ -157,7 +157,7 @@ namespace ValtaRia.Controllers {
                         if(NumS.Length != 0) {
                             char C = NumS[0];
                             if(C != ' ') {
-                                NumS = NumS.Length == 0 ? "1" : (int.Parse(NumS.Substring(1)) + 1).ToString();
+                                NumS = NumS.Length == 1 ? "1" : (int.Parse(NumS.Substring(1)) + 1).ToString();
                                 PCode.Value = C.ToString() + NumS.PadLeft(4, '0');
                                 PSubject.Value = R.Subject;
                                 PUnits.Value = R.Units;
