@@ -228,7 +228,7 @@ namespace ValtaRia.Controllers
 				{
 					MySqlCommand cmd;
 					pooledCommand = new PooledCommand(Connection, out cmd);
-					cmd.CommandText = "SELECT slotNo, nstp, name, code FROM nstpmatrix WHERE id = @Id";
+					cmd.CommandText = "SELECT CONCAT(nstp, ':', code, ':', name) FROM nstpmatrix WHERE id = @Id";
 					cmd.Parameters.Add(dbParamId);
 					MySqlDataReader reader;
 					var pooledReader = new PooledReader(Connection, out reader,
