@@ -26,8 +26,8 @@ namespace ValtaRia.Controllers
 				MySqlParameter year = TConnection.Parameter(Field_Year, MySqlDbType.UByte, req.Year);
 
 				string condWhere = String.Empty;
-				TString.AddAnd(ref condWhere, "level=@com_level", req.Level != 0, true);
-				TString.AddAnd(ref condWhere, "dept=@com_dept", req.Dept != 0, true);
+				TString.AddAnd(ref condWhere, "level=@_level", req.Level != 0, true);
+				TString.AddAnd(ref condWhere, "dept=@_dept", req.Dept != 0, true);
 				TString.AddAnd(ref condWhere, "course=@_course", req.Course != 0, true);
 				TString.AddAnd(ref condWhere, "year=@_year", req.Year != 0, true);
 
@@ -47,7 +47,7 @@ namespace ValtaRia.Controllers
 				period.Value = req.PrevPeriod;
 
 				using (new PooledReaderCommand(Connection, out MySqlDataReader r, out MySqlCommand cmd, "select " + Field_Id + "," + Field_Course + "," + Field_Year + "," + Field_Section
-						+ " from stud_history where " + Field_Period + "=@_period and " + condWhere,
+						+ " from stud_history where " + Field_Period + "=@_period" + condWhere,
 						period, level, dept, course, year))
 				{
 					while (r.Read())
@@ -179,8 +179,8 @@ namespace ValtaRia.Controllers
 						ushort course = rdr.GetUInt16(1);
 						byte year = rdr.GetByte(2);
 
-						ushort subj = rdr.GetUInt16(3);
-						ushort units = rdr.GetUInt16(4);
+						ushort subj = rdr.GetUInt16(4);
+						ushort units = rdr.GetUInt16(5);
 
 						if (doDiscounts)
 							if (!discounts.Contains(studId))
@@ -238,12 +238,12 @@ namespace ValtaRia.Controllers
 					cond = "elc_grades." + Field_Period + "=@_period and elc_enrolled." + Field_Period + "=@_period";
 					MySqlParameter p1 = TConnection.Parameter(Field_Period, MySqlDbType.UInt16, period),
 							p2 = TConnection.Parameter(Field_Level, MySqlDbType.UByte, req.Level),
-							p3 = TConnection.Parameter(Field_Course, MySqlDbType.UByte, req.Course);
+							p3 = TConnection.Parameter(Field_Course, MySqlDbType.UInt16, req.Course);
 					TString.AddAnd(ref cond, Field_Level + "=@_level", req.Level != 0, false);
 					TString.AddAnd(ref cond, Field_Course + "=@_course", req.Course != 0, false);
 					using (new PooledReaderCommand(Connection, out MySqlDataReader rdr, out MySqlCommand cmd, "select elc_grades.stud_id,subj_id," + Field_GradeP + "," + Field_Grade + "," + Field_Remarks + "," + Field_PreGrade + "," + Field_PreRem + " from " +
 							"(elc_grades inner join elc_enrolled on elc_enrolled.stud_id=elc_grades.stud_id) " +
-							"inner join (stud_curriculum inner join stud_curriculum_terms on stud_curriculum_terms.scurr_key=stud_curriculum.scurr_key where " +
+							"inner join (stud_curriculum inner join stud_curriculum_terms on stud_curriculum_terms.scurr_key=stud_curriculum.scurr_key and " +
 							Field_Term + ">0) on stud_curriculum.stud_id=elc_grades.stud_id and subj_id=" +
 							Field_Subject + " where " + cond, p1, p2, p3))
 					{
