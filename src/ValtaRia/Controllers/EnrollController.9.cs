@@ -104,7 +104,7 @@ USING(Period,ClassId)) USING(DetId) LEFT JOIN
                     while (r.Read())
                     {
                         uint no = r.GetUInt32(0), det_id = r.GetUInt32(1), cid = r.GetUInt32(2);
-                        ushort grno = r.GetUInt16(3), instid = r.GetUInt16(4);
+                        ushort grno = r.GetUInt16(3), instid = r.IsDBNull(4) ? (ushort)0 : r.GetUInt16(4);
                         bool grade = r.GetInt32(5) != 0; // grade status greater than zero
 
                         ulong ident = (ulong)no * 100000 + grno;
@@ -149,8 +149,8 @@ WHERE e.Period=@Period AND l.Level=@Level ORDER BY p.CtrlNo,p.SubLevel,p.GroupNo
                     while(r.Read())
                     {
                         uint no = r.GetUInt32(0);
-                        ushort grno = r.GetUInt16(1), subno = r.GetUInt16(2), subcode = r.GetUInt16(3);
-                        uint cid = r.GetUInt32(4);
+                        ushort grno = r.GetUInt16(1), subno = r.GetUInt16(2), subcode = r.GetUInt16(4);
+                        uint cid = r.GetUInt32(3);
 
                         ulong ident = (ulong)no * 100000 + grno;
 
@@ -182,7 +182,7 @@ WHERE e.Period=@Period AND l.Level=@Level ORDER BY p.CtrlNo,p.SubLevel,p.GroupNo
                         }
                         else if(r[5] != DBNull.Value)
                         {
-                            ushort sub_level = r.GetUInt16(5), convno = r.GetUInt16(6);
+                            ushort sub_level = r.GetUInt16(4), convno = r.GetUInt16(6);
                             P_ctrl_no.Value = Program.GradeCtrlNo(cmd, no, period, subno, subcode, 0, false);
                             P_sub_level.Value = grno;
                             P_class_id.Value = cid;
@@ -191,7 +191,7 @@ WHERE e.Period=@Period AND l.Level=@Level ORDER BY p.CtrlNo,p.SubLevel,p.GroupNo
 
                             ++updated;
 
-                            TConnection.NewNonQuery(cmd, "INSERT sias_stud_grade_ctrl_plan SET CtrlNo=@CtrlNo,SubLevel=@SubLevel,ClassId=@ClassId,SubType=@SubType,FormCode=@FormCode", P_ctrl_no, P_sub_level, P_class_id, P_instructor, P_instid, P_gr_sys);
+                            TConnection.NewNonQuery(cmd, "INSERT sias_stud_grade_ctrl_plan SET CtrlNo=@CtrlNo,SubLevel=@SubLevel,ClassId=@ClassId,SubType=@Instructor,FormCode=@InstId", P_ctrl_no, P_sub_level, P_class_id, P_instructor, P_instid, P_gr_sys);
                         }
                     }
 
@@ -270,8 +270,8 @@ WHERE e.Period=@Period AND l.Level=@Level ORDER BY p.CtrlNo,p.SubLevel,p.GroupNo
                         if(dat.Regular == 1)
                         {
                             using (MySqlDataReader r = TConnection.NewReader(cmd, @"SELECT DISTINCT(s.Curr) FROM sias_sub_plan AS p
-JOIN sias_sub_load AS s USING(LoadId) WHERE p.Period=@Period AND p.SubYear=@Year AND (s.Term=3 OR s.Term=@Term)",
-                                P_curr, P_year, P_enroll_term))
+JOIN sias_sub_load AS s USING(LoadId) WHERE p.Period=@Period AND p.SubYear=@Year AND (s.Term=3 OR s.Term=@EnrollTerm)",
+                                P_period, P_year, P_enroll_term))
                             {
                                 while (r.Read())
                                     levels.Add(r.GetUInt16(0));
@@ -307,7 +307,7 @@ JOIN sias_sub_load AS s USING(LoadId) WHERE p.Period=@Period AND p.SubYear=@Year
                         TConnection.NewNonQuery(cmd, @"INSERT INTO sias_stud_enroll
 (NetId,Period,EnrollTerm,EnrollSex,CtrlNo,Campus,Dept,Level,Curr,Section,SectionNo,Year,TfLevel,New,Freshman,Transferee,Regular,Returning,Shifter,CrossEnr,Foreigner,Transnat,AssDown,Graduating,SpecAss,Extension,AddDrop,LateEnroll,EnrollDate) 
 VALUES (@NetId,@Period,@EnrollTerm,@EnrollSex,@CtrlNo,@Campus,@Dept,@Level,@Curr,@Section,@SectionNo,@Year,@TfLevel,@New,@Freshman,@Transferee,@Regular,@Returning,@Shifter,@CrossEnr,@Foreigner,@Transnat,@AssDown,@Graduating,@SpecAss,@Extension,@AddDrop,@LateEnroll,@EnrollDate)",
-                            out long id, out _, P_net_id, P_period, P_enroll_date);
+                            out long id, out _, P_net_id, P_period, P_enroll_term, P_enroll_sex, P_ctrl_no, P_campus, P_dept, P_level, P_curr, P_section, P_section_no, P_year, P_tf_level, P_new, P_freshman, P_transferee, P_regular, P_returning, P_shifter, P_cross_enr, P_foreigner, P_transnat, P_ass_down, P_graduating, P_spec_ass, P_extension, P_add_drop, P_late_enr, P_enroll_date);
 
                         enroll_no = (uint)id;
 
@@ -327,16 +327,16 @@ VALUES (@NetId,@Period,@EnrollTerm,@EnrollSex,@CtrlNo,@Campus,@Dept,@Level,@Curr
                     }
 
                     // delete enrollment history regardless
-                    TConnection.NewNonQuery(cmd, "DELETE FROM sias_stud_enroll_history WHERE EnrollNo=@EnrollNo", P_net_id);
+                    TConnection.NewNonQuery(cmd, "DELETE FROM sias_stud_enroll_history WHERE EnrollNo=@EnrollNo", P_enroll_no);
 
                     // update student master file
                     TConnection.NewNonQuery(cmd, @"UPDATE sias_std_master SET EnrollTerm=@EnrollTerm,CtrlNo=@CtrlNo,Curr=@Curr,Level=@Level,Year=@Year,TfLevel=@TfLevel,LastEnroll=@Period,New=@New,Freshman=@Freshman,Transferee=@Transferee WHERE NetId=@NetId",
-                        P_enroll_sex, P_ctrl_no, P_dept, P_level, P_curr, P_transferee, P_freshman, P_new, P_regular, P_net_id);
+                        P_enroll_term, P_ctrl_no, P_curr, P_level, P_year, P_tf_level, P_period, P_new, P_freshman, P_transferee, P_net_id);
 
                     Lookup.SubCache.Delete(dat.Sub);
 
                     // update/refresh enrolled data
-                    string refres_part = dat.ChangedYear == 0 ? string.Empty : ",Section=@Section,SectionNo=@Section_No";
+                    string refres_part = dat.ChangedYear == 0 ? string.Empty : ",Section=@Section,SectionNo=@SectionNo";
 
                     TConnection.NewNonQuery(cmd, @"UPDATE sias_stud_enroll SET CtrlNo=@CtrlNo,Campus=@Campus,Dept=@Dept,Level=@Level
 ,Curr=@Curr,Year=@Year,TfLevel=@TfLevel" + refres_part + @",New=@New,Freshman=@Freshman,Transferee=@Transferee,Regular=@Regular,Returning=@Returning,Shifter=@Shifter,CrossEnr=@CrossEnr,Foreigner=@Foreigner,Transnat=@Transnat,AssDown=@AssDown,Graduating=@Graduating,SpecAss=@SpecAss,Extension=@Extension,AddDrop=@AddDrop,LateEnroll=@LateEnroll WHERE EnrollNo=@EnrollNo"
