@@ -328,7 +328,7 @@ namespace ValtaRia.Controllers
 									else if (TString.Right(sched, el.Length) != el)
 									{
 										++prevmon;
-										sched += ", " + el;
+										sched += el;
 									}
 								}
 								else
@@ -351,7 +351,7 @@ namespace ValtaRia.Controllers
 											else if (TString.Right(sched, el.Length) != el)
 											{
 												++prevmon;
-												sched += ", " + el;
+												sched += el;
 											}
 											// prevmon counts every entry appended across all
 											// schedules. After the fifteenth entry the range loop
