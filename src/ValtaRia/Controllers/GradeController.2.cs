@@ -291,7 +291,7 @@ namespace ValtaRia.Controllers
                 MySqlParameter param3 = TConnection.Parameter("@id03", MySqlDbType.UInt32, Json.Sub);
                 MySqlParameter param4 = TConnection.Parameter("@id04", MySqlDbType.UInt16, Json.Credited);
                 MySqlParameter param5 = TConnection.Parameter("@id05", MySqlDbType.UInt16, Json.User);
-                Connection.ExecNonQuery("insert into enrollsub (id,no,subj,auto,user,stat) values ({@id03},{@id01},{@id02},{@id04},{@id05},value(stat));", param3, param1, param2, param4, param5);
+                Connection.ExecNonQuery("insert into enrollsub (id,no,subj,auto,user,stat) values ({@id03},{@id01},{@id02},{@id04},{@id05},default(stat));", param3, param1, param2, param4, param5);
 
                 return TWebUtil.OkNull();
             } catch (Exception ex) {
