@@ -77,8 +77,6 @@ namespace ValtaRia.Controllers
                             continue;
                         }
 
-                        last = id;
-
                         ushort
                             subject = rdr.GetUInt16(1),
                             sec = rdr.GetUInt16(2);
@@ -95,6 +93,8 @@ namespace ValtaRia.Controllers
 
                         if (f9t == Form9Type.MergedSubjects && parent == 0 || f9t == Form9Type.AveragedSubjects && parent == 1)
                             continue;
+
+                        last = id;
 
                         string sect = TLookup.GetString(cmd, Lookup.Table_Section, Lookup.Field_Code, sec);
 
@@ -256,7 +256,7 @@ namespace ValtaRia.Controllers
 
                             cmd.CommandText = $"UPDATE `{Table_ClassGrade}` SET `{Field_ClassGrade_Class}` = @New WHERE `Class` = @Old AND `{Field_ClassGrade_Sub}` IN ({sb.ToString()});";
                             cmd.Parameters.Clear();
-                            cmd.Parameters.AddRange(new[] { mergeIn, TConnection.Parameter("@New", MySqlDbType.UInt32, classId) });
+                            cmd.Parameters.AddRange(new[] { TConnection.Parameter("@Old", MySqlDbType.UInt32, classId), TConnection.Parameter("@New", MySqlDbType.UInt32, req.classId) });
 
                             cmd.ExecuteNonQuery();
 
