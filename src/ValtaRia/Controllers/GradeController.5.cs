@@ -100,14 +100,14 @@ namespace ValtaRia.Controllers {
                 // and kept in CachedText.
                 if (CachedText == null) {
                     StringBuilder cols = new StringBuilder(25 * 31);
-                    for (int i = 1; i < 32; i++) cols.Append("SUM(`Day" + i + "`),CAST(`Day" + i + "` AS SIGNED)");
+                    for (int i = 1; i < 32; i++) cols.Append((i > 1 ? "," : "") + "CAST(SUM(`Day" + i + "`) AS SIGNED)");
                     CachedText = cols.ToString();
                 }
 
                 Dictionary<int, DaysTotalAbsentRec> res = new Dictionary<int, DaysTotalAbsentRec>();
 
                 string clsIdsStrMin = "`ClsId`" + yrLvl;
-                using (new PooledReader(Connection, out MySqlDataReader r, $"SELECT `UId`, {CachedText}, `Day31` FROM `absents` WHERE `Sub`=@sub AND {clsIdsStrMin} GROUP BY `UId`;", sub)) {
+                using (new PooledReader(Connection, out MySqlDataReader r, $"SELECT `UId`, {CachedText}, `Day31` FROM `absents` WHERE `Sub`=@sub AND `Del`=0 AND {clsIdsStrMin} GROUP BY `UId`;", sub)) {
                     while (r.Read()) {
                         int id = r.GetInt32(0);
                         byte[] ds = new byte[31];
@@ -290,9 +290,9 @@ namespace ValtaRia.Controllers {
                     }
                 } else if (fields.Length > 0) {
                     fields.Append(",missingClassVal=" + PresentCount.ToString());
-                    // From here on, @current holds the report id instead of the class id.
-                    ClassIdParam.Value = ReportId;
-                    Connection.ExecNonQuery(string.Format("UPDATE `atts` SET {0} WHERE `id`=@current", fields.Remove(0, 1).ToString()), ClassIdParam);
+                    // A separate @current parameter carries the report id for this update only.
+                    MySqlParameter reportIdParam = TConnection.Parameter("@current", MySqlDbType.UInt32, ReportId);
+                    Connection.ExecNonQuery(string.Format("UPDATE `atts` SET {0} WHERE `id`=@current", fields.Remove(0, 1).ToString()), reportIdParam);
                 }
             }
         }
@@ -339,9 +339,9 @@ namespace ValtaRia.Controllers {
                 TUtil.LockInt.UpgradeableReadLock(6, builder.WriteAttendance);
 
                 if (req.Online == 1 && builder.AttendanceSlots.Count > 0) {
-                    // Sessions are logged only once per class and month start. Any existing log
-                    // row of type 1 skips the whole batch.
-                    if (Connection.ExecScalar("SELECT `UId` FROM `log_classattendance` WHERE `ClsId`=@current AND `Date`=@minDt AND `LogType`=1 LIMIT 1", builder.ClassIdParam, builder.StartParam, maxDt) == null) {
+                    // Sessions are logged only once per class and month. Any existing log
+                    // row of type 1 in the month skips the whole batch.
+                    if (Connection.ExecScalar("SELECT `UId` FROM `log_classattendance` WHERE `ClsId`=@current AND `Date` BETWEEN @minDt AND @maxDt AND `LogType`=1 LIMIT 1", builder.ClassIdParam, builder.StartParam, maxDt) == null) {
                         MySqlParameter webInst = TConnection.Parameter("@webInst", MySqlDbType.UInt16, req.Inst);
                         MySqlParameter schedDate = TConnection.Parameter("@schedDate", MySqlDbType.Int32, 0); // Will be set in loop
                         MySqlParameter status = TConnection.Parameter("@status", MySqlDbType.UByte, (byte)1);
