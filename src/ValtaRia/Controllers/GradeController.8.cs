@@ -145,10 +145,9 @@ public partial class GradeController : ApiController {
 					if (subj == prev) {
 						if (form9 == 0) {
 							dupl.Add(prevNo);
-							// This removes from lst, not newLst, so it relies on the previous
-							// internal record still being the last item of lst when the same
-							// subject repeats.
-							lst.RemoveAt(lst.Count - 1);
+							// This removes the previous internal record, the last item of newLst,
+							// when the same subject repeats.
+							newLst.RemoveAt(newLst.Count - 1);
 						}
 					}
 					prev = subj;
@@ -181,7 +180,7 @@ public partial class GradeController : ApiController {
 					// Institution names are looked up once per id and cached for the response.
 					if (!dicInst9L.ContainsKey(inst))
 						dicInst9L.Add(inst, TLookup.GetString(cmd2, Lookup.Table_Inst, Lookup.Field_CallName, inst));
-					lst.Add(new GradeFinalRec {
+					newLst.Add(new GradeFinalRec {
 						Start = start,
 						Period = n1,
 						ControlNo = no,
