@@ -50,8 +50,10 @@ namespace ValtaRia.Controllers
                     return new InfoResult("Merged/Average subject only!");
                 // Existing enrolment
                 var nxSt = new List<uint>();
+                var nxCl = new List<uint>();
+                var nxSj = new List<ushort>();
                 using (var a = new PooledReader(Connection, out var dr,
-                                    "SELECT a.class_id,a.stud_id FROM class_enrolment a JOIN class_enrolment b JOIN class_period c ON c.class_period_id=a.class_period_id AND c.class_period_id=b.class_period_id AND c.period=?period AND c.period=b.period AND a.class_id=b.class_id AND a.stud_id<>b.stud_id AND b.subject=?subject AND a.subject<>b.subject ORDER BY a.class_id,a.stud_id",
+                                    "SELECT a.class_id,a.stud_id,a.subject FROM class_enrolment a JOIN class_enrolment b JOIN class_period c ON c.class_period_id=a.class_period_id AND c.class_period_id=b.class_period_id AND c.period=?period AND c.period=b.period AND a.class_id=b.class_id AND a.stud_id<>b.stud_id AND b.subject=?subject AND a.subject<>b.subject ORDER BY a.class_id,a.stud_id",
                                     pr, sj))
                 {
                     // Rows arrive sorted by class_id. The first row of each class only records the
@@ -63,7 +65,11 @@ namespace ValtaRia.Controllers
                     {
                         var rr = dr.GetUInt32(0);
                         if (rr == prv)
+                        {
                             nxSt.Add(dr.GetUInt32(1));
+                            nxCl.Add(rr);
+                            nxSj.Add(dr.GetUInt16(2));
+                        }
                         else
                             prv = rr;
                     }
@@ -74,12 +80,16 @@ namespace ValtaRia.Controllers
                 void InsertChildSubjects(MySqlCommand b)
                 {
                     var dl = Parameter("?stud_id", MySqlDbType.UInt32, 0u);
-                    foreach (var q in nxSt)
+                    var dc = Parameter("?class_id", MySqlDbType.UInt32, 0u);
+                    var ds = Parameter("?subject", MySqlDbType.UInt16, (ushort)0);
+                    for (var n = 0; n < nxSt.Count; n++)
                     {
-                        // One parameter object is reused for every delete, with only its value
-                        // changed each time.
-                        dl.Value = q;
-                        TConnection.NewNonQuery(b, "DELETE FROM class_enrolment WHERE stud_id=?stud_id", dl);
+                        // The same parameter objects are reused for every delete, with only their
+                        // values changed each time.
+                        dl.Value = nxSt[n];
+                        dc.Value = nxCl[n];
+                        ds.Value = nxSj[n];
+                        TConnection.NewNonQuery(b, "DELETE FROM class_enrolment WHERE stud_id=?stud_id AND class_id=?class_id AND subject=?subject", dl, dc, ds);
                     }
                 }
                 var chId = TLookup.ObjectCache
@@ -169,7 +179,7 @@ namespace ValtaRia.Controllers
                             // of 0 adds nothing to the count, so it is left out of the average.
                             if (s != subject)
                             {
-                                k.Add(dr2.GetUInt32(7));
+                                k.Add(dr2.GetUInt32(6));
                                 for (int i = 0; i < 4; i++)
                                 {
                                     var v = dr2.GetUInt16(i + 2);
@@ -191,7 +201,7 @@ namespace ValtaRia.Controllers
                         }
                         else if (s != subject)
                         {
-                            k.Add(dr2.GetUInt32(7));
+                            k.Add(dr2.GetUInt32(6));
                             for (int i = 0; i < 4; i++)
                             {
                                 var v = dr2.GetUInt16(i + 2);
@@ -206,7 +216,7 @@ namespace ValtaRia.Controllers
                             dh[6].Value = s;
                             dh[4].Value = compute;
                             dh[8].Value = (compute == 0 ? 0 : compute >= 7500 ? 1 : 2);
-                            dh[7].Value = dr2.GetUInt32(7);
+                            dh[7].Value = dr2.GetUInt32(6);
                             TConnection.NewNonQuery(comm, Grade.SqlScoreUpdateRancGrd, out long _, out int _, dh);
                             // Clearing groupId stops SaveAverage from writing the same exam a
                             // second time. Any later rows with the same scores_exam_id then begin
@@ -260,41 +270,41 @@ namespace ValtaRia.Controllers
                 sb.Append(" AND exam_no<>" + Grade.DummyExam);
                 if (rq.Compet != 0)
                 {
-                    sb.Append(" AND compet_info.compet_type=?compet_type");
+                    sb.Append(" AND compet_type=?compet_type");
                     prm.Add(Parameter("?compet_type", MySqlDbType.UInt24, rq.Compet));
                 }
                 if (rq.Subject != 0)
                 {
-                    sb.Append(" AND exam_info.subject=?subject");
+                    sb.Append(" AND subject=?subject");
                     prm.Add(Parameter("?subject", MySqlDbType.UInt16, rq.Subject));
                 }
                 // The subject column is selected only when a competency or subject filter is set.
                 // It is not part of GROUP BY, and the reader never reads it.
                 if (rq.Compet != 0 || rq.Subject != 0)
-                    pref += ",exam_info.subject";
+                    pref += ",subject";
                 if (rq.Test != 0)
                 {
-                    sb.Append(" AND test_item.test_id=?test_id");
+                    sb.Append(" AND test_id=?test_id");
                     prm.Add(Parameter("?test_id", MySqlDbType.UInt24, rq.Test));
                 }
                 if (rq.Sub != 0)
                 {
-                    sb.Append(" AND scores_exam_info.sub_id=?sub_id");
+                    sb.Append(" AND sub_id=?sub_id");
                     prm.Add(Parameter("?sub_id", MySqlDbType.UInt32, rq.Sub));
                 }
                 if (rq.Dept != 0)
                 {
-                    sb.Append(" AND scores_exam_info.dept=?dept");
+                    sb.Append(" AND dept=?dept");
                     prm.Add(Parameter("?dept", MySqlDbType.UByte, rq.Dept));
                 }
                 if (rq.Section != 0)
                 {
-                    sb.Append(" AND scores_exam_info.section=?section");
+                    sb.Append(" AND section=?section");
                     prm.Add(Parameter("?section", MySqlDbType.UInt16, rq.Section));
                 }
                 if (rq.Year != 0)
                 {
-                    sb.Append(" AND scores_exam_info.acdmc_year=?acdmc_year");
+                    sb.Append(" AND acdmc_year=?acdmc_year");
                     prm.Add(Parameter("?acdmc_year", MySqlDbType.UByte, rq.Year));
                 }
                 var vAnalysis = new List<TestItemAnalysisRec>();
