@@ -3,6 +3,7 @@ using MySqlConnector;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using ValtaRia;
 using TWebApi;
@@ -25,13 +26,13 @@ namespace ValtaRia.Controllers
                 string lk = "NewDocTranNo" + R.DocType.ToString().PadLeft(2, '0') + R.StationId.ToString().PadLeft(5, '0');  //#311
                 return TWebUtil.OkJson(TUtil.LockStr.UpgradeableReadLock(lk, delegate (TLock l) {
                     bool noStation = R.StationField.Length == 0;
-                    string Wh = noStation ? string.Empty : string.Format(" AND {0}=@Id", R.StationField);
+                    string Wh = noStation ? string.Empty : string.Format(" AND {0}=@Id", SafeIdent(R.StationField));
                     object v = Connection.ExecScalar(string.Format("SELECT MAX(DocNo) FROM DocTran WHERE DocType=@Date AND User=@User{0}", Wh), new MySqlParameter[] { Date, Id, User });
                     uint n;
                     if (v != null && v != DBNull.Value) {
                         n = v.ToUInt();
                         Seq.Value = n;
-                        if (Connection.ExecScalar("SELECT 1 FROM " + R.TranTable + " WHERE TranNo=@Seq" + Wh, new MySqlParameter[] { Seq, Id }) == null) return n;
+                        if (Connection.ExecScalar("SELECT 1 FROM " + SafeIdent(R.TranTable) + " WHERE TranNo=@Seq" + Wh, new MySqlParameter[] { Seq, Id }) == null) return n;
                     }
                     using (l.WriteLock())
                     {
@@ -52,7 +53,7 @@ namespace ValtaRia.Controllers
             {
                 RequestTranDeleteItems R = await TWebUtil.RequestJson<RequestTranDeleteItems>(Request);
                 MySqlParameter Key = Parameter("@Key", MySqlDbType.UInt32, R.Id);
-                Connection.ExecNonQuery(string.Format("DELETE FROM {0} WHERE {1}=@Key", R.TranDet, R.TranTable), new MySqlParameter[] { Key });
+                Connection.ExecNonQuery(string.Format("DELETE FROM {0} WHERE {1}=@Key", SafeIdent(R.TranDet), SafeIdent(R.TranTable)), new MySqlParameter[] { Key });
                 ResetSaved(Connection, R.TranTable, R.Id);
                 UserAct(Connection, R.UserId, R.UserType, R.ActForm, 3, 0, string.Format("Deleted{0}/DocNo:{1}/{2}", R.Id, R.TranNo, R.DocType));
                 return TWebUtil.OkNull();
@@ -104,7 +105,7 @@ namespace ValtaRia.Controllers
                         {
                             try
                             {
-                                NewNonQuery(q, "UPDATE " + table1 + " SET " + table + "=@NewId WHERE " + table + "=@OldId",
+                                NewNonQuery(q, "UPDATE " + SafeIdent(table1) + " SET " + SafeIdent(table) + "=@NewId WHERE " + table + "=@OldId",
                                     new MySqlParameter[] { par1, par2 });
                             }
                             catch { noTables1 += ", " + table1; }  //#297
@@ -115,7 +116,7 @@ namespace ValtaRia.Controllers
                             string fn1 = table1.Substring(k + 1);
                             try
                             {
-                                NewNonQuery(q, "UPDATE " + tb1 + " SET " + fn1 + "=@NewId WHERE " + fn1 + "=@OldId",  //#294
+                                NewNonQuery(q, "UPDATE " + SafeIdent(tb1) + " SET " + SafeIdent(fn1) + "=@NewId WHERE " + fn1 + "=@OldId",  //#294
                                     new MySqlParameter[] { par1, par2 });
                             }
                             catch { noTables1 += ", " + table1; }  //#297
@@ -203,6 +204,13 @@ namespace ValtaRia.Controllers
                 }
             }
             catch (Exception x) { return new ErrorResult(x); }
+        }
+
+        private static string SafeIdent(string s)
+        {
+            if (s == null || !Regex.IsMatch(s, @"^\s*[\p{L}\p{Nd}_$.]+\s*$"))
+                throw new ArgumentException("Invalid identifier");
+            return s;
         }
 
     }
