@@ -4,6 +4,7 @@ using ValtaRia;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using ValtaRia;
 using TWebApi;
@@ -13,6 +14,10 @@ namespace ValtaRia.Controllers
 {
 	public partial class TableController : ApiController
 	{
+		private static string CheckSqlIdent(string s) {
+			if (s == null || !Regex.IsMatch(s, @"^[\p{L}\p{Nd}_$.]+$")) throw new ArgumentException(nameof(s));
+			return s;
+		}
 		[HttpPost, Route("")] public async Task<IHttpActionResult> Action() {
 			try {
 				RequestSqlQuery req = await Request.RequestJson<RequestSqlQuery>();
@@ -87,7 +92,7 @@ namespace ValtaRia.Controllers
 		[HttpPost, Route("Sequence/Idf")] public async Task<IHttpActionResult> Sqif() {
 			try {
 				RequestIdFromField req = await Request.RequestJson<RequestIdFromField>();
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(143062)+req.TableName+ResourceStrings.LookupString(143046)+req.Field+ResourceStrings.LookupString(142910), TConnection.Parameter(ResourceStrings.LookupString(142902), MySqlDbType.VarString, req.Value));
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(143062)+CheckSqlIdent(req.TableName)+ResourceStrings.LookupString(143046)+CheckSqlIdent(req.Field)+ResourceStrings.LookupString(142910), TConnection.Parameter(ResourceStrings.LookupString(142902), MySqlDbType.VarString, req.Value));
 				return (x==null?0:Convert.ToUInt32(x)).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}
@@ -102,7 +107,7 @@ namespace ValtaRia.Controllers
 		[HttpPost, Route("Sequence/FieldFromId")] public async Task<IHttpActionResult> Sqffi() {
 			try {
 				RequestFieldFromId req = await Request.RequestJson<RequestFieldFromId>();
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(142872)+req.Field+ResourceStrings.LookupString(142864)+req.TableName+ResourceStrings.LookupString(142859), TConnection.Parameter(ResourceStrings.LookupString(142973), MySqlDbType.UInt32, req.Id));
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(142872)+CheckSqlIdent(req.Field)+ResourceStrings.LookupString(142864)+CheckSqlIdent(req.TableName)+ResourceStrings.LookupString(142859), TConnection.Parameter(ResourceStrings.LookupString(142973), MySqlDbType.UInt32, req.Id));
 				return (x==null?string.Empty:x.ToString()).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}
