@@ -194,7 +194,7 @@ namespace ValtaRia.Controllers
             try
             {
                 string _Adr = await Request.Content.ReadAsStringAsync();
-                Connection.ExecNonQuery("DELETE FROM `myFooters`;", TConnection.Parameter("Name", MySqlDbType.VarChar, _Adr));
+                Connection.ExecNonQuery("DELETE FROM `myFooters`; INSERT INTO `myFooters` (`Name`) VALUES (@Name);", TConnection.Parameter("Name", MySqlDbType.VarChar, _Adr));
                 TLookup.DeleteRow(Lookup.Table_Setup, 1);
                 return TWebUtil.OkNull();
             }
