@@ -1175,6 +1175,7 @@ private static int FindNoOverlapClass(List<ClassSched> curList, List<ClassSched>
       {
         return i;
       }
+      while(j1 + 1 < count && schedList[j1 + 1].Class == curClassId) j1++;
       i = j1;
     }
   }
