@@ -326,7 +326,7 @@ private static bool Finished(ConcurrentDictionary<ushort, List<ushort>> equiv, D
   bool finishedSubject = false;
   if(credit.TryGetValue(subject, out finalGrade))
   {
-    finishedSubject = gImp.TryGetValue(finalGrade, out gRemark) ? true : gDet.TryGetValue(finalGrade, out gRemark) ? Program.Passed((GradeRemark)gRemark) : false;
+    finishedSubject = gImp.TryGetValue(finalGrade, out gRemark) ? Program.Passed((GradeRemark)gRemark) : gDet.TryGetValue(finalGrade, out gRemark) ? Program.Passed((GradeRemark)gRemark) : false;
   }
   else
   {
@@ -346,6 +346,7 @@ private static EvalResult EvalPassed(EvalResult evalResult, GradeRemark remark)
 public static string Prereq(TConnection conn, MySqlParameter parSub, MySqlParameter parSubject, MySqlParameter parCurr)
 {
   var probList = new List<(ushort, PreReqType)>();
+  bool anyPassed = false;
   MySqlParameter pPre = TConnection.Parameter(Lookup.Field_PreReq, MySqlDbType.UInt16, 0);
   using(new PooledReaderCommand(conn, out MySqlDataReader dr, out MySqlCommand cm, Lookup.SQL_PrereqSorted, parSubject, parCurr))
   {
@@ -360,8 +361,11 @@ public static string Prereq(TConnection conn, MySqlParameter parSub, MySqlParame
         case PreReqType.PreReq: if(!passed) probList.Add((preReq, preType)); break;
         case PreReqType.PreAny:
           if(passed)
+          {
+            anyPassed = true;
             probList.RemoveAll(a => a.Item2 == PreReqType.PreAny);
-          else
+          }
+          else if(!anyPassed)
             probList.Add((preReq, preType));
           break;
       }
