@@ -40,7 +40,7 @@ namespace ValtaRia
                     strTerms = string.Format(" and `type` IN ({0}, {1}, {2}, {3})", (byte)8, (byte)9, (byte)10, (byte)11);
                     break;
                 default:
-                    strTerms = term.ToString();
+                    strTerms = string.Format(" and `type` IN ({0})", term);
                     break;
             }
             // Returns (next period pk, count). It returns (0, 0) when no later allowed period of
@@ -172,7 +172,7 @@ namespace ValtaRia
                     if (gradeKind == 1)
                     {
                         uint teach = TConvert.ToUInt(TConnection.NewScalar(comm, "select " + Lookup.Field_Teacher + " from " + Lookup.Table_Class +
-                            " where " + Lookup.Field_pk + "=@pk", mp1_par, mp1_par_school, mp1_par_mp1));
+                            " where " + Lookup.Field_pk + "=@subj", mp1_par, mp1_par_school, mp1_par_mp1));
                         string upd = firstMP ? ',' + Lookup.Field_Locked + "=@lk" : string.Empty;
                         TConnection.NewNonQuery(comm, "update " + Lookup.Table_Class + " set " + Lookup.Field_GradeRem + "=@enroll" + upd + " where " + Lookup.Field_pk + "=@pk",
                             TConnection.Parameter("pk", MySqlDbType.UInt32, teach), mp1_par_enroll);
@@ -183,8 +183,8 @@ namespace ValtaRia
                     if (mp4 == 0)
                     {
                         TConnection.NewNonQuery(comm, "update " + Lookup.Table_Enroll + " set " + Lookup.Field_GradeRem + "=@rem where " + Lookup.Field_Subject + "=@subj and " +
-                            Lookup.Field_Period + "=@per and " + Lookup.Field_School + "=@school",
-                            TConnection.Parameter("rem", MySqlDbType.UInt16, number), TConnection.Parameter("mp1_par", MySqlDbType.UInt24, mp3), mp1_par, mp1_par_school);
+                            Lookup.Field_Period + "=@per and " + Lookup.Field_School + "=@mp1_par_school",
+                            TConnection.Parameter("rem", MySqlDbType.UInt16, number), TConnection.Parameter("per", MySqlDbType.UInt16, period), mp1_par, mp1_par_school);
                         return;
                     }
                     // Otherwise the full term-grade save runs, stamped with today's date as an
@@ -757,7 +757,7 @@ namespace ValtaRia
                         // Rows with frGrade 0 are also collected into Internal.
                         if (frGrade == 0)
                         {
-                            byte pass2 = rdr.GetByte(6);
+                            byte pass2 = rdr.GetByte(4);
                             pass.Add(new ushort[5] { toSys3, frSys, toGrade, val, pass2 });
                         }
                     }
