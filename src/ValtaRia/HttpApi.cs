@@ -206,9 +206,8 @@ namespace ValtaRia
 			var failed = false;
 			try {
 				await MultipartFormDataPostAsync(url.AppendPathSegment("upload", false), pars);
-			} catch (WebException ex) {
-				var hwp = ex.Response as HttpWebResponse;
-				failed = hwp.StatusCode == HttpStatusCode.BadRequest;
+			} catch (WebException ex) when (ex.Response is HttpWebResponse hwp && hwp.StatusCode == HttpStatusCode.BadRequest) {
+				failed = true;
 			}
 
 			if (failed) {
@@ -321,7 +320,7 @@ namespace ValtaRia
 				}
 
 				// Add the end of the request.  Start with a newline
-				string footer = "\r\n--" + boundary + "\r\n";
+				string footer = "\r\n--" + boundary + "--\r\n";
 				await formDataStream.WriteAsync(encodingISO_8859_1.GetBytes(footer), 0, encodingISO_8859_1.GetByteCount(footer));
 
 				// Dump everything to a byte array.
