@@ -894,7 +894,7 @@ namespace ValtaRia
                 rc.Url = reader.GetString(17);
                 rc.Locked = reader.GetByte(18);
                 // NoSched is taken from the result of the COUNT query above.
-                rc.NoSched = sched is null;
+                rc.NoSched = TConvert.ToUInt(sched) == 0;
                 return rc;
             });
             // Number of classes for a subject id, excluding dissolved ones. Note that the key is a
