@@ -288,7 +288,7 @@ public static void SendSms(string cpNo, string message) {
    string jsonString=Jil.JSON.Serialize(from);
    var httpContent=new StringContent(jsonString, Encoding.UTF8, "application/json");
    AsyncHelper.RunSync(() => {
-      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/api/AppLoader.do", httpContent);
+      return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SendSms", httpContent);
       });
 }
 
