@@ -183,7 +183,7 @@ namespace ValtaRia
 			MySqlParameter p13 = TConnection.Parameter("?fRem", MySqlDbType.UInt16, data.FRemark);
 			MySqlParameter p14 = TConnection.Parameter("?date", MySqlDbType.UInt32, date);
 
-			object o = TConnection.NewScalar(cm, string.Format("SELECT id FROM grd_detail_t WHERE ctrl_no = ?ctrlNo AND {1} = ?noSchSub;", noSchCol, noSchSQL), p4, p6);
+			object o = TConnection.NewScalar(cm, string.Format("SELECT id FROM grd_detail_t g WHERE ctrl_no = ?ctrlNo AND {1} = ?noSchSub;", noSchCol, noSchSQL), p4, p6);
 			gDetId = o == null ? 0 : (uint)o;
 
 			var p = new MySqlParameter[] { p4, p6, p5,
