@@ -472,7 +472,7 @@ namespace ValtaRia
                         {
                             pCellNo.Value = (byte)i;
                             pAnswerUsi.Value = vValue[i];
-                            vAnswerCount += (byte)i;
+                            vAnswerCount++;
                             vNoRow = false;
                             Conn.ExecNonQuery(ResourceStrings.LookupString(37600), pCode, pCellNo, pAnswerUsi);
                         }
