@@ -318,6 +318,8 @@ namespace ValtaRia
 				// has the marker removed, so two rows differing only by the marker share one key.
 				string note = holder.Prefix.Replace(ResourceStrings.LookupString(51609), ResourceStrings.LookupString(51607));
 				holder.Prefix = holder.Prefix.Replace(ResourceStrings.LookupString(51609), string.Empty);
+				if (holder.Prefix.Length == 0)
+					return;
 				name = name.Substring(letterIndex);
 				// Keys is indexed by prefix length, so each slot holds the most recent prefix of
 				// that length; a prefix longer than the array's last index throws here.
