@@ -189,7 +189,7 @@ namespace ValtaRia
 			// past this month's end spills into the next month, and that case is handled on the
 			// next line.
 			DateTime result = date.AddDays(-date.Day).AddDays(day);
-			return (result.Day == day) ? result : EndOfMonth(result);
+			return (result.Day == day) ? result : EndOfMonth(date);
 		}
 
 		/// <summary>
