@@ -368,12 +368,16 @@ namespace ValtaRia
                 }
                 catch(Exception ex)
                 {
-                    // Only dropped-connection errors loop again. Other errors propagate and leave
-                    // this connection held, not disposed.
+                    // Only dropped-connection errors loop again. Other errors release this
+                    // connection and propagate.
                     if (conn.ConnectAborted(this.conn, ex))
                         this.conn.Dispose();
                     else
+                    {
+                        cm.Dispose();
+                        this.conn.Dispose();
                         throw;
+                    }
                     continue;
                 }
                 break;
@@ -424,7 +428,12 @@ namespace ValtaRia
                     if (conn.ConnectAborted(this.conn, ex))
                         this.conn.Dispose();
                     else
+                    {
+                        this.reader?.Close();
+                        this.cm.Dispose();
+                        this.conn.Dispose();
                         throw;
+                    }
                     continue;
                 }
                 break;
