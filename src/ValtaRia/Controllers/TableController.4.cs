@@ -279,15 +279,15 @@ namespace ValtaRia.Controllers
             delegate(TLock lck)
               {
               bool stFldEmpty=request.StationField.Length==0;
-              string stFld=stFldEmpty ? string.Empty : $" and {request.StationField}=@station_id";
-              if(Connection.ExecScalar($"select 1 from {request.TranTable} where account_no=@account_no and tran_no=@tran_no{stFld}", stationId, tranNo, user)!=null)
+              string stFld=stFldEmpty ? string.Empty : $" and {SafeIdent(request.StationField)}=@station_id";
+              if(Connection.ExecScalar($"select 1 from {SafeIdent(request.TranTable)} where account_no=@account_no and tran_no=@tran_no{stFld}", stationId, tranNo, user)!=null)
                 return 0;
 
               using(lck.WriteLock())
                 {
-                string stationCond=stFldEmpty ? string.Empty : $", "+request.StationField;
+                string stationCond=stFldEmpty ? string.Empty : $", "+SafeIdent(request.StationField);
                 string stationValue=stFldEmpty ? string.Empty : $", @station_id";
-                Connection.ExecNonQuery($"insert into {request.TranTable} (account_no, tran_no{stationCond}) values(@account_no, @tran_no{stationValue})" , out long newId, out int affected, 
+                Connection.ExecNonQuery($"insert into {SafeIdent(request.TranTable)} (account_no, tran_no{stationCond}) values(@account_no, @tran_no{stationValue})" , out long newId, out int affected, 
                   stationId, tranNo, user);
                 return (uint)newId;
                 }
