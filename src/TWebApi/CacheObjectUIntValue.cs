@@ -146,7 +146,6 @@ namespace TWebApi
         {
           // Free any other managed objects here.
           _dataCache.Clear();
-          _cache.Dispose();          
         }
 
         disposed = true;

@@ -96,7 +96,6 @@ namespace TWebApi
                 if (disposing)
                 {
                     items.Clear();
-                    store.Dispose();
                 }
                 disposed = true;
             }
