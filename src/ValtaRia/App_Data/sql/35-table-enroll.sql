@@ -47,3 +47,27 @@ CREATE TABLE `enlistment_subject` (
   `Enlistment` INT UNSIGNED NOT NULL,
   `Subject` SMALLINT UNSIGNED NOT NULL
 );
+-- A period's classes, their schedules and offerings, and the periods whose schedule was copied
+-- (copysched).
+CREATE TABLE `tblClass` (
+  `Class` INT UNSIGNED NOT NULL PRIMARY KEY,
+  `Period` SMALLINT UNSIGNED NOT NULL,
+  `Term` TINYINT UNSIGNED NOT NULL,
+  `Subject` SMALLINT UNSIGNED NOT NULL,
+  `SubjectTo` SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  `Section` VARCHAR(20) CHARACTER SET latin1 NOT NULL DEFAULT '',
+  `SectionFrom` VARCHAR(20) NOT NULL DEFAULT '',
+  `ClassFrom` INT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE `tblClassSched` (
+  `Class` INT UNSIGNED NOT NULL
+);
+CREATE TABLE `tblClassOffering` (
+  `Class` INT UNSIGNED NOT NULL,
+  `ClassSub` INT UNSIGNED NOT NULL
+);
+CREATE TABLE `tblClassSchedLock` (
+  `Period` SMALLINT UNSIGNED NOT NULL,
+  `Createdby` VARCHAR(20) NOT NULL,
+  `Created` DATETIME NOT NULL
+);
