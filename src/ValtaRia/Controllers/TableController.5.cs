@@ -23,7 +23,7 @@ namespace ValtaRia.Controllers
                 MySqlParameter Id = Parameter("@Id", MySqlDbType.UInt16, R.StationId);
                 MySqlParameter User = Parameter("@User", MySqlDbType.UInt16, R.User);
                 MySqlParameter Seq = Parameter("@Seq", MySqlDbType.UInt32, 0);
-                string lk = "NewDocTranNo" + R.DocType.ToString().PadLeft(2, '0') + R.StationId.ToString().PadLeft(5, '0');  //#311
+                string lk = "NewDocTranNo" + R.DocType.ToString().PadLeft(2, '0') + R.StationId.ToString().PadLeft(5, '0');
                 return TWebUtil.OkJson(TUtil.LockStr.UpgradeableReadLock(lk, delegate (TLock l) {
                     bool noStation = R.StationField.Length == 0;
                     string Wh = noStation ? string.Empty : string.Format(" AND {0}=@Id", SafeIdent(R.StationField));
@@ -37,7 +37,7 @@ namespace ValtaRia.Controllers
                     using (l.WriteLock())
                     {
                         n = Connection.ExecScalar("SELECT MAX(DocNo) FROM DocTran WHERE DocType=@Date" + Wh, new MySqlParameter[] { Date, Id }).ToUInt() + 1;
-                        string docStaId = noStation ? string.Empty : ", " + R.StationField;  //#306
+                        string docStaId = noStation ? string.Empty : ", " + R.StationField;
                         string docId = noStation ? string.Empty : ", @Id";
                         Seq.Value = n;
                         Connection.ExecNonQuery(string.Format("INSERT IGNORE INTO DocTran(DocType{0}, User, DocNo) VALUES (@Date{1}, @User, @Seq)", docStaId, docId), new MySqlParameter[] { Date, Id, User, Seq });
@@ -47,7 +47,7 @@ namespace ValtaRia.Controllers
             } catch (Exception x) { return new ErrorResult(x); } 
         }
 
-        public async Task<IHttpActionResult> PostDeleteItems() //#305
+        public async Task<IHttpActionResult> PostDeleteItems()
         {
             try
             {
@@ -61,7 +61,7 @@ namespace ValtaRia.Controllers
             catch (Exception x) { return new ErrorResult(x); }
         }
 
-        public async Task<IHttpActionResult> PostTranExist()  //#214 check existence before Clone
+        public async Task<IHttpActionResult> PostTranExist()  // check existence before Clone
         {
             try
             {
@@ -97,7 +97,7 @@ namespace ValtaRia.Controllers
                     MySqlParameter par2 = Parameter("@OldId", MySqlDbType.UInt32, R.OldId);
                     string[] ss1 = R.Tables.Split(',');
                     string table = R.TableName;
-                    string noTables1 = string.Empty;  //#297
+                    string noTables1 = string.Empty;
                     foreach (string table1 in ss1)
                     {
                         int k = table1.IndexOf(':');
@@ -108,7 +108,7 @@ namespace ValtaRia.Controllers
                                 NewNonQuery(q, "UPDATE " + SafeIdent(table1) + " SET " + SafeIdent(table) + "=@NewId WHERE " + table + "=@OldId",
                                     new MySqlParameter[] { par1, par2 });
                             }
-                            catch { noTables1 += ", " + table1; }  //#297
+                            catch { noTables1 += ", " + table1; }
                         }
                         else
                         {
@@ -116,13 +116,13 @@ namespace ValtaRia.Controllers
                             string fn1 = table1.Substring(k + 1);
                             try
                             {
-                                NewNonQuery(q, "UPDATE " + SafeIdent(tb1) + " SET " + SafeIdent(fn1) + "=@NewId WHERE " + fn1 + "=@OldId",  //#294
+                                NewNonQuery(q, "UPDATE " + SafeIdent(tb1) + " SET " + SafeIdent(fn1) + "=@NewId WHERE " + fn1 + "=@OldId",
                                     new MySqlParameter[] { par1, par2 });
                             }
-                            catch { noTables1 += ", " + table1; }  //#297
+                            catch { noTables1 += ", " + table1; }
                         }
                     }
-                    if (noTables1.Length > 0)                        //#297
+                    if (noTables1.Length > 0)
                         return "Tables not linked: " + noTables1.Substring(2);
                     return string.Empty;
                 });
@@ -187,7 +187,7 @@ namespace ValtaRia.Controllers
         }
         
         public async Task<IHttpActionResult> PostSqlQueryProgress()
-        {//#317
+        {
             try
             {
                 RequestSqlQueryProgress R = await TWebUtil.RequestJson<RequestSqlQueryProgress>(Request);
