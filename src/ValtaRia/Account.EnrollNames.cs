@@ -1,6 +1,6 @@
 namespace ValtaRia
 {
-    // Column and parameter names the enrollment cancel/validate jobs (EnrollController.3) pass to the account code.
+    // Column and parameter names the enrollment cancel/validate jobs (EnrollController.ClassScheds) pass to the account code.
     public static partial class Account
     {
         public const string Field_Ref = "ref", Field_Validated = "validated";

@@ -6,7 +6,7 @@ namespace ValtaRia
 {
 public static partial class Enroll
 {
-// Column and parameter names of the enrollment jobs (EnrollController.3): SUB_TAKEN.SUB holds the enrollment number.
+// Column and parameter names of the enrollment jobs (EnrollController.ClassScheds): SUB_TAKEN.SUB holds the enrollment number.
 public const string Field_EnrollNo = "SUB", Field_Period = "PERIOD", Field_Level = "LEVEL";
 /// <summary>
 /// The enrolled subjects of the given students in a period, one row (student, subject) each.

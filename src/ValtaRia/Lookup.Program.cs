@@ -1,5 +1,5 @@
 namespace ValtaRia {
-    // Lookup names read by Program.2.cs (LoadSetup, ChangePassword, ImportGradeWorkbook).
+    // Lookup names read by Program.Login.cs (LoadSetup, ChangePassword, ImportGradeWorkbook).
     public static partial class Lookup {
         public const string Yes = "1";
         public const string Field_Passwordh_Name = "Passwordh";

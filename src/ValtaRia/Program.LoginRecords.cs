@@ -1,4 +1,4 @@
-// Result records of Program.Login and of the SMS/EMS requests in Program.2.cs: read-only
+// Result records of Program.Login and of the SMS/EMS requests in Program.Login.cs: read-only
 // generic records built by their constructors, serialized by property name.
 namespace ValtaRia {
 	public sealed class CpNoMessage<T1, T2> {

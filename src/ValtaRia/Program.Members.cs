@@ -108,7 +108,7 @@ namespace ValtaRia {
 			return schools;
 		}
 
-		// exam answers: the lookups and writes of ExamDetailSaver and AnswerSaver (Program.8.cs)
+		// exam answers: the lookups and writes of ExamDetailSaver and AnswerSaver (Program.GradeImports.cs)
 		public static uint SaveObsVal(TConnection conn, ExamController.RequestSaveObsVal data) {
 			var saver = new ExamDetailSaver { Request = data, Connection = conn,
 				ExamIdParam = TConnection.Parameter("enrollNo", MySqlDbType.UInt32, data.EnrollNo), ValueParam = TConnection.Parameter("termNo", MySqlDbType.UByte, data.TermNo),

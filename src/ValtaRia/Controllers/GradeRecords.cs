@@ -10,7 +10,7 @@ namespace ValtaRia.Controllers
     {
         private static string CachedText;
 
-        #region SQL NAMES (GradeController.4.cs)
+        #region SQL NAMES (GradeController.ClassGrades.cs)
 
         private const string Table_Class = "Class", Table_ClassGrade = "ClassGrade", Table_Subject = "Subject", Table_Form137 = "Form137",
             Table_Form9 = "Form9", Table_Period = "Period", Table_PreClass = "PreClass";
@@ -20,7 +20,7 @@ namespace ValtaRia.Controllers
             Field_Subject_Id = "Subject", Field_Subject_Sub = "Sub", Field_Form9Id = "Form9", Field_Form137_Class = "Class",
             Field_Form137_Subject = "Subject", Field_Form137_Units = "Units";
 
-        // Permanent record (GradeController.2.cs): @id01 is the student, @id02 the level.
+        // Permanent record (GradeController.PermanentRecord.cs): @id01 is the student, @id02 the level.
         private const string SqlString_Permanent_Elem = "select kinder_prog_rep,eccd_checklist,kinder_cert,kinder_school,pept_passer,pept_rating,date,others,specify,test_center,remark,adm_to_grade,last_sch_yr from permelem where id=@id01;",
             SqlString_Permanent_Jhs = "select elem_completer,elem_gen_avg,elem_citation,elem_school,pept_passer,pept_rating,als_passer,als_rating,date,others,specify,test_center,remark,adm_to_grade,last_sch_yr from permjhs where id=@id01;",
             SqlString_Permanent_Shs = "select hs_completer,hs_gen_avg,jhs_completer,jhs_gen_avg,grad_date,school,pept_passer,pept_rating,als_passer,als_rating,date,others,specify,test_center,adm_to_grade,last_sch_yr from permshs where id=@id01;",
