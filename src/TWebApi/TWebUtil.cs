@@ -137,7 +137,7 @@ namespace TWebApi
             sql.Remove(0, 1);
         }
 
-        private static string FieldName(string name)
+        internal static string FieldName(string name)
         {
             if (string.IsNullOrEmpty(name) || !name.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$' || c == '.'))
                 throw new ArgumentException("Invalid field name.");

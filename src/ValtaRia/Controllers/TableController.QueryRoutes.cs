@@ -4,7 +4,6 @@ using ValtaRia;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using ValtaRia;
 using TWebApi;
@@ -14,10 +13,6 @@ namespace ValtaRia.Controllers
 {
 	public partial class TableController : ApiController
 	{
-		private static string CheckSqlIdent(string s) {
-			if (s == null || !Regex.IsMatch(s, @"^[\p{L}\p{Nd}_$.]+$")) throw new ArgumentException(nameof(s));
-			return s;
-		}
 		[HttpPost, Route("")] public async Task<IHttpActionResult> Action() {
 			try {
 				RequestSqlQuery req = await Request.RequestJson<RequestSqlQuery>();
@@ -92,7 +87,7 @@ namespace ValtaRia.Controllers
 		[HttpPost, Route("Sequence/Idf")] public async Task<IHttpActionResult> Sqif() {
 			try {
 				RequestIdFromField req = await Request.RequestJson<RequestIdFromField>();
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(143062)+CheckSqlIdent(req.TableName)+ResourceStrings.LookupString(143046)+CheckSqlIdent(req.Field)+ResourceStrings.LookupString(142910), TConnection.Parameter(ResourceStrings.LookupString(142902), MySqlDbType.VarString, req.Value));
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(143062)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(143046)+TWebUtil.FieldName(req.Field)+ResourceStrings.LookupString(142910), TConnection.Parameter(ResourceStrings.LookupString(142902), MySqlDbType.VarString, req.Value));
 				return (x==null?0:Convert.ToUInt32(x)).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}
@@ -107,7 +102,7 @@ namespace ValtaRia.Controllers
 		[HttpPost, Route("Sequence/FieldFromId")] public async Task<IHttpActionResult> Sqffi() {
 			try {
 				RequestFieldFromId req = await Request.RequestJson<RequestFieldFromId>();
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(142872)+CheckSqlIdent(req.Field)+ResourceStrings.LookupString(142864)+CheckSqlIdent(req.TableName)+ResourceStrings.LookupString(142859), TConnection.Parameter(ResourceStrings.LookupString(142973), MySqlDbType.UInt32, req.Id));
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(142872)+TWebUtil.FieldName(req.Field)+ResourceStrings.LookupString(142864)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(142859), TConnection.Parameter(ResourceStrings.LookupString(142973), MySqlDbType.UInt32, req.Id));
 				return (x==null?string.Empty:x.ToString()).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}

@@ -3,7 +3,6 @@ using MySqlConnector;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using ValtaRia;
 using TWebApi;
@@ -206,12 +205,8 @@ namespace ValtaRia.Controllers
             catch (Exception x) { return new ErrorResult(x); }
         }
 
-        private static string SafeIdent(string s)
-        {
-            if (s == null || !Regex.IsMatch(s, @"^\s*[\p{L}\p{Nd}_$.]+\s*$"))
-                throw new ArgumentException("Invalid identifier");
-            return s;
-        }
+        // A name from the request, as in "a, b" table lists, with the spaces around it.
+        private static string SafeIdent(string s) => TWebUtil.FieldName(s?.Trim());
 
     }
 }
