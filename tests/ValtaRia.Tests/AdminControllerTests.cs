@@ -41,6 +41,15 @@ namespace ValtaRia.Tests
         }
 
         [Fact]
+        public async Task UserActAlsoListsTheEntriesWhoseInfoHasASearchedWord()
+        {
+            StartFixture.Sql("DELETE FROM loghistory; DELETE FROM logsys_history; INSERT IGNORE INTO app_utility (id) VALUES (1);" +
+                " INSERT INTO loghistory VALUES (5, 9, 1, 'enrolled subject', 20260101), (6, 9, 1, 'paid fee', 20260101); INSERT INTO logsys_history VALUES (5, 1, 0), (6, 1, 0)");
+            var controller = new AdminController { Request = StartFixture.Post("useract", "{\"Cond\":\"Dt>20270101\",\"Info\":\"subject\"}") };
+            Assert.Equal("[[\"id 5 type 9\",\"9\",\"1\",\"1\",\"\",\"enrolled subject\",\"20260101\"]]", await StartFixture.Body(await controller.UserAct()));
+        }
+
+        [Fact]
         public async Task UsageSummaryReadsTheSchoolAndYearsOfEachYearDatabaseOrAnswersItsError()
         {
             var year = TApp.Database + "_2025";

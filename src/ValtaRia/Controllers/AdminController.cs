@@ -213,7 +213,7 @@ namespace ValtaRia.Controllers
 					for(int n=0;n!=infotok.Length;n++)
 					{
 						string pname= "@n"+n.ToString();
-						icond+= " OR :Info LIKE "+pname;
+						icond+= " OR `Info` LIKE "+pname;
 						pars.Add(TConnection.Parameter(pname, MySqlDbType.VarChar, "%"+infotok[n]+"%"));
 					}
 				}

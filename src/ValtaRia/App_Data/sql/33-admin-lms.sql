@@ -8,6 +8,20 @@ CREATE TABLE school_setup (
 CREATE TABLE school_years (
   DtNum INT NOT NULL
 );
+-- The activity log that AdminController.UserAct reads: a user's entry, and the act and subject
+-- it was on (SecureId is the entry's HlId; LogAct an app_utility id).
+CREATE TABLE loghistory (
+  HlId INT UNSIGNED NOT NULL,
+  HlType TINYINT UNSIGNED NOT NULL,
+  LogType TINYINT UNSIGNED NOT NULL,
+  Info VARCHAR(255) NOT NULL DEFAULT '',
+  Dt INT NOT NULL
+);
+CREATE TABLE logsys_history (
+  SecureId INT UNSIGNED NOT NULL,
+  LogAct TINYINT UNSIGNED NOT NULL,
+  SideId INT UNSIGNED NOT NULL
+);
 -- A student's enrolment number in a period, and the subjects enrolled under it.
 CREATE TABLE EnrollNo (
   EnrollNo INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
