@@ -45,8 +45,8 @@ namespace ValtaRia {
          // Maps TestItem to its existing AnsId and Correct value. Entries still here after the
          // loop below are deleted.
          var origItem = new Dictionary<uint, Tuple<uint, byte>>();
-         using (var _ = new PooledReader(conn, out var reader, @"select AnsId, TestItem, Correct from main.LmsTestAns where Class=@Class and TestId=@TestId",
-            prGrOptId)) {
+         using (var _ = new PooledReader(conn, out var reader, @"select AnsId, TestItem, Correct from main.LmsTestAns where Class=@Class and TestId=@GrOptId",
+            prClass, prGrOptId)) {
             while (reader.Read()) {
                origItem[reader.GetUInt32(1)] = new Tuple<uint, byte>(reader.GetUInt32(0), reader.GetByte(2));
             }
@@ -79,8 +79,8 @@ namespace ValtaRia {
                   } else {
                      prTestItem.Value = testItem;
                      prCorrect.Value = correct;
-                     TConnection.NewNonQuery(cm, @"insert ignore into main.LmsTestAns(Class, TestId, TestItem, Correct) values(@Class, @TestId, @TestItem, @Correct)",
-                        prGrOptId, prTestItem, prCorrect);
+                     TConnection.NewNonQuery(cm, @"insert ignore into main.LmsTestAns(Class, TestId, TestItem, Correct) values(@Class, @GrOptId, @TestItem, @Correct)",
+                        prClass, prGrOptId, prTestItem, prCorrect);
                      newAns.Add(new Tuple<uint, ushort>(ansId, correct));
                   }
                }
@@ -94,7 +94,7 @@ namespace ValtaRia {
             }
             foreach (var row in origItem) {
                prAnsId.Value = row.Value.Item1;
-               TConnection.NewNonQuery(cm, @"delete from LmsTestAns where AnsId=@AnsId", prAnsId);
+               TConnection.NewNonQuery(cm, @"delete from main.LmsTestAns where AnsId=@AnsId", prAnsId);
             }
          }
       }

@@ -295,7 +295,7 @@ public static void SendSms(string cpNo, string message) {
 public static void SendMany(string cpNos, string message) {
    var from=new CpNosMessage<string, string>(cpNos, message);
    string jsonString=Jil.JSON.Serialize(from);
-   var httpContent=new StringContent(jsonString, Encoding.UTF8, "text/html");
+   var httpContent=new StringContent(jsonString, Encoding.UTF8, "application/json");
    AsyncHelper.RunSync(() => {
       return client.PostAsync("http://localhost:"+AppInfo.ProgramPort+"/v1/Sms/SendMany", httpContent);
       });

@@ -195,12 +195,12 @@ namespace ValtaRia
 
 		/// <summary>
 		/// Takes the first run of digits (a leading '+' may open it), keeps its last 10 digits and
-		/// prefixes "09". A run shorter than 10 digits, or one whose 10-digit tail starts with '0',
+		/// prefixes "0". A run shorter than 10 digits, or one whose 10-digit tail starts with '0',
 		/// yields empty.
 		/// </summary>
 		public static string ExtractCpNo (string cpNo)
 		{
-			cpNo = RemoveChars (cpNo, "()-_");
+			cpNo = RemoveChars (cpNo, "()_-");
 			int st = -1;
 			for (int i = 0; i < cpNo.Length; i++) {
 				if (char.IsDigit (cpNo [i]) || (cpNo [i] == '+' && st == -1)) {
@@ -214,7 +214,7 @@ namespace ValtaRia
 						return string.Empty;
 					// e.g. "+98 912..." has the space stripped only if RemoveChars removed it;
 					// here only "()-_" are removed, so a space ends the run.
-					return "09" + s;
+					return "0" + s;
 				}
 			}
 			if (st == -1)
@@ -222,7 +222,7 @@ namespace ValtaRia
 			string r = Right (cpNo.Substring (st, cpNo.Length - st), 10);
 			if (r.Length != 10 || r [0] == '0')
 				return string.Empty;
-			return "09" + r;
+			return "0" + r;
 		}
 
 		public static string YesNo (bool yn, bool showNo = true)

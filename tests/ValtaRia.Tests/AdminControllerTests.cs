@@ -76,5 +76,38 @@ namespace ValtaRia.Tests
             Assert.Equal("{\"Del\":1}", await StartFixture.Body(await controller.EnrollCleanup()));
             Assert.Equal("1,3", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(EnrollNo ORDER BY EnrollNo) FROM EnrollNo"));
         }
+
+        [Fact]
+        public async Task SendManyPostsTheNumbersAndMessageAsJsonToTheProgramsPort()
+        {
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://localhost:8093/");
+            listener.Start();
+            var received = listener.GetContextAsync();
+            AppInfo.ProgramPort = "8093";
+            Program.SmsSenderUrl = "http://localhost:8093/";
+            try
+            {
+                var controller = new AdminController { Request = StartFixture.Post("sendmany", "{\"CpNos\":\"09123456789\",\"Message\":\"Hi\"}") };
+                var sending = Task.Run(() => controller.SendMany());
+                var context = await received;
+                Assert.Equal("/v1/Sms/SendMany", context.Request.Url.AbsolutePath);
+                Assert.Equal("application/json; charset=utf-8", context.Request.ContentType);
+                context.Response.Close();
+                Assert.IsType<System.Web.Http.Results.OkNegotiatedContentResult<object>>(await sending);
+            }
+            finally
+            {
+                Program.SmsSenderUrl = string.Empty;
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void ExtractCpNoKeepsTheNumberWrittenWithDashesOrTheCountryCode()
+        {
+            Assert.Equal("09123456789", TString.ExtractCpNo("0912-345-6789"));
+            Assert.Equal("09123456789", TString.ExtractCpNo("+63(912)345_6789"));
+        }
     }
 }

@@ -52,6 +52,14 @@ namespace ValtaRia.Tests
         }
 
         [Fact]
+        public void CopyTestAnsGivesTheNewTestTheAnswersOfTheTestItCopies()
+        {
+            StartFixture.Sql("DELETE FROM main.LmsTestAns WHERE Class=6; INSERT IGNORE INTO main.LmsTestAns (Class, TestId, TestItem, Correct) VALUES (6, 2, 10, 1), (6, 2, 11, 2), (6, 3, 10, 0), (6, 3, 12, 1)");
+            Lms.CopyTestAns(TApp.Conn, 6, 2, 3);
+            Assert.Equal("10:1,11:2", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(TestItem, ':', Correct ORDER BY TestItem) FROM main.LmsTestAns WHERE Class=6 AND TestId=3"));
+        }
+
+        [Fact]
         public async Task SaveTestDetScoresACheckedCanvasAnswer()
         {
             StartFixture.Sql("DELETE FROM lmstestanswer; INSERT INTO lmstestanswer (Id, DetailsSaved) VALUES (3, 1), (4, 0)");

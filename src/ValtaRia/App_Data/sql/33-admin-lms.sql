@@ -98,12 +98,20 @@ CREATE TABLE lmsschatt (
   Total TINYINT UNSIGNED NOT NULL,
   PRIMARY KEY (ClassId, Date)
 );
--- A student's answer sheet number of a class test, kept in the database main (Lms.NewTestAnsId).
+-- A student's answer sheet number of a class test, kept in the database main (Lms.NewTestAnsId),
+-- and a test item's correct answer, which Lms.CopyTestAns copies to another test of the class and
+-- marks in the results.
 CREATE TABLE main.LmsTestAns (
   AnsId INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
   Date INT NOT NULL,
   Class INT UNSIGNED NOT NULL,
   TestId MEDIUMINT UNSIGNED NOT NULL,
   Subject INT UNSIGNED NOT NULL,
-  Total TINYINT UNSIGNED NOT NULL
+  Total TINYINT UNSIGNED NOT NULL,
+  TestItem INT UNSIGNED NOT NULL DEFAULT 0,
+  Correct TINYINT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE main.LmsTestResult (
+  AnsId INT UNSIGNED NOT NULL,
+  Correct TINYINT UNSIGNED NOT NULL
 );
