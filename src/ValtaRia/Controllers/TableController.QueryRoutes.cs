@@ -95,7 +95,7 @@ namespace ValtaRia.Controllers
 			try {
 				RequestIdFromCond req = await Request.RequestJson<RequestIdFromCond>();
 				MySqlParameter[] pars = TWebUtil.GetPars(req.Pars);
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(142896)+req.TableName+ResourceStrings.LookupString(142880)+req.Cond, pars);
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(142896)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(142880)+req.Cond, pars);
 				return (x==null?0:Convert.ToUInt32(x)).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}
@@ -110,7 +110,7 @@ namespace ValtaRia.Controllers
 			try {
 				RequestFieldsFromId req = await Request.RequestJson<RequestFieldsFromId>();
 				MySqlParameter par = TConnection.Parameter(ResourceStrings.LookupString(142968), MySqlDbType.UInt32, req.Id);
-				using (PooledReader r = new PooledReader(Connection, out MySqlDataReader reader, ResourceStrings.LookupString(142967)+req.Fields+ResourceStrings.LookupString(142959)+req.TableName+ResourceStrings.LookupString(142950), par)) {
+				using (PooledReader r = new PooledReader(Connection, out MySqlDataReader reader, ResourceStrings.LookupString(142967)+string.Join(",", Array.ConvertAll(req.Fields.Split(','), SafeIdent))+ResourceStrings.LookupString(142959)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(142950), par)) {
 					return (reader.Read() ? reader.ReadRow(reader.FieldCount) : null).OkJson();
 				}
 			} catch (Exception ex) { return new ErrorResult(ex); }
@@ -118,7 +118,7 @@ namespace ValtaRia.Controllers
 		[HttpPost, Route("Sequence/IdCheckExist")] public async Task<IHttpActionResult> Sqice() {
 			try {
 				RequestIdCheckExist req = await Request.RequestJson<RequestIdCheckExist>();
-				object x = Connection.ExecScalar(ResourceStrings.LookupString(142936)+req.Table+ResourceStrings.LookupString(142920)+req.Cond+ResourceStrings.LookupString(142912));
+				object x = Connection.ExecScalar(ResourceStrings.LookupString(142936)+TWebUtil.FieldName(req.Table)+ResourceStrings.LookupString(142920)+req.Cond+ResourceStrings.LookupString(142912));
 				return (x==null?0:1).OkJson();
 			} catch (Exception ex) { return new ErrorResult(ex); }
 		}

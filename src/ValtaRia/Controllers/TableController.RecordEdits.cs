@@ -81,7 +81,7 @@ namespace ValtaRia.Controllers
 
               if(!TWebUtil.ParamEmpty[paramType](paramValue) && 
                   Connection.ExecScalar(
-                  $"select 1 from {request.TableName} where {request.Pars[i].Name}={request.UniqCond}",
+                  $"select 1 from {SafeIdent(request.TableName)} where {SafeIdent(request.Pars[i].Name)}={request.UniqCond}",
                   TConnection.Parameter("@value", TWebUtil.SqlDataTypes[paramType], TWebUtil.ParamValue[paramType](paramValue)))!=null
                   ) return new InfoResult($"There is already a {TString.Proper(request.Pars[i].Name, true)}={paramValue}");
 
@@ -91,7 +91,7 @@ namespace ValtaRia.Controllers
           int par=request.ExecPar==-1 ? request.Pars.Length : request.ExecPar;
           TWebUtil.InsertSql(request.Pars, 0, par, 0, out MySqlParameter[] pars, out StringBuilder sbFld, out StringBuilder sbVal);
           sbFld.Insert(0, "(");
-          sbFld.Insert(0, request.TableName);
+          sbFld.Insert(0, SafeIdent(request.TableName));
           sbFld.Insert(0, "insert into ");
           sbFld.Append(") values (");
           sbFld.Append(sbVal.ToString());
@@ -134,7 +134,7 @@ namespace ValtaRia.Controllers
 
               if(!TWebUtil.ParamEmpty[paramType](paramValue) && 
                   Connection.ExecScalar(
-                  $"select 1 from {request.TableName} where {request.Pars[i].Name}={request.UniqCond}",
+                  $"select 1 from {SafeIdent(request.TableName)} where {SafeIdent(request.Pars[i].Name)}={request.UniqCond}",
                   TConnection.Parameter("@value", TWebUtil.SqlDataTypes[paramType], TWebUtil.ParamValue[paramType](paramValue)),
                   TConnection.Parameter("Id", MySqlDbType.UInt32, request.Id))!=null
                   ) return new InfoResult($"There is already a {TString.Proper(request.Pars[i].Name, true)}={paramValue}");
@@ -145,12 +145,12 @@ namespace ValtaRia.Controllers
           int par=request.ExecPar==-1 ? request.Pars.Length : request.ExecPar;
           TWebUtil.UpdateSql(request.Pars, 0, par, 0, out MySqlParameter[] pars, out StringBuilder sb);
           sb.Insert(0, " set ");
-          sb.Insert(0, request.TableName);
+          sb.Insert(0, SafeIdent(request.TableName));
           sb.Insert(0, "update ");
           sb.Append(" where ");
           if(request.Field==null)
             request.Field="Id";
-          sb.Append(request.Field);
+          sb.Append(SafeIdent(request.Field));
           sb.Append("=");
           sb.Append(request.Id);
           if(request.Cond!=null)
@@ -181,7 +181,7 @@ namespace ValtaRia.Controllers
           RequestUpdateField request=await TWebUtil.RequestJson<RequestUpdateField>(Request);
           int paramType=request.Par.Type;
           Connection.ExecNonQuery(
-            "update "+request.TableName+" set "+request.Par.Name+"=@value where Id="+request.Id.ToString(),
+            "update "+SafeIdent(request.TableName)+" set "+SafeIdent(request.Par.Name)+"=@value where Id="+request.Id.ToString(),
             TConnection.Parameter("@value",  TWebUtil.SqlDataTypes[paramType],  TWebUtil.ParamValue[paramType](request.Par.Value))
             );
           if(request.ExecAfter!=0)
@@ -240,12 +240,12 @@ namespace ValtaRia.Controllers
               {
               string[] ss=s.Split('.');
               string field=ss.Length==1 ? request.TableName : ss[1];
-              if(Connection.ExecScalar($"select 1 from {ss[0]} where {field}=@tran_id{request.TranCond} limit 1",target)!=null)
+              if(Connection.ExecScalar($"select 1 from {SafeIdent(ss[0])} where {SafeIdent(field)}=@tran_id{request.TranCond} limit 1",target)!=null)
                 return Ok(JSON.Serialize<string>($"This transaction is already in {ss[0]}"));
               }
             }
 
-          Connection.ExecNonQuery("delete from "+request.TableName+" where Id="+request.Id.ToString()+request.Cond, out long lastId, out int affected);
+          Connection.ExecNonQuery("delete from "+SafeIdent(request.TableName)+" where Id="+request.Id.ToString()+request.Cond, out long lastId, out int affected);
           if(request.ExecAfter!=0)
             Program.ExecAfter[request.ExecAfter](Connection, request.ExecPars, 0, SqlTranType.Delete, request.Id);
 

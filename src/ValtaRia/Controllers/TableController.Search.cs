@@ -46,11 +46,11 @@ namespace ValtaRia.Controllers
                 switch (s.Length)
                 {
                     case 0:
-                        s = "SELECT " + c.OtherFields + " FROM " + c.TableName + " T WHERE T.Id = @id " + c.Cond;
+                        s = "SELECT " + c.OtherFields + " FROM " + SafeIdent(c.TableName) + " T WHERE T.Id = @id " + c.Cond;
                         break;
 
                     case 1:
-                        s = "SELECT * FROM " + c.TableName + " T WHERE T.Id = @id " + c.Cond;
+                        s = "SELECT * FROM " + SafeIdent(c.TableName) + " T WHERE T.Id = @id " + c.Cond;
                         break;
 
                     default:
@@ -87,11 +87,11 @@ namespace ValtaRia.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = "SELECT " + c.OtherFields + " FROM " + c.TableName + " T WHERE T.Code = @code " + c.Cond;
+                        sql = "SELECT " + c.OtherFields + " FROM " + SafeIdent(c.TableName) + " T WHERE T.Code = @code " + c.Cond;
                         break;
 
                     case 1:
-                        sql = "SELECT * FROM " + c.TableName + " T WHERE T.Code = @code " + c.Cond;
+                        sql = "SELECT * FROM " + SafeIdent(c.TableName) + " T WHERE T.Code = @code " + c.Cond;
                         break;
 
                     default:
@@ -130,11 +130,11 @@ namespace ValtaRia.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = "SELECT " + c.OtherFields + " FROM " + c.TableName + " T WHERE T.Code " + c.Operator + " @code " + c.Cond + " ORDER BY T.Code" + op + ResourceStrings.LookupString(141763);
+                        sql = "SELECT " + c.OtherFields + " FROM " + SafeIdent(c.TableName) + " T WHERE T.Code " + c.Operator + " @code " + c.Cond + " ORDER BY T.Code" + op + ResourceStrings.LookupString(141763);
                         break;
 
                     case 1:
-                        sql = "SELECT * FROM " + c.TableName + " T WHERE T.Code " + c.Operator + " @code " + c.Cond + " ORDER BY T.Code" + op + ResourceStrings.LookupString(141763);
+                        sql = "SELECT * FROM " + SafeIdent(c.TableName) + " T WHERE T.Code " + c.Operator + " @code " + c.Cond + " ORDER BY T.Code" + op + ResourceStrings.LookupString(141763);
                         break;
 
                     default:
@@ -172,11 +172,11 @@ namespace ValtaRia.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = "SELECT " + c.OtherFields + " FROM " + c.TableName;
+                        sql = "SELECT " + c.OtherFields + " FROM " + SafeIdent(c.TableName);
                         break;
 
                     case 1:
-                        sql = "SELECT * FROM " + c.TableName;
+                        sql = "SELECT * FROM " + SafeIdent(c.TableName);
                         break;
                 }
                 bool full = c.FullText == 1;
@@ -223,7 +223,7 @@ namespace ValtaRia.Controllers
                 RequestIdFieldArr c = await TWebUtil.RequestJson<RequestIdFieldArr>(Request);
                 List<string[]> li = new List<string[]>();
                 MySqlParameter[] pp = TWebUtil.GetPars(c.Pars, 0);
-                using (PooledReader pr = new PooledReader(Connection, out MySqlDataReader dr, "SELECT " + c.Field + " FROM " + c.TableName 
+                using (PooledReader pr = new PooledReader(Connection, out MySqlDataReader dr, "SELECT " + string.Join(",", Array.ConvertAll(c.Field.Split(','), SafeIdent)) + " FROM " + SafeIdent(c.TableName) 
                     + (c.Cond.Length == 0 ? string.Empty : " WHERE " + c.Cond), pp))
                     TSql.ReadAll(dr, li);
                 return TWebUtil.OkJson(li);
@@ -286,13 +286,13 @@ namespace ValtaRia.Controllers
                 RequestInitPassword c = await TWebUtil.RequestJson<RequestInitPassword>(Request);
                 int n = 0;
                 using (PooledReaderCommand q = new PooledReaderCommand(Connection, out MySqlDataReader dr, out MySqlCommand cm, 
-                    "SELECT Id, Person, Initial FROM " + c.TableName + ResourceStrings.LookupString(141324)))
+                    "SELECT Id, Person, Initial FROM " + SafeIdent(c.TableName) + ResourceStrings.LookupString(141324)))
                     while(dr.Read())
                     {
                         uint id = dr.GetUInt32(0);
                         string s = dr.GetString(1);
                         string p = (TString.Acronym(dr.GetString(2)) + s.Trim()).ToUpper();
-                        TConnection.NewNonQuery(cm, "UPDATE " + c.TableName + " SET Passwordh = @passwordh WHERE Id = @id",
+                        TConnection.NewNonQuery(cm, "UPDATE " + SafeIdent(c.TableName) + " SET Passwordh = @passwordh WHERE Id = @id",
                             new MySqlParameter[]
                             {
                                 TConnection.Parameter("@id", MySqlDbType.UInt32, id),

@@ -70,7 +70,7 @@ namespace ValtaRia.Controllers
                 {
                     string[] ss = table.Split('.');
                     string field = ss.Length == 1 ? R.Field : ss[1];
-                    object o = Connection.ExecScalar("SELECT 1 FROM " + ss[0] + " WHERE " + field + "=@Key" + R.Cond + " LIMIT 1",
+                    object o = Connection.ExecScalar("SELECT 1 FROM " + SafeIdent(ss[0]) + " WHERE " + SafeIdent(field) + "=@Key" + R.Cond + " LIMIT 1",
                         new MySqlParameter[] { Key });
                     if (o != null)
                         return Ok(JSON.Serialize(ss[0]));
