@@ -110,7 +110,7 @@ namespace ValtaRia.Controllers
 			try {
 				RequestFieldsFromId req = await Request.RequestJson<RequestFieldsFromId>();
 				MySqlParameter par = TConnection.Parameter(ResourceStrings.LookupString(142968), MySqlDbType.UInt32, req.Id);
-				using (PooledReader r = new PooledReader(Connection, out MySqlDataReader reader, ResourceStrings.LookupString(142967)+string.Join(",", Array.ConvertAll(req.Fields.Split(','), SafeIdent))+ResourceStrings.LookupString(142959)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(142950), par)) {
+				using (PooledReader r = new PooledReader(Connection, out MySqlDataReader reader, ResourceStrings.LookupString(142967)+SafeIdents(req.Fields)+ResourceStrings.LookupString(142959)+TWebUtil.FieldName(req.TableName)+ResourceStrings.LookupString(142950), par)) {
 					return (reader.Read() ? reader.ReadRow(reader.FieldCount) : null).OkJson();
 				}
 			} catch (Exception ex) { return new ErrorResult(ex); }

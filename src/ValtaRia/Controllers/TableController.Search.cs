@@ -223,7 +223,7 @@ namespace ValtaRia.Controllers
                 RequestIdFieldArr c = await TWebUtil.RequestJson<RequestIdFieldArr>(Request);
                 List<string[]> li = new List<string[]>();
                 MySqlParameter[] pp = TWebUtil.GetPars(c.Pars, 0);
-                using (PooledReader pr = new PooledReader(Connection, out MySqlDataReader dr, "SELECT " + string.Join(",", Array.ConvertAll(c.Field.Split(','), SafeIdent)) + " FROM " + SafeIdent(c.TableName) 
+                using (PooledReader pr = new PooledReader(Connection, out MySqlDataReader dr, "SELECT " + SafeIdents(c.Field) + " FROM " + SafeIdent(c.TableName) 
                     + (c.Cond.Length == 0 ? string.Empty : " WHERE " + c.Cond), pp))
                     TSql.ReadAll(dr, li);
                 return TWebUtil.OkJson(li);

@@ -208,5 +208,8 @@ namespace ValtaRia.Controllers
         // A name from the request, as in "a, b" table lists, with the spaces around it.
         private static string SafeIdent(string s) => TWebUtil.FieldName(s?.Trim());
 
+        // A comma-separated list of names, each checked as SafeIdent checks one.
+        private static string SafeIdents(string list) => string.Join(",", Array.ConvertAll(list.Split(','), SafeIdent));
+
     }
 }
