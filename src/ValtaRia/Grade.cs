@@ -161,7 +161,7 @@ namespace ValtaRia
                         status_arg, user_arg, par);
                     if (status != 1) return;
                     // firstMP is true when mp3 is 0. Only in that case does the class update also
-                    // set the locked field.
+                    // set the locked field, to 1.
                     bool firstMP = mp3 == 0;
                     var mp1_par = TConnection.Parameter("subj", MySqlDbType.UInt32, classId);
                     var mp1_par_school = TConnection.Parameter("mp1_par_school", MySqlDbType.UInt16, school);
@@ -175,7 +175,7 @@ namespace ValtaRia
                             " where " + Lookup.Field_pk + "=@subj", mp1_par, mp1_par_school, mp1_par_mp1));
                         string upd = firstMP ? ',' + Lookup.Field_Locked + "=@lk" : string.Empty;
                         TConnection.NewNonQuery(comm, "update " + Lookup.Table_Class + " set " + Lookup.Field_GradeRem + "=@enroll" + upd + " where " + Lookup.Field_pk + "=@pk",
-                            TConnection.Parameter("pk", MySqlDbType.UInt32, teach), mp1_par_enroll);
+                            TConnection.Parameter("pk", MySqlDbType.UInt32, teach), mp1_par_enroll, TConnection.Parameter("lk", MySqlDbType.UByte, 1));
                         return;
                     }
                     // With mp4 at 0, the grade remark is written to every enrollment of this

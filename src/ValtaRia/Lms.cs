@@ -71,7 +71,7 @@ namespace ValtaRia {
                         prAnsId.Value = origTestItem.Item1;
                         prCorrect.Value = correct;
                         TConnection.NewNonQuery(cm, @"update main.LmsTestAns set Correct=@Correct where AnsId=@AnsId", prCorrect, prAnsId);
-                        newAns.Add(new Tuple<uint, ushort>(ansId, correct));
+                        newAns.Add(new Tuple<uint, ushort>(origTestItem.Item1, correct));
                      }
                      // Removing matched items leaves in origItem only those with no counterpart,
                      // which the last loop deletes.

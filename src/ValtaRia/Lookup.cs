@@ -903,10 +903,9 @@ namespace ValtaRia
                 return TConvert.ToUShort(TConnection.NewScalar(cm, "SELECT COUNT(ID) FROM CLASS WHERE SUBJECT=?ID AND DISSOLVED=0",
                     TConnection.Parameter("?ID", MySqlDbType.UInt32, id)));
             });
-            // The key is a student id. The query filters only on SUB, so when a student has
-            // several SUB_ENROLL rows, the row taken is whichever one the database returns first.
+            // The key is an enrolment number, the SUB_ENROLL id.
             EnrollNoCache = new CacheUIntKey<EnrollNoCacheRec>((int)CacheKey_EnrollNoCache, static (cm, stud) => {
-                using var reader = TConnection.NewReader(cm, $"SELECT LEVEL, DEPT, COURSE, CURR, YEAR, SECTION, `NEW`, FRESHMAN, TRANSFEREE, REGULAR, RETURNEE, SHIFTER, CROSS_ENR, FOREIGNER, TRANS_NAT, MODALITY, ASS_DOWN, GRADUATING, ADD_DROP, LATE_ENR, ASSESS_LOCK, VALIDATED, CANCELLED, RE_ASSESS, UNIX_TIMESTAMP(DATE) FROM SUB_ENROLL WHERE SUB=?SUB",
+                using var reader = TConnection.NewReader(cm, $"SELECT LEVEL, DEPT, COURSE, CURR, YEAR, SECTION, `NEW`, FRESHMAN, TRANSFEREE, REGULAR, RETURNEE, SHIFTER, CROSS_ENR, FOREIGNER, TRANS_NAT, MODALITY, ASS_DOWN, GRADUATING, ADD_DROP, LATE_ENR, ASSESS_LOCK, VALIDATED, CANCELLED, RE_ASSESS, UNIX_TIMESTAMP(DATE) FROM SUB_ENROLL WHERE ID=?SUB",
                     TConnection.Parameter("?SUB", MySqlDbType.UInt32, stud));
                 if(!reader.Read())
                     return null;

@@ -211,7 +211,7 @@ namespace ValtaRia
 				
 				long s;
 				int r;
-				TConnection.NewNonQuery(cm, string.Format("INSERT INTO grd_detail_t (ctrl_no, {0}, inst, {1}, {2}, pre_{1}, {5}, pre_remark, f_percent, f_{1}, f_remark, units, gr_sys, {6}, date{9}) VALUES (?ctrlNo, ?noSchSub, ?subject, ?grade, ?preG, ?remark, ?preRem, ?fPer, ?fGrade, ?fRem, ?units, ?grSys, ?class, ?date{7}{8}{10});",
+				TConnection.NewNonQuery(cm, string.Format("INSERT INTO grd_detail_t (ctrl_no, {0}, inst, {1}, pre_{1}, {5}, pre_remark, f_percent, f_{1}, f_remark, units, gr_sys, class, date{7}{9}) VALUES (?ctrlNo, ?noSchSub, ?subject, ?grade, ?preG, ?remark, ?preRem, ?fPer, ?fGrade, ?fRem, ?units, ?grSys, ?class, ?date{8}{10});",
 					noSchCol, natSch ? "orgin_grade" : "grade" , natSch ? "f_orgin_grade" : "f_grade", grade, remark, data.TermNo == 0 ? "orgin_remark" : "remark", data.TermNo == 0 ? "grade2" : "pre_grade2",
 					saveUnits ? ", avg_units1, avg_units2" : string.Empty, saveUnits ? ", v_units1, v_units2" : string.Empty, cgField, cgValue),
 					out s, out r, p);

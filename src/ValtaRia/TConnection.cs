@@ -67,8 +67,8 @@ namespace ValtaRia
                 }
             }
             // The retry runs after the using block has disposed the closed connection, so the
-            // recursive call takes another pooled connection or opens a new one. It repeats as
-            // long as ConnectAborted keeps returning true.
+            // recursive call takes another pooled connection or opens a new one. It repeats only
+            // while the failing connection came from the pool.
             if (reTry)
                 return ExecNonQuery(sql, pars);
             // Reached only when retry was needed and the retry itself returned normally, so in
@@ -240,12 +240,13 @@ namespace ValtaRia
 
         /// <summary>
         /// Decides whether a failure came from a dropped connection. True means the caller should
-        /// retry on another connection.
+        /// retry on another connection; only a connection taken from the pool is retried, so a
+        /// statement that drops every new connection fails instead of retrying without end.
         /// </summary>
         public bool ConnectAborted(PooledConnection conn, Exception ex)
         {
             if (conn.Conn.State == ConnectionState.Closed)
-                return true;
+                return conn.Reused;
             if (ex.InnerException != null)
             {
                 // Matches on message text, so only inner exceptions whose message contains this
@@ -255,7 +256,7 @@ namespace ValtaRia
                     // Closing here makes PooledConnection.Dispose discard this connection instead
                     // of putting it back in the pool.
                     conn.Conn.Close();
-                    return true;
+                    return conn.Reused;
                 }
             }
             return false;
@@ -278,6 +279,7 @@ namespace ValtaRia
             if (Pool.TryDequeue(out var connection))
             {
                 conn = connection;
+                Reused = true;
                 return;
             }
             // Pool empty: a new connection is opened here. Open throws straight to the caller,
@@ -287,6 +289,7 @@ namespace ValtaRia
         }
 
         public MySqlConnection Conn => conn;
+        public bool Reused { get; }
 
         /// <summary>
         /// Disposes only idle connections in the queue. Connections currently held by a
@@ -368,7 +371,7 @@ namespace ValtaRia
                 }
                 catch(Exception ex)
                 {
-                    // Only dropped-connection errors loop again. Other errors release this
+                    // Only dropped pooled connections loop again. Other errors release this
                     // connection and propagate.
                     if (conn.ConnectAborted(this.conn, ex))
                         this.conn.Dispose();

@@ -14,11 +14,11 @@ namespace ValtaRia {
     private static string tranLogSql = "INSERT INTO _tranlog(recoTranType,recoTranRefer,recoFormType,recoFormAct,recoRecordId,recoInformation,recoTimeUtc)VALUES(?recoTranType,?recoTranRefer,?recoFormType,?recoFormAct,?recoRecordId,?recoInformation,?recoTimeUtc);SELECT LAST_INSERT_ID();";
 
     /// <summary>
-    /// Matches "INFORMATION," case-sensitively and inserts newField after the first column list
-    /// entry it finds; calling it twice inserts the field twice.
+    /// Matches "Information," case-sensitively and inserts newField after each place it is found,
+    /// the column list and the values list; calling it twice inserts the field twice.
     /// </summary>
     public static void ReplaceSubField(string newField) {
-      tranLogSql = tranLogSql.Replace("INFORMATION,", "INFORMATION," + newField);
+      tranLogSql = tranLogSql.Replace("Information,", "Information," + newField);
     }
 
     /// <summary>
@@ -375,10 +375,12 @@ namespace ValtaRia {
 
     /// <summary>
     /// Optimizes all InnoDB tables, analyzes them, then runs CHECK and CHECK EXTENDED on those that
-    /// did not report OK, returning the tables still failing.
+    /// did not report OK, returning the tables still failing (none when there is no InnoDB table).
     /// </summary>
     public static string CheckRepairTables(TConnection conn, string database) {
       var tables = GetTablesStr(conn, database);
+      if (tables.Length == 0)
+        return tables;
       conn.ExecNonQuery("OPTIMIZE TABLE " + tables);
       var ret = CheckRepairTables(conn, "ANALYZE", tables);
       if (ret.Length > 0)
@@ -408,7 +410,9 @@ namespace ValtaRia {
       foreach (var item in GetTables(conn, database)) {
         sb.Append("," + database + ".`" + item + "`");
       }
-      // With no InnoDB tables the builder is empty and ToString(1, -1) throws.
+      // With no InnoDB tables the list is empty.
+      if (sb.Length == 0)
+        return string.Empty;
       return sb.ToString(1, sb.Length - 1);
     }
   }

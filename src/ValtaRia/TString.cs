@@ -807,9 +807,9 @@ namespace ValtaRia
 			if (d == 0)
 				return tlDecimal ? "0.0" : "0";
 			if (tlNoComma)
-				s = d.ToString ("0.##################").TrimEnd (c);
+				s = d.ToString ("0.000000000000000000").TrimEnd (c);
 			else
-				s = d.ToString ("#,###.##################").TrimEnd (c);
+				s = d.ToString ("#,###.000000000000000000").TrimEnd (c);
 			if (s.EndsWith (".")) {
 				return tlDecimal ? (s + "0") : s.Substring (0, s.Length - 1);
 			}
@@ -837,12 +837,11 @@ namespace ValtaRia
 		{
 			if (emptyIfZero && value == 0)
 				return string.Empty;
-			// "#,#." plus dec is a custom format where the digit count is literal text after the
-			// point, not a precision; negatives are shown in parentheses whatever parNegative
-			// says.
+			// "#,#." plus dec zeros shows dec decimals; negatives are shown in parentheses whatever
+			// parNegative says.
 			if (value >= 0)
-				return value.ToString ("#,#." + dec.ToString ());
-			return string.Format ("({0})", (-value).ToString ("#,#." + dec.ToString ()));
+				return value.ToString ("#,#." + new string ('0', dec));
+			return string.Format ("({0})", (-value).ToString ("#,#." + new string ('0', dec)));
 		}
 
 		public static string FormatNum (object str, int dec = 2, bool emptyIfZero = false, bool parNegative = false)
@@ -854,11 +853,10 @@ namespace ValtaRia
 		{
 			if (emptyIfZero && value == 0)
 				return string.Empty;
-			// Same layout as FormatNo with a forced leading zero: "#,0.2" prints the literal "2"
-			// after the point.
+			// Same layout as FormatNo with a forced leading zero: "#,0.00" for dec 2.
 			if (value >= 0)
-				return value.ToString ("#,0." + dec.ToString ());
-			return string.Format ("({0})", (-value).ToString ("#,0." + dec.ToString ()));
+				return value.ToString ("#,0." + new string ('0', dec));
+			return string.Format ("({0})", (-value).ToString ("#,0." + new string ('0', dec)));
 		}
 
 		public static bool IsEmpty (string s)
@@ -1216,7 +1214,7 @@ namespace ValtaRia
 				return fieldName + " = " + list [0];
 			StringBuilder sb = new StringBuilder ();
 			foreach (T t in list)
-				sb.Append (",'" + t);
+				sb.Append ("," + t);
 			sb.Remove (0, 1);
 			return fieldName + " IN (" + sb.ToString () + ")";
 		}

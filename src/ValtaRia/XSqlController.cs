@@ -307,7 +307,7 @@ namespace ValtaRia
                         return Ok("SErr: Invalid cmd537");
                 }
 
-                return Ok("SErr: Invalid cmd537");
+                return Ok(string.Empty);
             }
             catch(Exception e)
             {
@@ -471,14 +471,13 @@ namespace ValtaRia
                     {
                         sbd.Append("~" + dt.Rows[i][0].ToString());
 
-                        string dataType = dt.Rows[i][11].ToString();
-                        dataType = dataType.Substring(dataType.Length - 4);
+                        string dataType = ((Type)dt.Rows[i][11]).Name;
 
                         isDate[i] = true;
                         validTypes[i] = true;
                         switch(dataType)
                         {
-                            case "Sbyte":   sbd.Append("~C~3"); widths[i] = (int)dt.Rows[i][2]; break;
+                            case "SByte":   sbd.Append("~C~3"); widths[i] = (int)dt.Rows[i][2]; break;
                             case "Byte":    sbd.Append("~C~2"); break;
                             case "Int16":   sbd.Append("~C~4"); widths[i] = (int)dt.Rows[i][2]; break;
                             case "Int32":   sbd.Append("~C~5"); widths[i] = (int)dt.Rows[i][3]; decs[i] = (char)(int)dt.Rows[i][4]; break;
@@ -512,7 +511,7 @@ namespace ValtaRia
 
                                     break;
                                 }
-                            case "Datetime": sbd.Append("~C~20"); break;
+                            case "MySqlDateTime": sbd.Append("~C~20"); break;
                             case "Boolean":  sbd.Append("~L"); isDate[i] = false; break;
                             case "Byte[]":   sbd.Append("~Q"); validTypes[i] = false; break;  // blob
                             default:

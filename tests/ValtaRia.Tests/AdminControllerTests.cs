@@ -109,5 +109,15 @@ namespace ValtaRia.Tests
             Assert.Equal("09123456789", TString.ExtractCpNo("0912-345-6789"));
             Assert.Equal("09123456789", TString.ExtractCpNo("+63(912)345_6789"));
         }
+
+        [Fact]
+        public void NumbersKeepTheirWholeDigitsAndTheirDecimals()
+        {
+            Assert.Equal("120", TString.TrimZero(120));
+            Assert.Equal("12.5", TString.TrimZero(12.50m));
+            Assert.Equal("12.0", TString.TrimZero(12m, true));
+            Assert.Equal("1,234.50", TString.FormatNo(1234.5m, 2));
+            Assert.Equal("Id IN (1,2)", TString.EqualIn("Id", new System.Collections.Generic.List<int> { 1, 2 }));
+        }
     }
 }

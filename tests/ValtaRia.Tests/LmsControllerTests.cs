@@ -54,9 +54,22 @@ namespace ValtaRia.Tests
         [Fact]
         public void CopyTestAnsGivesTheNewTestTheAnswersOfTheTestItCopies()
         {
-            StartFixture.Sql("DELETE FROM main.LmsTestAns WHERE Class=6; INSERT IGNORE INTO main.LmsTestAns (Class, TestId, TestItem, Correct) VALUES (6, 2, 10, 1), (6, 2, 11, 2), (6, 3, 10, 0), (6, 3, 12, 1)");
+            StartFixture.Sql("DELETE FROM main.LmsTestAns WHERE Class=6; INSERT IGNORE INTO main.LmsTestAns (Class, TestId, TestItem, Correct) VALUES (6, 2, 10, 1), (6, 2, 11, 2), (6, 3, 10, 0), (6, 3, 12, 1);" +
+                " DELETE FROM main.LmsTestResult; INSERT INTO main.LmsTestResult SELECT AnsId, Correct FROM main.LmsTestAns WHERE Class=6 AND TestItem=10");
             Lms.CopyTestAns(TApp.Conn, 6, 2, 3);
             Assert.Equal("10:1,11:2", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(TestItem, ':', Correct ORDER BY TestItem) FROM main.LmsTestAns WHERE Class=6 AND TestId=3"));
+            // The results of the new test's changed answer take its new Correct value.
+            Assert.Equal("2:1,3:1", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(a.TestId, ':', r.Correct ORDER BY a.TestId) FROM main.LmsTestResult r JOIN main.LmsTestAns a ON a.AnsId=r.AnsId"));
+        }
+
+        [Fact]
+        public async Task DeleteTestItemDuplicatesKeepsAnItemUsedByATestAndTheItemsOfOtherSubjects()
+        {
+            StartFixture.Sql("DELETE FROM lmstestitem; DELETE FROM lmstestdetail; INSERT INTO lmstestitem (Id, SubId, Code) VALUES (10, 1, 'Q1'), (11, 2, 'Q1'), (12, 1, 'Q1');" +
+                " INSERT INTO lmstestdetail (TestItemId) VALUES (12)");
+            var controller = new LmsController { Request = StartFixture.Post("deltestitemdupl", "{\"Subject\":1}") };
+            Assert.Equal(0, Assert.IsType<System.Web.Http.Results.OkNegotiatedContentResult<int>>(await controller.DeleteTestItemDuplicates()).Content);
+            Assert.Equal("10,11,12", StartFixture.Scalar("SELECT GROUP_CONCAT(Id ORDER BY Id) FROM lmstestitem"));
         }
 
         [Fact]

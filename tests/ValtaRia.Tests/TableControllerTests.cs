@@ -125,9 +125,21 @@ namespace ValtaRia.Tests
         }
 
         [Fact]
+        public async Task NewCodeCountsOnFromTheLastCodeOfItsOwnPrefix()
+        {
+            StartFixture.Sql("DELETE FROM lmstestitem; INSERT INTO lmstestitem (SubId, Code) VALUES (1, 'A0001'), (1, 'A0002'), (1, 'B0009'), (2, 'A0007')");
+            async Task<string> NewCode(string prefix) => Assert.IsType<System.Web.Http.Results.OkNegotiatedContentResult<string>>(
+                await Table("newcode", "{\"TableName\":\"lmstestitem\",\"Prefix\":\"" + prefix + "\",\"Digits\":4,\"Cond\":\"SubId=1\"}").NewCode()).Content;
+            Assert.Equal("\"A0003\"", await NewCode("A"));
+            Assert.Equal("\"C0001\"", await NewCode("C"));
+        }
+
+        [Fact]
         public async Task DbCheckRepairFindsNoFailingTable()
         {
             Assert.Equal("\"\"", await StartFixture.Body(await Table("dbcheckrepair", TApp.Database).DbCheckRepair()));
+            // A database with no InnoDB table has nothing to check.
+            Assert.Equal("", TSql.CheckRepairTables(TApp.Conn, "information_schema"));
         }
 
         [Fact]

@@ -68,8 +68,8 @@ public partial class AccountController : ApiController
 
             sCond = string.Empty;
             lp.Clear();
-            ValtaRia.TString.AddAnd(ref sCond, Constants.Field_Date, r.Start != 0, lp, MySqlDbType.Int32, r.Start);
-            ValtaRia.TString.AddAnd(ref sCond, Constants.Field_Date, r.End != 0, lp, MySqlDbType.Int32, r.End);
+            ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Date}>=?Start", r.Start != 0, lp, MySqlDbType.Int32, r.Start);
+            ValtaRia.TString.AddAnd(ref sCond, $"{Constants.Field_Date}<=?End", r.End != 0, lp, MySqlDbType.Int32, r.End);
             ValtaRia.TString.AddAnd(ref sCond, Constants.Field_Period, r.Period != 0, lp, MySqlDbType.UInt16, r.Period);
             ValtaRia.TString.AddAnd(ref sCond, Constants.Field_Level, r.Level != 0, lp, MySqlDbType.UByte, r.Level);
             ValtaRia.TString.AddAnd(ref sCond, Constants.Field_Dept, r.Dept != 0, lp, MySqlDbType.UByte, r.Dept);

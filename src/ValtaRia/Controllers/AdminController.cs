@@ -861,7 +861,7 @@ namespace ValtaRia.Controllers
 				string errsched= string.Empty;
 
 				using(PooledReaderCommand cmd= new PooledReaderCommand(db, out MySqlDataReader rd, out MySqlCommand xcmd,
-					"SELECT `subject`,`Instructor`,`Day`,`Start`,`End` FROM `subj_sched` WHERE `subj_class`=@MotherId;", pars[0]))
+					"SELECT `subject`,`Instructor`,`Day`,`Start`,`End`,`Lab`,`No` FROM `subj_sched` WHERE `subj_class`=@MotherId;", pars[0]))
 				{
 					while(rd.Read())
 					{

@@ -172,8 +172,10 @@ namespace ValtaRia.Controllers {
                     return new InfoResult("CURRICULUM_ALREADY_EXIST");
                 }
 
-                // This copies every grading option row of the source in a single statement, adding
+                // The target curriculum is created with the source's description plus " - Copy". This
+                // copies every grading option row of the source in a single statement, adding
                 // " - Copy" to each description.
+                Connection.ExecNonQuery("INSERT INTO `currs`(`Id`, `Desc`) SELECT @currTo, CONCAT(`Desc`, ' - Copy') FROM `currs` WHERE `Id`=@currFrom", currTo, currFrom);
                 Connection.ExecNonQuery("INSERT INTO `grsopts`(`CurrId`, `Desc`, `Period`, `Deportment`, `General`, `Behavior`, `DispBLevel`, `PassingGrade`, `MinAttendance`, `Exam`, `InitCred`, `RoundUp`, `CredCare`, `FailTntve`, `QuarterInCred`) SELECT @currTo, CONCAT(`Desc`, ' - Copy'), `Period`, `Deportment`, `General`, `Behavior`, `DispBLevel`, `PassingGrade`, `MinAttendance`, `Exam`, `InitCred`, `RoundUp`, `CredCare`, `FailTntve`, `QuarterInCred` FROM `grsopts` WHERE `CurrId`=@currFrom", currTo, currFrom);
 
                 return Ok<object>(null);

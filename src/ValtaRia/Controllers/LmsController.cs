@@ -163,7 +163,7 @@ public class LmsController:ApiController {
         List <uint> Items=new List <uint>();
         string Code=string.Empty;
         MySqlDataReader QX;
-        PooledReader Cmd=new PooledReader(Conn,out QX,"select Code, Id from `lmstestitem`" + (K == 0 ? string.Empty : " and Active=1"),PSubject);
+        PooledReader Cmd=new PooledReader(Conn,out QX,"select Code, Id from `lmstestitem` where SubId=?Subject" + (K == 0 ? string.Empty : " and Active=1") + " order by Code, Id",PSubject);
         try {
           while (QX.Read()) {
             string X=QX.GetString(0).TrimEnd();
@@ -447,7 +447,7 @@ public class LmsController:ApiController {
       MySqlParameter PMerge;
       Enroll.ClassMergeCond(R.ClassId, R.MergeIn, out Cond, out PMerge, ResourceStrings.LookupString(76313));
       MySqlDataReader Q;
-      PooledReader Cmd=new PooledReader(Conn,out Q,"select SubjId, Date, IfNull(Checked, 0) as Checked, Score from (select b.Id as SubjId from `student` b where b.CurrentClassId=?ClassId" + Cond + "  and b.Id not in (select x.StudId from `student` x where b.LearnerCode=x.LearnerCode and x.StudType=2)" + "  and b.Inactive=0) a  left outer join  (select TestId, SubId, Date, Checked, Score from `lmstestans` where TestId=?TestId) b  on b.SubId=a.SubjId",PMerge,PTestId);
+      PooledReader Cmd=new PooledReader(Conn,out Q,"select SubjId, Date, IfNull(Checked, 0) as Checked, Score, IfNull(Count, 0) as Count from (select b.Id as SubjId from `student` b where b.CurrentClassId=?ClassId" + Cond + "  and b.Id not in (select x.StudId from `student` x where b.LearnerCode=x.LearnerCode and x.StudType=2)" + "  and b.Inactive=0) a  left outer join  (select TestId, SubId, Date, Checked, Score, Count from `lmstestans` where TestId=?TestId) b  on b.SubId=a.SubjId",PMerge,PTestId);
       try {
         while (Q.Read()) {
           Checks[Q.GetUInt32(0)]=new CheckedScore() {

@@ -182,8 +182,9 @@ namespace ValtaRia.Controllers
 				var data_ = await TWebUtil.RequestJson<RequestNewCode>(Request);
 				var prefix_ = data_.Prefix;
 				var pFrom = TConnection.Parameter("@from", MySqlDbType.VarChar, prefix_ + "/");
-				var retval_ = Connection.ExecScalar("select max(`code`) from `" + EscapeIdentifier(data_.TableName) + "` where " + data_.Cond + " and `code` > @from and char_length(`code`)=" + (prefix_.Length + data_.Digits).ToString() + " and `code` not like '%-%'", pFrom);
-				var newId_ = (retval_ == null) ? 0U : TConvert.ToUInt(retval_.ToString().Substring(prefix_.Length));
+				var pTo = TConnection.Parameter("@to", MySqlDbType.VarChar, prefix_ + ":");
+				var retval_ = Connection.ExecScalar("select max(`code`) from `" + EscapeIdentifier(data_.TableName) + "` where " + data_.Cond + " and `code` > @from and `code` < @to and char_length(`code`)=" + (prefix_.Length + data_.Digits).ToString() + " and `code` not like '%-%'", pFrom, pTo);
+				var newId_ = (retval_ == null || retval_ == DBNull.Value) ? 0U : TConvert.ToUInt(retval_.ToString().Substring(prefix_.Length));
 				var new_ = string.Empty;
 				var pNew = TConnection.Parameter("@code", MySqlDbType.VarChar, string.Empty);
 				Connection.ExecAction(cmd =>

@@ -1,0 +1,23 @@
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http.Results;
+using Xunit;
+
+namespace ValtaRia.Tests
+{
+    [Collection("start")]
+    public class XSqlControllerTests
+    {
+        [Fact]
+        public async Task XQueryAnswersTheColumnsAndRowsOfTheClientsQuery()
+        {
+            var sql = Convert.ToBase64String(TSecurity.EncryptXar("select 7 as n, cast(-2 as signed) as s, cast('2026-12-01 08:30:00' as datetime) as d, 'ab' as t", 0x5B));
+            // The body is the plain JSON that XQuery reads.
+            var controller = new XSqlController { Request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/xquery") { Content = new StringContent("{\"Sql\":\"" + sql + "\",\"Pars\":\"\",\"Values\":\"\"}") } };
+            var data = Assert.IsType<OkNegotiatedContentResult<XSqlController.TableData>>(await controller.XQuery()).Content;
+            Assert.Equal("n~C~5~s~C~5~d~C~20~t~C~2", data.Fields);
+            Assert.Equal("7|-2|" + new DateTime(2026, 12, 1, 8, 30, 0) + "|ab", string.Join("|", data.Rows[0]));
+        }
+    }
+}
