@@ -71,7 +71,7 @@ namespace ValtaRia.Tests
         [Fact]
         public async Task EnrollCleanupDeletesThePeriodsEnrollNosWithNoSubject()
         {
-            StartFixture.Sql("DELETE FROM EnrollNo; DELETE FROM EnrolledSubject; INSERT INTO EnrollNo VALUES (1, 9001, 31), (2, 9002, 31), (3, 9003, 32); INSERT INTO EnrolledSubject VALUES (1, 70)");
+            StartFixture.Sql("DELETE FROM EnrollNo; DELETE FROM EnrolledSubject; INSERT INTO EnrollNo VALUES (1, 9001, 31), (2, 9002, 31), (3, 9003, 32); INSERT INTO EnrolledSubject (EnrollNo, Subject) VALUES (1, 70)");
             var controller = new AdminController { Request = StartFixture.Post("enrollcleanup", "{\"Period\":31}") };
             Assert.Equal("{\"Del\":1}", await StartFixture.Body(await controller.EnrollCleanup()));
             Assert.Equal("1,3", TApp.Conn.ExecScalar("SELECT GROUP_CONCAT(EnrollNo ORDER BY EnrollNo) FROM EnrollNo"));
@@ -101,6 +101,19 @@ namespace ValtaRia.Tests
                 Program.SmsSenderUrl = string.Empty;
                 listener.Close();
             }
+        }
+
+        [Fact]
+        public async Task MergeClassMovesTheSchedulesAndStudentsOfAClassToItsMotherClass()
+        {
+            StartFixture.Sql("DELETE FROM subj_class; DELETE FROM subj_sched; DELETE FROM EnrolledSubject; INSERT INTO subj_class (id, period, section) VALUES (1, 1, 1), (2, 1, 2);" +
+                " INSERT INTO subj_sched VALUES (1, 5, 2, 1, 8, 10, 0, 1), (2, 5, 3, 2, 8, 10, 1, 2); INSERT INTO EnrolledSubject VALUES (40, 5, 2)");
+            var controller = new AdminController { Request = StartFixture.Post("mergeclass", "{\"MotherId\":1,\"ClassId\":2,\"SectionId\":2,\"SectionIgnore\":0,\"PeriodId\":1}") };
+            // It then stops at the class cache (TFasterKV).
+            await StartFixture.Error(() => controller.MergeClass());
+            Assert.Equal("1,1", StartFixture.Scalar("SELECT GROUP_CONCAT(subj_class) FROM subj_sched"));
+            Assert.Equal("1 0,2 1", StartFixture.Scalar("SELECT GROUP_CONCAT(id, ' ', MergeParentId ORDER BY id) FROM subj_class"));
+            Assert.Equal("1", StartFixture.Scalar("SELECT subj_class FROM EnrolledSubject"));
         }
 
         [Fact]

@@ -30,7 +30,25 @@ CREATE TABLE EnrollNo (
 );
 CREATE TABLE EnrolledSubject (
   EnrollNo INT UNSIGNED NOT NULL,
-  Subject INT UNSIGNED NOT NULL
+  Subject INT UNSIGNED NOT NULL,
+  subj_class INT UNSIGNED NOT NULL DEFAULT 0
+);
+-- A class of a period and section, and its schedule rows (AdminController.MergeClass).
+CREATE TABLE subj_class (
+  id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  period SMALLINT UNSIGNED NOT NULL,
+  section SMALLINT UNSIGNED NOT NULL,
+  MergeParentId INT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE subj_sched (
+  subj_class INT UNSIGNED NOT NULL,
+  subject INT UNSIGNED NOT NULL,
+  Instructor SMALLINT UNSIGNED NOT NULL,
+  Day TINYINT UNSIGNED NOT NULL,
+  Start TINYINT UNSIGNED NOT NULL,
+  End TINYINT UNSIGNED NOT NULL,
+  Lab TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  No TINYINT UNSIGNED NOT NULL
 );
 -- AdminController.EnrollCleanup: deletes a period's enrolment numbers that have no enrolled
 -- subject, of one student (pSub) or of all (0); the caller answers the rows deleted.
