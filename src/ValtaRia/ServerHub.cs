@@ -186,8 +186,8 @@ namespace ValtaRia
                             using (Lock.WriteLock())
                             {
                                 NextNoParam.Value = NewNo;
-                                TConnection.NewNonQuery(dbCommand, "insert into " + table + "(ID,USERID,COUNTER) VALUES(@_V1,@_V2,@_V3)",
-                                    IdParam, UserParamValue, NextNoParam);
+                                TConnection.NewNonQuery(dbCommand, ScalarResult == null ? "insert into " + table + "(ID,USERID,COUNTER) VALUES(@_V1,@_V2,@_V3)" :
+                                    "update " + table + " set USERID=@_V2,COUNTER=@_V3 where ID=@_V1", IdParam, UserParamValue, NextNoParam);
                             }
                             return NewNo;
                         });

@@ -91,13 +91,12 @@ namespace ValtaRia
 		}
 
 		/// <summary>
-		/// Compacts the string in place through a pinned pointer and stops at the first NUL char,
-		/// so anything after an embedded '\0' is dropped. The string passed in is itself
-		/// overwritten.
+		/// Compacts a copy of the string through a pinned pointer and stops at the first NUL char,
+		/// so anything after an embedded '\0' is dropped. The string passed in stays as it is.
 		/// </summary>
 		public static unsafe string RemoveWhiteSpace (string str)
 		{
-			fixed (char* pfixed = str)
+			fixed (char* pfixed = string.Copy (str))
 			{
 				char* cp = pfixed;
 				for (char* pfrom = pfixed; *pfrom != 0; pfrom++) {
@@ -364,7 +363,7 @@ namespace ValtaRia
 				ind = search.IndexOf (str [i]);
 				if (ind == -1)
 					sb.Append (str [i]);
-				else if (usereplace)
+				else if (usereplace && ind < replace.Length)
 					sb.Append (replace [ind]);
 			}
 			return sb.ToString ();
@@ -625,18 +624,18 @@ namespace ValtaRia
 		}
 
 		/// <summary>
-		/// The suffix comes appended to the number, e.g. "22nd", except for 11 to 13, which return
-		/// only "th". 111 gives "111st" because only the exact values 11..13 are special.
+		/// The suffix comes appended to the number, e.g. "22nd"; numbers ending in 11 to 13 take
+		/// "th", e.g. "111th".
 		/// </summary>
 		public static string NumberRank (int number)
 		{
 			if (number <= 0)
 				return "";
-			switch (number)
+			switch (number % 100)
 			{
-				case 11: return "th";
-				case 12: return "th";
-				case 13: return "th";
+				case 11: return number.ToString () + "th";
+				case 12: return number.ToString () + "th";
+				case 13: return number.ToString () + "th";
 			}
 			string sRank;
 			switch (number % 10)
@@ -1009,10 +1008,9 @@ namespace ValtaRia
 
 		public static string UrlParent (string url)
 		{
-			// The search goes backward from index 8 only, so it can match only the "//" of a
-			// scheme; deeper paths are not reached.
-			int p = url.TrimEnd (new char [] { '/' }).LastIndexOf ('/', 8);
-			if (p == -1)
+			// The last '/' of the path; one within the scheme's "https://" leaves the url as it is.
+			int p = url.TrimEnd (new char [] { '/' }).LastIndexOf ('/');
+			if (p < 8)
 				return url;
 			return url.Substring (0, p);
 		}

@@ -325,7 +325,7 @@ namespace ValtaRia
                 object o;
 
                 Pase     = TConnection.Parameter("Pase", MySqlDbType.UInt32, sub);
-                o        = xtrn.ExecScalar("select max(`TorNo`) from `People` where `PersonID` between @Pase and @Pase+99");
+                o        = xtrn.ExecScalar("select max(`TorNo`) from `People` where `PersonID` between @Pase and @Pase+99", Pase);
                 maxTorNo = ((o == null) ? 0 : Convert.ToInt32(o)) + 1;
                 t        = TDateTime.NowInt();
                 xtrn.ExecNonQuery("insert into `PeopleTorNo` (`PersonID`, `TorNo`, `Time`) values (@Pase, @T, @M)", Pase, TConnection.Parameter("T", MySqlDbType.Int32, maxTorNo), TConnection.Parameter("M", MySqlDbType.Int32, t));
@@ -354,7 +354,7 @@ namespace ValtaRia
                 {
                     newNo = o.ToUInt();
                     iNewNo.Value = newNo;
-                    if(xtrn.ExecScalar("select `Time` from `Receipts` where `DocType`=@DocType and `No`=@NewNo " + com, iNewNo, CampusId) == null)
+                    if(xtrn.ExecScalar("select `Time` from `Receipts` where `DocType`=@DocType and `No`=@NewNo " + com, DocType, iNewNo, CampusId) == null)
                     {
                         return newNo;
                     }

@@ -132,5 +132,17 @@ namespace ValtaRia.Tests
             Assert.Equal("1,234.50", TString.FormatNo(1234.5m, 2));
             Assert.Equal("Id IN (1,2)", TString.EqualIn("Id", new System.Collections.Generic.List<int> { 1, 2 }));
         }
+
+        [Fact]
+        public void TextHelpersKeepTheirInputAndRankEveryNumber()
+        {
+            string text = "a b\tc";
+            Assert.Equal("abc", TString.RemoveWhiteSpace(text));
+            Assert.Equal(' ', text[1]);
+            Assert.Equal("xbz", TString.ChrTran("abcz", "ac", "x"));
+            Assert.Equal("https://host/a", TString.UrlParent("https://host/a/b/"));
+            Assert.Equal("https://host", TString.UrlParent("https://host"));
+            Assert.Equal("12th 111th 22nd", string.Join(" ", TString.NumberRank(12), TString.NumberRank(111), TString.NumberRank(22)));
+        }
     }
 }

@@ -85,10 +85,20 @@ namespace ValtaRia.Tests
         public async Task TestAnsListsAStudentsAnswerSheetsOfATest()
         {
             StartFixture.Sql("DELETE FROM lmstest; DELETE FROM lmstestans; INSERT INTO lmstest (Id, Url, Name, SchedId) VALUES (2, 'u2', 'Quiz 1', 1);" +
-                " INSERT INTO lmstestans (Id, ClassId, TestId, SubId) VALUES (40, 1, 2, 9001), (41, 1, 2, 9002)");
+                " INSERT INTO lmstestans (Id, ClassId, TestId, SubId, MemberIds, EndDate) VALUES (40, 1, 2, 9001, '', 0), (41, 1, 2, 9002, ',19001,', 0), (42, 1, 2, 9003, ',9004,9001,', 1)");
             var controller = new LmsController { Request = StartFixture.Post("testans", "{\"ClassId\":1,\"TestId\":2,\"SubId\":9001}") };
             // The bare "? as LevelType" of the first commit binds the first parameter, ClassId.
-            Assert.Equal("[[\"40\",\"1\",\"u2\",\"Quiz 1\"]]", await StartFixture.Body(await controller.TestAns()));
+            // Sheet 42 is answered by the group that lists the student among its members.
+            Assert.Equal("[[\"40\",\"1\",\"u2\",\"Quiz 1\"],[\"42\",\"1\",\"u2\",\"Quiz 1\"]]", await StartFixture.Body(await controller.TestAns()));
+        }
+
+        [Fact]
+        public async Task TestSelStudsAddsNoSheetForAStudentWhoHasOne()
+        {
+            StartFixture.Sql("DELETE FROM lmstestans; INSERT INTO lmstestans (Id, ClassId, TestId, SubId) VALUES (40, 1, 2, 9001), (41, 1, 3, 9002)");
+            var controller = new LmsController { Request = StartFixture.Post("testselstuds", "{\"MeetSch\":5,\"Class\":1,\"Test\":2,\"Subs\":\"9001\"}") };
+            Assert.Equal("0", Assert.IsType<System.Web.Http.Results.OkNegotiatedContentResult<string>>(await controller.TestSelStuds()).Content);
+            Assert.Equal("2", StartFixture.Scalar("SELECT COUNT(*) FROM lmstestans"));
         }
 
         [Fact]

@@ -78,12 +78,16 @@ namespace ValtaRia.Tests
         }
 
         [Fact]
-        public async Task IncGetNoSSetsTheCounterRowOfAnId()
+        public async Task IncGetNoSetsAndCountsOnTheCounterRowOfAnId()
         {
             StartFixture.Sql("INSERT INTO " + Counters + " VALUES (7, 1, 3), (8, 1, 5)");
             Assert.Equal(40, (int)await Call("IncGetNo", Counters, 7, 12, "S", 40));
             Assert.Equal("41", (string)await Call("Command", Base64Encoder.ToBase64("S," + Counters + ",8,13,41")));
             Assert.Equal("7/12/40 8/13/41", Rows(Counters, "ID, USERID, COUNTER", "ID"));
+            // 'I' counts on in the id's own row, and starts a new id at 1.
+            Assert.Equal(42, (int)await Call("IncGetNo", Counters, 8, 14, "I", 0));
+            Assert.Equal(1, (int)await Call("IncGetNo", Counters, 9, 14, "I", 0));
+            Assert.Equal("7/12/40 8/14/42 9/14/1", Rows(Counters, "ID, USERID, COUNTER", "ID"));
         }
 
         [Fact]

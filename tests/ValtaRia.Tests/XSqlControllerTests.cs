@@ -19,5 +19,24 @@ namespace ValtaRia.Tests
             Assert.Equal("n~C~5~s~C~5~d~C~20~t~C~2", data.Fields);
             Assert.Equal("7|-2|" + new DateTime(2026, 12, 1, 8, 30, 0) + "|ab", string.Join("|", data.Rows[0]));
         }
+
+        static async Task<string> XCommand(string command) =>
+            Assert.IsType<OkNegotiatedContentResult<string>>(await new XSqlController { Request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/xcommand") { Content = new StringContent(Base64Encoder.ToBase64(command)) } }.XCommand()).Content;
+
+        [Fact]
+        public async Task XCommandAGivesThePersonTheNextTorNoOfItsHundred()
+        {
+            StartFixture.Sql("DELETE FROM People; DELETE FROM PeopleTorNo; INSERT INTO People (PersonID, TorNo) VALUES (100, 3), (150, 7), (250, 9)");
+            Assert.StartsWith("8,", await XCommand("A,100,-1"));
+            Assert.Equal("100 8", StartFixture.Scalar("SELECT CONCAT_WS(' ', PersonID, TorNo) FROM PeopleTorNo"));
+        }
+
+        [Fact]
+        public async Task XCommandRGivesTheNumberAfterTheLastReceiptAndRecordsItForTheUser()
+        {
+            StartFixture.Sql("DELETE FROM Receipts; DELETE FROM runno; INSERT INTO Receipts (DocType, `No`, `Time`) VALUES (1, 5, 100), (2, 9, 100); INSERT INTO runno (DocType, UserId) VALUES (1, 4)");
+            Assert.Equal("6", await XCommand("R,1,0,4"));
+            Assert.Equal("6", StartFixture.Scalar("SELECT `No` FROM runno"));
+        }
     }
 }

@@ -89,7 +89,7 @@ namespace ValtaRia.Controllers
                 PDtStart.Value = request.Start;
 
                 List<string[]> List = new List<string[]>();
-                using (ValtaRia.PooledReader br = new ValtaRia.PooledReader(connection, out MySqlDataReader Rdr, string.Format("SELECT Date,Description,Amount FROM {0}.Transactions WHERE Sub=@Sub AND Date>=@Start AND Date<=@End ORDER BY Date,Doc LIMIT {1}", Program.PosDb, 5), PSub, PDtStart, PDtEnd))
+                using (ValtaRia.PooledReader br = new ValtaRia.PooledReader(connection, out MySqlDataReader Rdr, string.Format("SELECT Date,Description,Amount FROM {0}.Transactions WHERE Sub=@Sub AND Date>=@Start AND Date<=@End ORDER BY Date,Doc", Program.PosDb), PSub, PDtStart, PDtEnd))
                     ValtaRia.TSql.ReadAll(Rdr, List);
 
                 return TWebApi.TWebUtil.OkJson(new { Bal, List });
@@ -112,8 +112,6 @@ namespace ValtaRia.Controllers
                 if (Status != 0)
                     return new TWebApi.InfoResult("Transaction already verified or rejected");
 
-                connection.ExecNonQuery("UPDATE EPay SET Verifier=@Verifier,VerifiedTo=NOW(),Status=1 WHERE ReceiptNo=@Id", PId, PVerifier);
-
                 if (Bank == 2) {
                     if (Program.PosDb.Length == 0)
                         return new TWebApi.InfoResult("No POS database configured");
@@ -121,10 +119,10 @@ namespace ValtaRia.Controllers
                     MySqlParameter PSub = ValtaRia.TConnection.Parameter("Sub", MySqlDbType.UInt32, Sub);
                     MySqlParameter PType = ValtaRia.TConnection.Parameter("ActForm", MySqlDbType.UByte, PosActForm);
                     MySqlParameter PAmount = ValtaRia.TConnection.Parameter("Amount", MySqlDbType.NewDecimal, Amount);
-                    connection.ExecNonQuery("INSERT INTO " + Program.PosDb + ".Transactions (TermId,ActForm,Sub,Date,Amount,MainDoc,Description) VALUES (@TermId,@ActForm,@Sub,@Today,@Amount,@Id,CONCAT('EPay ', @Verifier))", PId, PType, PSub, ValtaRia.TConnection.ParNowInt(), PAmount, PVerifier);
-                    return TWebApi.TWebUtil.OkJson(1);
+                    connection.ExecNonQuery("INSERT INTO " + Program.PosDb + ".Transactions (TermId,ActForm,Sub,Date,Amount,MainDoc,Description) VALUES (@TermId,@ActForm,@Sub,@ndate,@Amount,@Id,CONCAT('EPay ', @Verifier))", PId, PType, PSub, ValtaRia.TConnection.ParNowInt(), PAmount, PVerifier);
                 }
-                return TWebApi.TWebUtil.OkJson(0);
+                connection.ExecNonQuery("UPDATE EPay SET Verifier=@Verifier,VerifiedTo=NOW(),Status=1 WHERE ReceiptNo=@Id", PId, PVerifier);
+                return TWebApi.TWebUtil.OkJson(Bank == 2 ? 1 : 0);
             }
             catch (Exception exc) { return new TWebApi.ErrorResult(exc); }
         }

@@ -26,7 +26,7 @@ public class LmsController:ApiController {
       RequestTestAns R=await TWebUtil.RequestJson <RequestTestAns>(Request);
       List <string[]> Query=new List <string[]>();
       MySqlDataReader Q;
-      PooledReader Cmd=new PooledReader(Conn,out Q,"  select  a.Id,    ? as LevelType,    b.Url,    b.Name as TestName   from    `lmstestans` a    inner join `lmstest` b on b.Id=a.TestId   where    a.ClassId=?ClassId and a.TestId=?TestId and (a.SubId=?SubId or a.MemberIds like 'MemberIds')    order by b.SchedId,a.EndDate ",TConnection.Parameter("?ClassId",MySqlDbType.UInt32,R.ClassId),TConnection.Parameter("?TestId",MySqlDbType.UInt32,R.TestId),TConnection.Parameter("?SubId",MySqlDbType.UInt32,R.SubId));
+      PooledReader Cmd=new PooledReader(Conn,out Q,"  select  a.Id,    ? as LevelType,    b.Url,    b.Name as TestName   from    `lmstestans` a    inner join `lmstest` b on b.Id=a.TestId   where    a.ClassId=?ClassId and a.TestId=?TestId and (a.SubId=?SubId or a.MemberIds like concat('%,',?SubId,',%'))    order by b.SchedId,a.EndDate ",TConnection.Parameter("?ClassId",MySqlDbType.UInt32,R.ClassId),TConnection.Parameter("?TestId",MySqlDbType.UInt32,R.TestId),TConnection.Parameter("?SubId",MySqlDbType.UInt32,R.SubId));
       try {
         TSql.ReadAll(Q,Query);
       }finally {
@@ -81,7 +81,7 @@ public class LmsController:ApiController {
       }else {
         S=Conn.ExecScalar("select count(a.Id) from LmsTestAnsResult a where a.TestId=?Test and a.TestItemId=?Id",TConnection.Parameter("?Test",MySqlDbType.UInt32,R.Test),TConnection.Parameter("?Id",MySqlDbType.UInt32,R.TestItem));
       }
-      return Ok <string>(S == null ? "false" : "true");
+      return Ok <string>(S == null || Convert.ToInt64(S) == 0 ? "false" : "true");
     } catch (Exception E) {
       return new ErrorResult (E);
     } 
@@ -267,7 +267,7 @@ public class LmsController:ApiController {
           PooledReader Cmd=new PooledReader(Conn,out Qx,"select Id, ResultId, ItemId from `lmstestanswer` where TestId=?Test and DetailsSaved=" + "1",PTest);
           try {
             while (Qx.Read()) {
-              P2.Add(new Tuple<uint,uint>(Qx.GetUInt32(0),Qx.GetUInt32(1)));
+              P2.Add(new Tuple<uint,uint>(Qx.GetUInt32(1),Qx.GetUInt32(2)));
             }
           }finally {
             if (Cmd != null)Cmd.Dispose();
@@ -691,9 +691,10 @@ public class LmsController:ApiController {
       RequestTestSelectStudents R=await TWebUtil.RequestJson <RequestTestSelectStudents>(Request);
       MySqlParameter PClass=TConnection.Parameter("?ClassId",MySqlDbType.UInt32,R.Class);
       MySqlParameter PTest=TConnection.Parameter("?TestId",MySqlDbType.UInt32,R.Test);
+      MySqlParameter PSub=TConnection.Parameter("?SubId",MySqlDbType.UInt32,0);
       HashSet <uint> Ids=new HashSet <uint>();
       MySqlDataReader Q;
-      PooledReader Cmd=new PooledReader(Conn,out Q,"select Id from `lmstestans` where ClassId=?ClassId and TestId=?TestId",PClass,PTest);
+      PooledReader Cmd=new PooledReader(Conn,out Q,"select SubId from `lmstestans` where ClassId=?ClassId and TestId=?TestId",PClass,PTest);
       try {
         while (Q.Read()){
           Ids.Add(Q.GetUInt32(0));
@@ -711,8 +712,8 @@ public class LmsController:ApiController {
           uint Id=uint.Parse(Xc);
           if (Ids.Contains(Id) == false) {
             Added++;
-            PTest.Value=Id;
-            TConnection.NewNonQuery(CmdX,"insert into `lmstestans`" + "  (Id, ClassId, SubId, TestId, `Limit`, M-Chance, ItemsArrange, EssayChance)" + "  select Id, ClassId, SubId, Test, `Limit`, Chance, '6,0,0,0,2', EssayChance from `lmsmeetsch`" + "  where Id=?ClassId and SubId=?SubId and Test=?TestId and not exists" + "  (select a.Id from `lmstestans` a where a.ClassId=?ClassId and a.TestId=?TestId and a.SubId=?SubId)",PClass,PTest);
+            PSub.Value=Id;
+            TConnection.NewNonQuery(CmdX,"insert into `lmstestans`" + "  (Id, ClassId, SubId, TestId, `Limit`, `M-Chance`, ItemsArrange, EssayChance)" + "  select Id, ClassId, SubId, Test, `Limit`, Chance, '6,0,0,0,2', EssayChance from `lmsmeetsch`" + "  where Id=?ClassId and SubId=?SubId and Test=?TestId and not exists" + "  (select a.Id from `lmstestans` a where a.ClassId=?ClassId and a.TestId=?TestId and a.SubId=?SubId)",PClass,PTest,PSub);
           }
         }
       }finally {
@@ -789,7 +790,7 @@ public class LmsController:ApiController {
           if (Qp.GetByte(1) > 0) {
             return new InfoResult ("Only for primary or high school students");
           }
-          if (Qp.GetByte(2) == 0) {
+          if (Qp.GetByte(2) != 0) {
             return new InfoResult ("Your current class/subject enlistment is not yet approved by the admin office");
           }
           Name=Qp.GetString(3);
@@ -803,7 +804,7 @@ public class LmsController:ApiController {
       var Arr=new List <IdNameClassIdRec>();
       PSubj.Value=ClassId;
       MySqlDataReader Qv;
-      PooledReader CmdV=new PooledReader(Conn,out Qv,"select Id, Name, ClassId from `lmsvideo` where SubjId=?ClassId and Inactive=0",PSubj);
+      PooledReader CmdV=new PooledReader(Conn,out Qv,"select Id, Name, ClassId from `lmsvideo` where SubjId=?SubjId and Inactive=0",PSubj);
       try {
         while (Qv.Read()){
           Arr.Add(new IdNameClassIdRec() {
@@ -1035,7 +1036,7 @@ public class LmsController:ApiController {
       Conn.ExecNonQuery("update `lmstestdetailans` set Score=?Score where TestDetailId=?Id",PScore,PId);
       if (R.Rubrics.Length > 0) {
         MySqlParameter PRub=TConnection.Parameter("?Rubrics",MySqlDbType.VarChar,R.Rubrics);
-        Conn.ExecNonQuery("replace into `lmstestdetailrubric` (DetId, RubCrit)" + " select ?Id, ItemNo from `lmsrubriccrit` where Id in (?Rubrics)",PId,PRub);
+        Conn.ExecNonQuery("replace into `lmstestdetailrubric` (DetId, RubCrit)" + " select ?Id, ItemNo from `lmsrubriccrit` where find_in_set(Id, ?Rubrics)",PId,PRub);
       }
       return Ok <object>(null);
     } catch (Exception E) {

@@ -19,3 +19,32 @@ CREATE TABLE tbSch_Sub (
   StudentId INT UNSIGNED NOT NULL,
   TimeStamp DATETIME NOT NULL
 );
+-- The same jobs through XSqlController.XCommand: 'A' hands out a person's next TorNo (People, PeopleTorNo),
+-- 'R' the next receipt number of a document type (Receipts) and records it in the user's runno row.
+CREATE TABLE People (
+  PersonID INT UNSIGNED NOT NULL PRIMARY KEY,
+  TorNo INT NOT NULL DEFAULT 0,
+  Par INT NOT NULL DEFAULT 0,
+  Absent INT NOT NULL DEFAULT 0
+);
+CREATE TABLE PeopleTorNo (
+  PersonID INT UNSIGNED NOT NULL,
+  `Level` INT NOT NULL DEFAULT 0,
+  TorNo INT NOT NULL,
+  `Time` INT NOT NULL DEFAULT 0
+);
+CREATE TABLE Receipts (
+  DocType TINYINT UNSIGNED NOT NULL,
+  CampusId TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `No` INT UNSIGNED NOT NULL,
+  `Time` INT UNSIGNED,
+  MasterNo INT UNSIGNED NOT NULL DEFAULT 0
+);
+CREATE TABLE runno (
+  DocType TINYINT UNSIGNED NOT NULL,
+  CampusId TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  UserId SMALLINT UNSIGNED NOT NULL,
+  `Date` DATE,
+  `Time` TIME,
+  `No` INT UNSIGNED NOT NULL DEFAULT 0
+);
