@@ -326,7 +326,7 @@ namespace ValtaRia
 
                 Pase     = TConnection.Parameter("Pase", MySqlDbType.UInt32, sub);
                 o        = xtrn.ExecScalar("select max(`TorNo`) from `People` where `PersonID` between @Pase and @Pase+99", Pase);
-                maxTorNo = ((o == null) ? 0 : Convert.ToInt32(o)) + 1;
+                maxTorNo = ((o == null || o == DBNull.Value) ? 0 : Convert.ToInt32(o)) + 1;
                 t        = TDateTime.NowInt();
                 xtrn.ExecNonQuery("insert into `PeopleTorNo` (`PersonID`, `TorNo`, `Time`) values (@Pase, @T, @M)", Pase, TConnection.Parameter("T", MySqlDbType.Int32, maxTorNo), TConnection.Parameter("M", MySqlDbType.Int32, t));
                 return maxTorNo.ToString() + "," + t.ToString();
@@ -350,7 +350,7 @@ namespace ValtaRia
 
                 com = (campusId == 0) ? string.Empty : "and `CampusId`=@CampusId";
                 o   = xtrn.ExecScalar(string.Format("select max(`No`) from `Receipts` where `DocType`=@DocType {0}", com), DocType, CampusId, UserId);
-                if(o != null)
+                if(o != null && o != DBNull.Value)
                 {
                     newNo = o.ToUInt();
                     iNewNo.Value = newNo;

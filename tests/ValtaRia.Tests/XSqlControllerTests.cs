@@ -28,7 +28,8 @@ namespace ValtaRia.Tests
         {
             StartFixture.Sql("DELETE FROM People; DELETE FROM PeopleTorNo; INSERT INTO People (PersonID, TorNo) VALUES (100, 3), (150, 7), (250, 9)");
             Assert.StartsWith("8,", await XCommand("A,100,-1"));
-            Assert.Equal("100 8", StartFixture.Scalar("SELECT CONCAT_WS(' ', PersonID, TorNo) FROM PeopleTorNo"));
+            Assert.StartsWith("1,", await XCommand("A,300,-1"));
+            Assert.Equal("100 8,300 1", StartFixture.Scalar("SELECT GROUP_CONCAT(PersonID, ' ', TorNo ORDER BY PersonID) FROM PeopleTorNo"));
         }
 
         [Fact]
@@ -37,6 +38,8 @@ namespace ValtaRia.Tests
             StartFixture.Sql("DELETE FROM Receipts; DELETE FROM runno; INSERT INTO Receipts (DocType, `No`, `Time`) VALUES (1, 5, 100), (2, 9, 100); INSERT INTO runno (DocType, UserId) VALUES (1, 4)");
             Assert.Equal("6", await XCommand("R,1,0,4"));
             Assert.Equal("6", StartFixture.Scalar("SELECT `No` FROM runno"));
+            // A document type with no receipt yet starts at 1.
+            Assert.Equal("1", await XCommand("R,3,0,4"));
         }
     }
 }
