@@ -633,8 +633,8 @@ namespace ValtaRia
 				return "";
 			switch (number % 100)
 			{
-				case 11: return number.ToString () + "th";
-				case 12: return number.ToString () + "th";
+				case 11:
+				case 12:
 				case 13: return number.ToString () + "th";
 			}
 			string sRank;

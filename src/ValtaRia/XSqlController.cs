@@ -326,7 +326,7 @@ namespace ValtaRia
 
                 Pase     = TConnection.Parameter("Pase", MySqlDbType.UInt32, sub);
                 o        = xtrn.ExecScalar("select max(`TorNo`) from `People` where `PersonID` between @Pase and @Pase+99", Pase);
-                maxTorNo = ((o == null || o == DBNull.Value) ? 0 : Convert.ToInt32(o)) + 1;
+                maxTorNo = o.ToInt() + 1;
                 t        = TDateTime.NowInt();
                 xtrn.ExecNonQuery("insert into `PeopleTorNo` (`PersonID`, `TorNo`, `Time`) values (@Pase, @T, @M)", Pase, TConnection.Parameter("T", MySqlDbType.Int32, maxTorNo), TConnection.Parameter("M", MySqlDbType.Int32, t));
                 return maxTorNo.ToString() + "," + t.ToString();

@@ -81,7 +81,7 @@ public class LmsController:ApiController {
       }else {
         S=Conn.ExecScalar("select count(a.Id) from LmsTestAnsResult a where a.TestId=?Test and a.TestItemId=?Id",TConnection.Parameter("?Test",MySqlDbType.UInt32,R.Test),TConnection.Parameter("?Id",MySqlDbType.UInt32,R.TestItem));
       }
-      return Ok <string>(S == null || Convert.ToInt64(S) == 0 ? "false" : "true");
+      return Ok <string>(TConvert.ToLong(S) == 0 ? "false" : "true");
     } catch (Exception E) {
       return new ErrorResult (E);
     } 
